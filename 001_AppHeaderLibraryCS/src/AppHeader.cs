@@ -1,0 +1,130 @@
+using System;
+using System.Text;
+
+namespace AppHeaderLibraryCS
+{
+    public class AppHeader
+    {
+        public class app_hdr_t
+        {
+            private byte[] _data;
+
+            public byte[] Data
+            {
+                get { return _data; }
+            }
+
+            public app_hdr_t(byte[] data)
+            {
+                this._data = data;
+            }
+
+            public UInt32 post_header_length
+            {
+                get
+                {
+                    return BitConverter.ToUInt32(_data, 0x200);
+                }
+                set
+                {
+                    UInt32 val = value;
+                    byte[] buf = BitConverter.GetBytes(val);
+                    Array.Copy(buf, 0, _data, 0x200, buf.Length);
+                }
+            }
+
+            public UInt32 CRC__pre_header
+            {
+                get
+                {
+                    return BitConverter.ToUInt32(_data, 0x204);
+                }
+                set
+                {
+                    UInt32 val = value;
+                    byte[] buf = BitConverter.GetBytes(val);
+                    Array.Copy(buf, 0, _data, 0x204, buf.Length);
+                }
+            }
+
+            public UInt32 CRC__post_header
+            {
+                get
+                {
+                    return BitConverter.ToUInt32(_data, 0x208);
+                }
+                set
+                {
+                    UInt32 val = value;
+                    byte[] buf = BitConverter.GetBytes(val);
+                    Array.Copy(buf, 0, _data, 0x208, buf.Length);
+                }
+            }
+
+            public UInt32 ver__firmware
+            {
+                get
+                {
+                    return BitConverter.ToUInt32(_data, 0x20C);
+                }
+                set
+                {
+                    UInt32 val = value;
+                    byte[] buf = BitConverter.GetBytes(val);
+                    Array.Copy(buf, 0, _data, 0x20C, buf.Length);
+                }
+            }
+
+            public UInt32 ver__hardware
+            {
+                get
+                {
+                    return BitConverter.ToUInt32(_data, 0x210);
+                }
+                set
+                {
+                    UInt32 val = value;
+                    byte[] buf = BitConverter.GetBytes(val);
+                    Array.Copy(buf, 0, _data, 0x210, buf.Length);
+                }
+            }
+        }
+
+        public static void FillInAppHeader(byte[] data)
+        {
+            app_hdr_t appHeader = new app_hdr_t(data);
+
+            appHeader.post_header_length = (uint)(appHeader.Data.Length - 524);
+            appHeader.CRC__pre_header = FCE_CRC(appHeader.Data, 0, 516);
+            appHeader.CRC__post_header = FCE_CRC(appHeader.Data, 524, appHeader.post_header_length);
+        }
+
+        public static Int32 GetAppPostHeaderLength(byte[] data)
+        {
+            app_hdr_t appHeader = new app_hdr_t(data);
+            return (Int32)appHeader.post_header_length;
+        }
+
+        private static UInt32 FCE_CRC(byte[] ptr, UInt32 startIndex, UInt32 size)
+        {
+            CRC.Parameters crcParams = new CRC.Parameters();
+            crcParams.polynomial = (UInt32)0x04C11DB7;
+            crcParams.initialValue = (UInt32)0x00000000;
+            crcParams.finalXOR = (UInt32)0x00000000;
+            crcParams.reflectInput = false;
+            crcParams.reflectOutput = false;
+            byte[] buf = new byte[size];
+
+            for (UInt32 i = 0; i < size; i += 4)
+            {
+                buf[i] = ptr[startIndex + i + 3];
+                buf[i+1] = ptr[startIndex + i + 2];
+                buf[i+2] = ptr[startIndex + i + 1];
+                buf[i+3] = ptr[startIndex + i];
+            }
+
+            UInt32 result = CRC.Calculate(buf, size, crcParams);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Resources.Resources
+{
+	public interface IResourceProvider
+	{
+		T Get<T> (string key);
+		object GetVisualResources();
+		object this [string index] { get; }
+    }
+}

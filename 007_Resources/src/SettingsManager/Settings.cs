@@ -1,0 +1,13 @@
+using System.Xml.Serialization;
+
+namespace Resources.SettingsManager
+{
+	[XmlType]
+	public class Settings : SettingsGroup
+	{
+		public Settings()
+		{
+
+		}
+	}
+}

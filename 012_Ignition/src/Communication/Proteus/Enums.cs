@@ -1,0 +1,14 @@
+/*
+ * Holds the connection state enum, in which Connected is the default zero value.
+ */
+namespace Ignition.Communication.Proteus
+{
+    public class Enums
+    {
+        public enum ConnectedState
+        {
+            Connected,
+            Disconnected
+        }
+    }
+}

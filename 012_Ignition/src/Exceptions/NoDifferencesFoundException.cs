@@ -1,0 +1,16 @@
+/*
+ * Exception with no message or data, signalling that no differences were found.
+ */
+using System;
+
+namespace Ignition.Exceptions
+{
+    public class NoDifferencesFoundException : Exception
+    {
+        public NoDifferencesFoundException()
+            : base()
+        {
+
+        }
+    }
+}

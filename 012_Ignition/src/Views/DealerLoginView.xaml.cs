@@ -1,0 +1,22 @@
+/*
+ * PasswordBox.Password cannot be bound in WPF, so each change is copied into the DataContext's
+ * Password property through dynamic dispatch.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Ignition.Views
+{
+    /// <summary>
+    /// Interaction logic for DealerLoginView.xaml
+    /// </summary>
+    public partial class DealerLoginView : UserControl
+    {
+        public void PasswordBoxPasswordChanged(object sender, RoutedEventArgs args)
+        {
+            if (DataContext != null)
+                (DataContext as dynamic).Password = ((PasswordBox)sender).Password;
+        }
+        
+    }
+}

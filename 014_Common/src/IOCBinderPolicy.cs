@@ -1,0 +1,10 @@
+using System.ComponentModel.Composition;
+
+namespace Common
+{
+    public enum IOCBinderPolicy
+    {
+        SINGLETON,
+        FACTORY,
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.ComponentModel.Composition;
+
+namespace Common
+{
+	[AttributeUsage(AttributeTargets.Constructor)]
+	public class IOCConstructorAttribute : ImportingConstructorAttribute
+	{
+		public IOCConstructorAttribute() : base()
+		{
+		}
+	}
+}

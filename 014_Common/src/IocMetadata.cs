@@ -1,0 +1,12 @@
+namespace Common
+{
+    public enum IocMetadata
+    {
+        WebRequestScope,
+    }
+
+    public static class IocMetadataConstants
+    {
+        public const string SCOPE = "scope";
+    }
+}

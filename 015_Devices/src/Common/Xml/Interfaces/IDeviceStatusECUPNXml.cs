@@ -1,0 +1,8 @@
+namespace Devices.Common.Xml.Interfaces
+{
+    public interface IDeviceStatusECUPNXml
+    {
+        string Type { get; }
+        string Text { get; }
+    }
+}

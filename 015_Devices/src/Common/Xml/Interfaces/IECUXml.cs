@@ -1,0 +1,8 @@
+namespace Devices.Common.Xml.Interfaces
+{
+    public interface IECUXml
+    {
+        string Type { get; }
+        string Text { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Devices.Common.Xml.Interfaces
+{
+    public interface IFileDescriptionXml
+    {
+        string Text { get; }
+        IList<ICustomizationXml> Customizations { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Devices.Common.Xml.Interfaces
+{
+    public interface IFileSlotDataXml
+    {
+        string Name { get; }
+        int Checksum { get; }
+        string SoftwareLevel { get; }
+        IFileDescriptionXml FileDescription { get; }
+    }
+}

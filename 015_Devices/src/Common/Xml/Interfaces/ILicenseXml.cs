@@ -1,0 +1,8 @@
+namespace Devices.Common.Xml.Interfaces
+{
+    public interface ILicenseXml
+    {
+        int CreditsAvailable { get; }
+        int CreditsUsed { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Devices.Common.Xml.Interfaces
+{
+    public interface IMenuItemXml
+    {
+        int ItemEnum { get; }
+        string Text { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ProteusCommand.MiniAppCommands
+{
+    public enum DirActions
+    {
+        ChDir = 0,
+        MkDir,
+        RmDir
+    }
+}

@@ -1,0 +1,87 @@
+using Common.Interfaces;
+using Ignition.Core.Communication.Generic;
+using Ignition.Core.Interfaces;
+using Ignition.Core.Utilities;
+using Ignition.Core.ViewModels;
+using PrivoVik;
+using TaskServiceConsumer;
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Threading;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Text.RegularExpressions;
+using System.ComponentModel.Composition;
+using System.Reactive.Subjects;
+using System.Reactive.Linq;
+using System.ServiceModel;
+using System.Windows.Controls;
+
+namespace Ignition.Core.Communication.Generic
+{
+    [Export(typeof(IDeviceDetector))]
+    [PartCreationPolicy(CreationPolicy.Shared)]
+    public class GenericDetector : RemovableMediaDetector
+    {
+        public String Broker;
+
+        protected override IDeviceBroker NewBroker(IEnumerable<VolumeDetails> drives, IgnitionMainViewModel rootViewModel)
+        {
+            var taskServices = new TaskDataServiceConsumer(Data);
+            var handshaker = Di.New<IHandshaking>();
+            Thread.Sleep(7000); // Delay for UI to load up;
+            return new GenericBroker(drives, taskServices, handshaker, rootViewModel, SettingsReader, this.UpdateI, this.Logger, Di.Any<Ignition.Core.IPlatformBroker>(), SessionToken) ;
+        }
+
+        protected override string GetDriveLabelFromServer()
+        {
+            // Look up the currently known valid device names
+            // Then convert them into a regex expression
+            // This makes sure new devices never get blocked from updating.
+            var filtered  = GetDriveLabelsFromServer("F5");
+            var filtered2 = GetDriveLabelsFromServer("Lorsatix");
+            var filtered3 = GetDriveLabelsFromServer("PRITATIA");
+            var filtered4 = GetDriveLabelsFromServer("MF6");
+            var notdevices = "^(?!.*(" + (filtered4+"|"+filtered+"|"+filtered2+"|"+filtered3+"|[Ww][Ii][Nn][Dd][Oo][Ww][Ss]").Replace(@" ?(\d+)?$", "").Replace("(", "").Replace(")", "") + ")).*$";
+            return notdevices;
+        }
+
+        public override void Startup(IgnitionMainViewModel rootViewModel)
+        {
+            RootViewModel = rootViewModel;
+            PollDriveCancellationTokenSource = new CancellationTokenSource();
+            var PollDriveCancellationToken = PollDriveCancellationTokenSource.Token;
+
+
+            Task.Factory.StartNew(() =>
+            {
+                if (!IgnitionSettings.IsProductionMode)
+                {
+                    var regex = new Regex(GetDriveLabelFromServer());
+                    bool howToExit = true;
+
+                    IDeviceBroker broker = null;
+
+                    while (howToExit)
+                    {
+                        Thread.Sleep(500);
+                        if (PollDriveCancellationToken.IsCancellationRequested)
+                        {
+                            break;
+                        }
+
+                        var drives = Platformer.FindDeviceDrives(regex).Where(x => !KnownDrives.ContainsKey(x.Name));
+                        if (drives != null && drives.Any() && broker == null)
+                        {
+                            PollDriveCancellationTokenSource.Cancel();
+                            broker = NewBroker(drives, rootViewModel);
+                            RaiseConnect(broker);
+                        }
+                    }
+                }
+            }, PollDriveCancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Ignition.Core.Communication
+{
+    public class ViewChangedArgs : EventArgs
+    {
+        public object ViewModel {get;set;}
+    }
+}

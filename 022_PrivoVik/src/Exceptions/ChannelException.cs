@@ -1,0 +1,25 @@
+using System;
+
+namespace PrivoVik.Exceptions
+{
+    public class ChannelException : Exception
+    {
+        public string ErrorMessage
+        {
+            get;
+            private set;
+        }
+
+        public string StackTrace
+        {
+            get;
+            private set;
+        }
+
+        public ChannelException(string message, string exceptionMessage, string stackTrace)
+            : base(exceptionMessage)
+        {
+            StackTrace = stackTrace;
+        }
+    }
+}

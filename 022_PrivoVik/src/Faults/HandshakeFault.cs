@@ -1,0 +1,58 @@
+using System;
+using System.Runtime.Serialization;
+using System.Security.Cryptography;
+using System.ServiceModel;
+
+namespace PrivoVik.Faults
+{
+    [DataContract]
+    public class HandshakeFault
+    {
+        private String _Token;
+        private String _ErrorMessage;
+
+        public static FaultException<HandshakeFault> Throw(String errorMessage, String token)
+        {
+            String tmp;
+            if (token.Length > 50)
+                tmp = token.Substring(0, 50);
+            else
+                tmp = token;
+
+            var f = new HandshakeFault
+            {
+                ErrorMessage = errorMessage,
+                Token = tmp
+            };
+
+            var fe = new FaultException<HandshakeFault>(f);
+            return fe;
+        }
+
+        [DataMember]
+        public string ErrorMessage
+        {
+            get
+            {
+                return _ErrorMessage;
+            }
+            set
+            {
+                _ErrorMessage = value;
+            }
+        }
+
+        [DataMember]
+        public string Token
+        {
+            get
+            {
+                return _Token;
+            }
+            set
+            {
+                _Token = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PrivoVik
+{
+	public interface IWcfClientBinding
+	{
+		string BindingId { get; set; }
+	}
+}

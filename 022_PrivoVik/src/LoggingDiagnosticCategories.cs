@@ -1,0 +1,7 @@
+namespace PrivoVik
+{
+	public static class LoggingDiagnosticCategories
+	{
+		public const string PACKAGE_CONTENT = "PrivoVik.PackageContent";
+	}
+}

@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace PrivoVik.Models
+{
+    [MessageContract]
+    public class RetrieveResult
+    {
+        [MessageBodyMember]
+        public byte[] Data;
+    }
+}
