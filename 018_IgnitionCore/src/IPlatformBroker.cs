@@ -27,7 +27,7 @@ namespace Ignition.Core
 
         Task<string> GetDealerKeyAsync(UpdateSession session);
 
-        Task ShowStoreAsync(UpdateSession session);
+        Task ShowStoreAsync(UpdateSession session, string[] purchases, string[] purchased);
 
         Task ShowGenericWebAsync(UpdateSession session, string address, string signalUrl);
 

@@ -21,7 +21,7 @@ namespace PrivoVik
         {
             var sessionToken = DILocator.Instance.One<ISessionToken>();
             var tokenInspector = new ClientTokenMessageInspector(sessionToken);
-            clientRuntime.ClientMessageInspectors.Add(tokenInspector);
+            clientRuntime.MessageInspectors.Add(tokenInspector);
         }
 
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)

@@ -1,12 +1,10 @@
 using System;
 using Eto.Forms;
 using Ignition.Core.ViewModels;
-using Ignition.EtoViews.Shells;
 using NonWindowsCommon;
 using Common;
 using Ignition.Core;
 using Common.Interfaces;
-using Ignition.Core.Services;
 using System.Collections.Generic;
 using Common.Utilities;
 using System.ComponentModel.Composition.Hosting;
@@ -32,7 +30,7 @@ namespace Ignition.Mac
         {
             using (var program = new Program())
             {
-                var shell = program.Broker.CreateNewWindow<IgnitionMainViewModel>(queue: true, doForceNewWindow: false) as Form;
+                var shell = program.Broker.CreateNewWindow<IgnitionMainViewModel>(true, false) as Form;
                 shell.Menu = new MenuBar();
 
                 program.Process.App.Run(shell);

@@ -1,17 +1,11 @@
 using Common;
-using Common.Com;
-using Common.HttpExtensions;
 using Common.Interfaces;
-using Common.Notifications;
-using Common.Navigation;
 
 using Ignition.Core.Exceptions;
-using Ignition.Core.Services.Messaging;
 using Ignition.Core.ViewModels;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NonWindowsCommon.SimpleObjects;
 using Ionic.Zip;
 
 using PrivoVik;
@@ -21,14 +15,11 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using UpdateApiReference;
 using Common.Exceptions;
 using Ignition.Core.Utilities;
-using Ignition.Core.ViewModels.Modals;
 using System.Xml.Serialization;
 using System.ComponentModel.Composition;
 using Ignition.Core.Interfaces;
-using TaskServiceConsumer;
 
 namespace Ignition.Core.Communication
 {

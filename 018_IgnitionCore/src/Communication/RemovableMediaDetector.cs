@@ -162,9 +162,9 @@ namespace Ignition.Core.Communication
             var labels3 = JsonConvert.DeserializeObject<IDictionary<string, string[]>>(labels2);
 
             var labelsx = (labels3.Select(lbl => new { lbl = lbl, prod = IgnitionSettings.IsProductionMode })
-                .Select(a => new { a.lbl, flags = a.lbl.Value ?? new string[0] })
-                .Where(a => (a.lbl.prod && a.flags.Contains("Production")) || !a.lbl.prod && (!a.flags.Any() || a.flags.Contains(""))))
-                .Select(a => a.lbl.lbl.Key);
+                .Select(a => new { a.lbl, a.prod, flags = a.lbl.Value ?? new string[0] })
+                .Where(a => (a.prod && a.flags.Contains("Production")) || !a.prod && (!a.flags.Any() || a.flags.Contains(""))))
+                .Select(a => a.lbl.Key);
 
             var labels4 = string.Join("|", labelsx);
             var labels5 = string.IsNullOrWhiteSpace(labels4) ? "^$" : $@"({labels4}) ?(\d+)?$";

@@ -7,19 +7,13 @@ using Ignition.Core.Utilities;
 using Ignition.Core.ViewModels;
 using Newtonsoft.Json;
 using PrivoVik;
-using PrivoVik.Communication;
 using System;
 using System.ComponentModel.Composition;
 using System.Net.Http;
-using System.Windows;
 using PrivoVik.Models;
 using System.IO.Compression;
 using Ionic.Zip;
-using NonWindowsCommon.SimpleObjects;
-using NonWindowsCommon.Async;
 using static Ignition.Core.Communication.BrokerBase;
-using UpdateApiReference;
-using TaskServiceConsumer;
 
 namespace Ignition.Core.Communication
 {

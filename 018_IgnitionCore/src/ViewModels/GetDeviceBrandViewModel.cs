@@ -1,13 +1,6 @@
-using Common.BaseModels;
-using Common.Config;
-using Common.Constants;
 using Common.Extensions;
 using Common.Interfaces;
-using Common.Models;
-using Common.Services;
-using Ignition.Core.Interactivity.InteractivityItems;
 using Ignition.Core.Interfaces;
-using Ignition.Core.Services;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NonWindowsCommon;
@@ -16,9 +9,6 @@ using System.ComponentModel.Composition;
 using System.IO.Compression;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using System.Windows;
-using System.Windows.Controls;
-using static Common.Config.IgnitionConfig;
 using ReactiveWait = System.Func<System.Func<System.IObservable<System.Reactive.Unit>>, System.IObservable<System.Reactive.Unit>>;
 
 namespace Ignition.Core.ViewModels

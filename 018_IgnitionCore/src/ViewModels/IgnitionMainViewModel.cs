@@ -6,14 +6,12 @@ using Ignition.Core.Exceptions;
 using Ignition.Core.Extensions;
 using Ignition.Core.Interfaces;
 using Ignition.Core.Models;
-using Ignition.Core.Services;
 using Ignition.Core.Utilities;
 using NonWindowsCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PrivoVik;
 using PrivoVik.Faults;
-using PrivoVik.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -369,7 +367,7 @@ namespace Ignition.Core.ViewModels
 
             switch (currentMode)
             {
-                case StartupModes.MODE_TRINITY:
+                case StartupModes.MODE_DSDL:
                     var tvm = ViewRequest?.Invoke(SPECIAL_VIEW_DSDL, SessionsGrid);
                     BeginUpdatingOnConnect = false;
                     Platformer.AsyncInvokeUI(() => PrimaryContent = tvm);
@@ -604,7 +602,7 @@ namespace Ignition.Core.ViewModels
             }
             else if (args.ShowStore && !IgnitionSettings.IsProductionMode && !IgnitionSettings.IsDalnenorDirectConnect)
             {
-                Platformer.ShowStoreAsync(session);
+                Platformer.ShowStoreAsync(session, args.Purchases, args.Purchased);
             }
             else if (!args.NeedsAdditionalUpdate)
             {

@@ -11,6 +11,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using Ignition.Core.Utilities;
 using Ignition.Core.ViewModels;
+using MenuItem = Ignition.Core.Utilities.MenuItem;
 
 namespace Ignition.EtoViews
 {

@@ -189,7 +189,7 @@ namespace Ignition.Linux
                     session.ViewModel = oldModel;
                     tcs.SetResult(val.ToString());
                 };
-                var channel = new DataChannel();
+                var channel = Di.New<DataChannel>();
                 // Queries a new DataChannel rather than the imported data service, then replaces
                 // every "Register" in the returned address with "GetDealerKey", so one SKU lookup
                 // serves both pages.
@@ -478,6 +478,8 @@ namespace Ignition.Linux
                 get { return Assembly.GetExecutingAssembly().GetName().Version.ToString(); }
                 set { }
             }
+
+            public List<string> UpdateInfo { get; set; }
 
             public Task<bool> CheckForUpdates()
             {

@@ -26,7 +26,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PrivoVik;
 using PrivoVik.Models;
-using DeviceInfo = Common.Models.DeviceInfo;
 
 
 #endregion
@@ -644,8 +643,8 @@ namespace Ignition.Core.Communication.F5
          DataResult result = null;
 
          deviceFileId = Platformer.NaturalizePath( deviceFileId );
-         if ( deviceFileId.StartsWith( System.IO.Path.DirectorySeparatorChar ) 
-              || deviceFileId.StartsWith( System.IO.Path.AltDirectorySeparatorChar ) )
+         if ( deviceFileId.StartsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) 
+              || deviceFileId.StartsWith( System.IO.Path.AltDirectorySeparatorChar.ToString() ) )
          {
             deviceFileId = deviceFileId.Substring( 1 );
          }

@@ -1,24 +1,17 @@
 using Common;
-using Common.Com;
 using Common.Interfaces;
 using Common.Logging;
 using Ignition.Core.Exceptions;
 using Ignition.Core.Utilities;
 using Ignition.Core.ViewModels;
 using Newtonsoft.Json;
-using NonWindowsCommon.Logging;
 using PrivoVik;
-using PrivoVik.Communication;
 using PrivoVik.Models;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
-using TaskServiceConsumer;
-using UpdateApiReference;
-using static Ignition.Core.ViewModels.GenericGearNoteviewModel;
 using IPlatformBroker = Ignition.Core.IPlatformBroker;
 using System.Text.RegularExpressions;
 using Ignition.Core.Interfaces;
@@ -172,7 +165,7 @@ namespace Ignition.Core.Communication.Generic
                 string[] driveDescriptions = devicesAvailable.ToArray();
 
                 string selectedDevice = await prompter.ChooseDrive(driveDescriptions);
-                string shortDriveName = selectedDevice.Remove(3);
+                string shortDriveName = PotentialDrives.First(d => d.Name + d.VolumeLabel == selectedDevice).Name;
                 Drive = Platformer.FindDeviceDrives(new Regex(@".*")).Where(d => d.Name == shortDriveName).FirstOrDefault();
 
                 // Now prompt the for the device type
@@ -196,7 +189,7 @@ namespace Ignition.Core.Communication.Generic
                 string displayQuestion = String.Concat(messageArgs);
                 string displayTitle = "Rename SD Card";
                    
-                if (MessageBox.Show(displayQuestion, displayTitle, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
+                if (!await prompter.PromptUserYesNo(displayQuestion, "YesContinueNoExit", displayTitle))
                 {
                     throw new CustomerCancellationException("User cancelled update.", null);
                 }

@@ -4,11 +4,8 @@ using Ignition.Core.Interfaces;
 using Ignition.Core.Utilities;
 using Ignition.Core.ViewModels;
 using PrivoVik;
-using TaskServiceConsumer;
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Threading;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,7 +14,6 @@ using System.ComponentModel.Composition;
 using System.Reactive.Subjects;
 using System.Reactive.Linq;
 using System.ServiceModel;
-using System.Windows.Controls;
 
 namespace Ignition.Core.Communication.Generic
 {
@@ -26,6 +22,26 @@ namespace Ignition.Core.Communication.Generic
     public class GenericDetector : RemovableMediaDetector
     {
         public String Broker;
+
+        private Dictionary<string, VolumeDetails> _KnownDrives;
+
+        /// <summary>
+        /// The drives that were there when the detector first looked, the system's own among them;
+        /// only a drive attached later is taken.
+        /// </summary>
+        protected Dictionary<string, VolumeDetails> KnownDrives
+        {
+            get
+            {
+                if (_KnownDrives == null)
+                {
+                    _KnownDrives = new Dictionary<string, VolumeDetails>();
+                    foreach (var drive in Platformer.FindDeviceDrives(new Regex(".*")))
+                        _KnownDrives[drive.Name] = drive;
+                }
+                return _KnownDrives;
+            }
+        }
 
         protected override IDeviceBroker NewBroker(IEnumerable<VolumeDetails> drives, IgnitionMainViewModel rootViewModel)
         {

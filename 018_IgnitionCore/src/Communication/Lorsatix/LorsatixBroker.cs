@@ -764,7 +764,7 @@ namespace Ignition.Core.Communication.Lorsatix
             else
             {
                 deviceFileId = Platformer.NaturalizePath(deviceFileId);
-                if (deviceFileId.StartsWith(Path.DirectorySeparatorChar, StringComparison.CurrentCulture) || deviceFileId.StartsWith(Path.AltDirectorySeparatorChar, StringComparison.CurrentCulture))
+                if (deviceFileId.StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.CurrentCulture) || deviceFileId.StartsWith(Path.AltDirectorySeparatorChar.ToString(), StringComparison.CurrentCulture))
                 {
                     deviceFileId = deviceFileId.Substring(1);
                 }

@@ -296,7 +296,7 @@ namespace Ignition.Core.Communication.Pritatia
             {
                 file = await TaskServices.DownloadFile(Token, (item as NamedUpdateItem).Identifier);
             }
-            if (deviceFileId.StartsWith(System.IO.Path.DirectorySeparatorChar) || deviceFileId.StartsWith(System.IO.Path.AltDirectorySeparatorChar))
+            if (deviceFileId.StartsWith(System.IO.Path.DirectorySeparatorChar.ToString()) || deviceFileId.StartsWith(System.IO.Path.AltDirectorySeparatorChar.ToString()))
             {
                 deviceFileId = deviceFileId.Substring(1);
             }

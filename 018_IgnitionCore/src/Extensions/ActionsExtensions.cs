@@ -6,7 +6,7 @@
 using System;
 using Ignition.Core.Interfaces;
 
-namespace Ignition.Extensions
+namespace Ignition.Core.Extensions
 {
     public static class ActionsExtensions
     {

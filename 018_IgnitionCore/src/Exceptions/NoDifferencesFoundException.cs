@@ -3,7 +3,7 @@
  */
 using System;
 
-namespace Ignition.Exceptions
+namespace Ignition.Core.Exceptions
 {
     public class NoDifferencesFoundException : Exception
     {

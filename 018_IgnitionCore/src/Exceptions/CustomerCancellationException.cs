@@ -4,7 +4,7 @@
  */
 using System;
 
-namespace Ignition.Exceptions
+namespace Ignition.Core.Exceptions
 {
     public class CustomerCancellationException : ShowErrorException
     {
