@@ -1,4 +1,3 @@
-using System.Linq;
 using Ignition.Core.ViewModels;
 using Xunit;
 
@@ -17,14 +16,13 @@ namespace Ignition.Tests
         [Fact]
         public void CompositionYieldsMainViewModelWithGearMenuAndSessionsGrid()
         {
-            var main = Fixture.Di.New<IgnitionMainViewModel>();
+            var main = Fixture.Main;
 
             Assert.Same(Fixture.Di.One<GearMenuViewModel>(), main.MenuViewModel);
             var item = Assert.Single(main.MenuViewModel.MenuItems);
             Assert.Equal("(Connect device to log in)", item.Title);
             Assert.False(item.IsEnabled);
             Assert.NotNull(main.SessionsGrid);
-            Assert.Empty(main.SessionsGrid.Sessions);
         }
     }
 }

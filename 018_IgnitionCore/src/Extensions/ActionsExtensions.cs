@@ -1,6 +1,6 @@
 /*
  * Turns a DeviceActions value into the words shown for device progress: a past-tense form and an
- * -ing form. Each method spells six known actions out in full. Any other value falls back to its
+ * -ing form. Each method spells seven known actions out in full. Any other value falls back to its
  * enum name plus a suffix.
  */
 using System;
@@ -27,6 +27,8 @@ namespace Ignition.Core.Extensions
                     return "Installed";
                 case DeviceActions.Download:
                     return "Downloaded";
+                case DeviceActions.Delete:
+                    return "Deleted";
             }
             // An enum name like Erase becomes "Erased". A numeric value with no name makes GetName
             // return null, which leaves just "ed".
@@ -49,6 +51,8 @@ namespace Ignition.Core.Extensions
                     return "Talking";
                 case DeviceActions.Wait:
                     return "Waiting";
+                case DeviceActions.Delete:
+                    return "Deleting";
             }
             // Same fallback as the past tense, so an unnamed value yields just "ing".
             return Enum.GetName(action.GetType(), action) + "ing";

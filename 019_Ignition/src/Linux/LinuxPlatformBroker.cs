@@ -438,9 +438,8 @@ namespace Ignition.Linux
         }
         /// <summary>
         /// Writes one "Key: Value " line per entry, replacing any earlier file; a value of "None"
-        /// shows as "--", so {"Region":"None"} gives "Region: -- ". The file is then started as a
-        /// process, which with .NET Framework's default shell execution opens it in its associated
-        /// application.
+        /// shows as "--", so {"Region":"None"} gives "Region: -- ". The file is then opened in its
+        /// associated application through xdg-open.
         /// </summary>
         public void ShowExtraSessionInfo(Dictionary<string, string> dict)
         {
@@ -456,7 +455,7 @@ namespace Ignition.Linux
             File.WriteAllText(SESSION_INFO_FILE, inf);
             var px = new System.Diagnostics.Process
             {
-                StartInfo = new System.Diagnostics.ProcessStartInfo(SESSION_INFO_FILE)
+                StartInfo = new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + SESSION_INFO_FILE + "\"") { UseShellExecute = false }
             };
             px.Start();
         }
