@@ -1,0 +1,40 @@
+using System.Text;
+using AppHeaderLibraryCS;
+using Xunit;
+
+namespace Ignition.Tests
+{
+    public class AppHeaderTests
+    {
+        [Fact]
+        public void FillInAppHeaderWritesLengthAndCrcsOfWordSwappedData()
+        {
+            var image = new byte[528];
+            Encoding.ASCII.GetBytes("4321").CopyTo(image, 524);
+
+            AppHeader.FillInAppHeader(image);
+
+            var header = new AppHeader.app_hdr_t(image);
+            Assert.Equal(4, AppHeader.GetAppPostHeaderLength(image));
+            // Polynomial 0x04C11DB7 from zero over the words read big-endian: 512 zero bytes then
+            // 00 00 00 04 (the length) before the header, "1234" after it.
+            Assert.Equal(0x130476DCu, header.CRC__pre_header);
+            Assert.Equal(0x619119D1u, header.CRC__post_header);
+        }
+
+        [Fact]
+        public void CrcGivesTheCheckValuesOfPlainAndReflectedCrc32()
+        {
+            var data = Encoding.ASCII.GetBytes("123456789");
+            var plain = new CRC.Parameters { polynomial = 0x04C11DB7, initialValue = 0xFFFFFFFF };
+            var reflected = new CRC.Parameters
+            {
+                polynomial = 0x04C11DB7, initialValue = 0xFFFFFFFF, finalXOR = 0xFFFFFFFF,
+                reflectInput = true, reflectOutput = true
+            };
+
+            Assert.Equal(0x0376E6E7u, CRC.Calculate(data, 9, plain));
+            Assert.Equal(0xCBF43926u, CRC.Calculate(data, 9, reflected));
+        }
+    }
+}
