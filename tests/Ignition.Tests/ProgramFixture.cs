@@ -8,6 +8,9 @@ using Ignition.Core;
 using Ignition.Core.ViewModels;
 using Xunit;
 
+// The program's UI loop runs on a thread of its own; the tests run one at a time beside it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ignition.Tests
 {
     /// <summary>
