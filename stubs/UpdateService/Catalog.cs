@@ -1,0 +1,181 @@
+// Stands in for the update web service's data: the drive label table, the SKU table, the
+// Pritatia SKU maps and one package per folder under data/packages/, each read once at start.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace UpdateService
+{
+    public class Catalog
+    {
+        public Catalog(string folder)
+        {
+            Labels = Read(folder, "labels.json");
+            var skus = Read(folder, "skus.json");
+            Production = (JObject)skus["Production"];
+            Skus = ((JObject)skus["Skus"]).Properties().ToDictionary(p => p.Name, p => (JObject)p.Value);
+            PritatiaMaps = (JArray)Read(folder, "pritatia.json")["Maps"];
+            Packages = Directory.GetDirectories(Path.Combine(folder, "packages"))
+                .Select(d => new Package(d)).ToDictionary(p => p.Key);
+            foreach (var sku in Skus)
+                if (!Packages.ContainsKey((string)sku.Value["Package"]))
+                    throw new InvalidDataException($"SKU {sku.Key} names a missing package.");
+            Files = Packages.Values.SelectMany(p => p.Files.Select(f => (Id: p.Key + "/" + f.Key, f.Value)))
+                .ToDictionary(f => f.Id, f => f.Value);
+        }
+
+        /// <summary>Per family asked for, each drive label and its flags.</summary>
+        public JObject Labels { get; }
+
+        /// <summary>Per device family, the SKUs production mode can build ({DisplayName, Tag}).</summary>
+        public JObject Production { get; }
+
+        /// <summary>Per SKU: Package, Message, PhoneNumber and the Store products.</summary>
+        public Dictionary<string, JObject> Skus { get; }
+
+        public JArray PritatiaMaps { get; }
+
+        public Dictionary<string, Package> Packages { get; }
+
+        /// <summary>Every package file by its identifier, "package folder/path in the package".</summary>
+        public Dictionary<string, byte[]> Files { get; }
+
+        public IEnumerable<string> Platforms => Packages.Values.Select(p => p.Platform).Distinct();
+
+        private static JObject Read(string folder, string name) => JObject.Parse(File.ReadAllText(Path.Combine(folder, name)));
+    }
+
+    /// <summary>A file the device is to get: its path on the device and the identifier it is
+    /// downloaded by; Generated holds the bytes of a file made for this installation only.</summary>
+    public class Delivery
+    {
+        public string Destination;
+        public string Identifier;
+        public byte[] Generated;
+    }
+
+    /// <summary>
+    /// One package: manifest.json (Package, Platform, Notes, for Lorsatix Components) and the files
+    /// beside it, each installed at the same path on the device. How a device is found out of date
+    /// depends on the platform: F5 by the checksums in its DeviceInfo/checksums.json, Lorsatix by the
+    /// revisions in its info.xml, Pritatia by its VersionNumber.txt.
+    /// </summary>
+    public class Package
+    {
+        public const string F5Checksums = "DeviceInfo/checksums.json";
+        public const string PritatiaVersion = "VersionNumber.txt";
+
+        public Package(string folder)
+        {
+            Key = Path.GetFileName(folder);
+            var manifest = JObject.Parse(File.ReadAllText(Path.Combine(folder, "manifest.json")));
+            Name = (string)manifest["Package"];
+            Platform = (string)manifest["Platform"];
+            Notes = manifest["Notes"]?.ToObject<string[]>() ?? new string[0];
+            Components = manifest["Components"]?.ToObject<Component[]>() ?? new Component[0];
+            Files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
+            foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+            {
+                var path = file.Substring(folder.Length + 1).Replace('\\', '/');
+                if (path != "manifest.json")
+                    Files[path] = File.ReadAllBytes(file);
+            }
+            if (Components.SelectMany(c => c.Files).Any(f => !Files.ContainsKey(f))
+                || (Platform == "Pritatia" && !Files.ContainsKey(PritatiaVersion)))
+                throw new InvalidDataException($"Package {Key} lacks a file its manifest needs.");
+        }
+
+        public string Key { get; }
+        public string Name { get; }
+        public string Platform { get; }
+        public string[] Notes { get; }
+        public Component[] Components { get; }
+        public SortedDictionary<string, byte[]> Files { get; }
+
+        public class Component
+        {
+            public string XPath;
+            public string Rev;
+            public string[] Files;
+        }
+
+        /// <summary>
+        /// What the device whose state the request carries lacks of this package; empty when it is
+        /// up to date. The last delivery makes the device report this package afterwards.
+        /// </summary>
+        public List<Delivery> Differences(JObject request, string installationId)
+        {
+            var state = request["DeviceState"] as JObject ?? new JObject();
+            switch (Platform)
+            {
+                case "F5":
+                    var sums = state["Checksums"] as JObject ?? new JObject();
+                    var stale = Files.Keys.Where(p => !string.Equals((string)sums[p], Crc32.Hex(Files[p]), StringComparison.OrdinalIgnoreCase)).ToList();
+                    if (stale.Count == 0)
+                        return new List<Delivery>();
+                    var fresh = JsonConvert.SerializeObject(Files.ToDictionary(f => f.Key, f => Crc32.Hex(f.Value)), Newtonsoft.Json.Formatting.Indented);
+                    return Deliver(stale, F5Checksums, Encoding.UTF8.GetBytes(fresh), installationId);
+
+                case "Lorsatix":
+                    var info = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
+                    info.LoadXml((string)state["info.xml"] ?? "");
+                    var files = new List<string>();
+                    foreach (var component in Components)
+                    {
+                        var node = info.SelectSingleNode(component.XPath);
+                        if (node?.Value == component.Rev)
+                            continue;
+                        files.AddRange(component.Files.Except(files));
+                        if (node != null)
+                            node.Value = component.Rev;
+                    }
+                    return files.Count == 0 ? new List<Delivery>()
+                        : Deliver(files, "info.xml", Encoding.UTF8.GetBytes(info.OuterXml), installationId);
+
+                case "Pritatia":
+                    var version = Encoding.UTF8.GetString(Files[PritatiaVersion]).Trim();
+                    if (((string)state["Firmware"])?.Trim() == version)
+                        return new List<Delivery>();
+                    return Files.Keys.Where(p => p != PritatiaVersion).Concat(new[] { PritatiaVersion })
+                        .Select(p => new Delivery { Destination = p, Identifier = Key + "/" + p }).ToList();
+
+                default:
+                    throw new InvalidDataException($"Package {Key} has an unknown platform {Platform}.");
+            }
+        }
+
+        private List<Delivery> Deliver(IEnumerable<string> paths, string lastPath, byte[] last, string installationId)
+        {
+            var list = paths.Select(p => new Delivery { Destination = p, Identifier = Key + "/" + p }).ToList();
+            list.Add(new Delivery { Destination = lastPath, Identifier = $"{Key}/{installationId}/{lastPath}", Generated = last });
+            return list;
+        }
+    }
+
+    /// <summary>CRC-32 (IEEE), the checksum of package files in checksums.json and in downloads.</summary>
+    public static class Crc32
+    {
+        private static readonly uint[] Table = Enumerable.Range(0, 256).Select(n =>
+        {
+            var c = (uint)n;
+            for (var k = 0; k < 8; k++)
+                c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+            return c;
+        }).ToArray();
+
+        public static uint Of(byte[] data)
+        {
+            var crc = 0xFFFFFFFF;
+            foreach (var b in data)
+                crc = Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
+            return ~crc;
+        }
+
+        public static string Hex(byte[] data) => Of(data).ToString("x8");
+    }
+}
