@@ -33,7 +33,7 @@ namespace Ignition.Tests
     }
 
     [CollectionDefinition("Program")]
-    public class ProgramCollection : ICollectionFixture<ProgramFixture>
+    public class ProgramCollection : ICollectionFixture<ProgramFixture>, ICollectionFixture<UpdateServiceFixture>
     {
     }
 }
