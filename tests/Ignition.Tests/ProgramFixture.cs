@@ -1,10 +1,14 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Common;
 using Common.Interfaces;
 using Eto.Forms;
 using Ignition.Core;
+using Ignition.Core.Communication;
+using Ignition.Core.Interfaces;
 using Ignition.Core.ViewModels;
 using Xunit;
 
@@ -59,6 +63,46 @@ namespace Ignition.Tests
         public IDI Di { get; private set; }
         public Form Window { get; private set; }
         public IgnitionMainViewModel Main { get; private set; }
+
+        /// <summary>
+        /// Joins a device's broker to the main view model as a detector's connection does, and
+        /// runs its session for the given user.
+        /// </summary>
+        public UpdateSession Connect(IDeviceBroker broker, string userGuid)
+        {
+            var session = Di.New<UpdateSession>();
+            var completed = typeof(IgnitionMainViewModel).GetMethod("OnPackageCompleted", BindingFlags.Instance | BindingFlags.NonPublic);
+            session.WireEvents(broker, (PackageCompletedDelegate)Delegate.CreateDelegate(typeof(PackageCompletedDelegate), Main, completed), session);
+            Application.Instance.Invoke(() => Main.SessionsGrid.Add(session));
+            Task.Run(() => session.Execute(userGuid, false, true, null));
+            return session;
+        }
+
+        /// <summary>Waits until the session shows a screen of the given kind.</summary>
+        public static T WaitFor<T>(UpdateSession session) where T : class
+        {
+            for (var waited = 0; waited < 600; waited++)
+            {
+                if (session.ViewModel is T screen)
+                    return screen;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException($"The session showed {session.ViewModel?.GetType().Name} instead of {typeof(T).Name}.");
+        }
+
+        /// <summary>A copy of a stand-in device folder of stubs/devices, as the drive the program sees.</summary>
+        public static VolumeDetails CopyDevice(string name)
+        {
+            var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs", "devices", name);
+            var drive = Path.Combine(Path.GetTempPath(), "ignition-device-" + Guid.NewGuid().ToString("N"), name);
+            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(drive, file.Substring(source.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            return new VolumeDetails(drive, DriveType.Fixed, drive, drive, 0, 0);
+        }
 
         public void Dispose()
         {

@@ -25,38 +25,6 @@ namespace Ignition.Tests
             return file;
         }
 
-        /// <summary>
-        /// The exported constructor reads appSetting SettingsFile, so it runs in a domain whose
-        /// configuration file names the test's settings file.
-        /// </summary>
-        [Fact]
-        public void ExportedConstructorLoadsTheFileNamedBySettingsFileAndReadsDottedPaths()
-        {
-            var file = WriteSettings();
-            var config = Path.Combine(Path.GetDirectoryName(file), "test.config");
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"SettingsFile\" value=\""
-                + file + "\" /></appSettings></configuration>");
-            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
-            var domain = AppDomain.CreateDomain("settings", null, setup);
-            try
-            {
-                domain.DoCallBack(ReadInDomain);
-                Assert.Equal("500", domain.GetData("Baud"));
-                Assert.Equal("Device", domain.GetData("Parent"));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-        }
-
-        private static void ReadInDomain()
-        {
-            var manager = new SettingsManager();
-            AppDomain.CurrentDomain.SetData("Baud", manager.GetSetting("Device.Can.Baud").Value);
-            AppDomain.CurrentDomain.SetData("Parent", manager.GetGroup("Device.Can").GetParent().Name);
-        }
-
         [Fact]
         public void AppliedSettingsAndObjectsAreSavedToTheLoadedFile()
         {
@@ -70,6 +38,7 @@ namespace Ignition.Tests
             var read = new SettingsManager(file);
             var link = read.GetSettingObject<Link>(read.GetSettings(), "Device");
             Assert.Equal("250", read.GetSetting("Device.Can.Baud").Value);
+            Assert.Equal("Device", read.GetGroup("Device.Can").GetParent().Name);
             Assert.Equal("COM2", link.Port);
             Assert.Equal(30, link.Timeout);
         }

@@ -1,9 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using System.ServiceModel.Configuration;
 using System.Threading.Tasks;
+using Common.Interfaces;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PrivoVik;
+using Xunit;
 
 namespace Ignition.Tests
 {
@@ -51,6 +59,21 @@ namespace Ignition.Tests
 
         /// <summary>The folder the service writes receipts, logs, users and uploads to.</summary>
         public string State { get; }
+
+        /// <summary>Fills in the registration page the SKU query hands out; the user id is in the
+        /// address of the page it ends on.</summary>
+        public async Task<string> RegisterUser(IDI di, string sku, string serial, string userName)
+        {
+            var page = (string)JObject.Parse(di.New<IDataService>().Query(null, JsonConvert.SerializeObject(new { sku })))["Result"];
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "serialNumber", serial }, { "userName", userName } });
+                var answer = await client.PostAsync(page, form);
+                Assert.Equal(HttpStatusCode.SeeOther, answer.StatusCode);
+                Assert.EndsWith("/Registered", answer.Headers.Location.AbsolutePath);
+                return answer.Headers.Location.Query.Replace("?userGuid=", "");
+            }
+        }
 
         public void Dispose()
         {

@@ -63,7 +63,7 @@ namespace Ignition.Tests
             Assert.True((bool)JObject.Parse(register.Metadata)["Register"]);
             Assert.Empty(register.Items);
 
-            state["UserGuid"] = await RegisterUser("F5-GM-100", "F5A10001", "Ann Lee");
+            state["UserGuid"] = await Service.RegisterUser(Di, "F5-GM-100", "F5A10001", "Ann Lee");
             var installation = update.CheckForUpdates(token, state.ToString());
             var metadata = JObject.Parse(installation.Metadata);
             Assert.False((bool)metadata["UpToDate"]);
@@ -111,21 +111,6 @@ namespace Ignition.Tests
             var eeprom = JObject.Parse(File.ReadAllText(Path.Combine(folder, "Eeprom", "eeprom.json")));
             eeprom["Checksums"] = JObject.Parse(File.ReadAllText(Path.Combine(folder, "checksums.json")));
             return new JObject { ["Sku"] = eeprom["SKU_Number"], ["SerialNumber"] = eeprom["Serial_Number"], ["DeviceState"] = eeprom, ["UserGuid"] = null };
-        }
-
-        /// <summary>Fills in the registration page the SKU query hands out; the user id is in the
-        /// address of the page it ends on.</summary>
-        private async Task<string> RegisterUser(string sku, string serial, string userName)
-        {
-            var page = (string)JObject.Parse(Di.New<IDataService>().Query(null, Json(new { sku })))["Result"];
-            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "serialNumber", serial }, { "userName", userName } });
-                var answer = await client.PostAsync(page, form);
-                Assert.Equal(HttpStatusCode.SeeOther, answer.StatusCode);
-                Assert.EndsWith("/Registered", answer.Headers.Location.AbsolutePath);
-                return answer.Headers.Location.Query.Replace("?userGuid=", "");
-            }
         }
     }
 }

@@ -98,8 +98,9 @@ namespace Ignition.Core.Communication
         }
 
         /// <summary>
-        /// Runs one installation for the user (the last one given when null). A new user is shown
-        /// in the gear menu. Items marked DO_ONE_TIME run in the first execution only. The
+        /// Runs one installation for the user (the last one given when null). A new user starts the
+        /// session afresh and is shown in the gear menu. Items marked DO_ONE_TIME run in the
+        /// first execution only. The
         /// completion carries what the service's metadata asks for next, or the exception that
         /// ended the run.
         /// </summary>
@@ -107,7 +108,10 @@ namespace Ignition.Core.Communication
         {
             UserGuid = userGuid ?? UserGuid;
             if (isNewUser)
+            {
                 Menu.UserGuid = UserGuid;
+                ExecutionCount = 0;
+            }
             IsExecuting = true;
             ExecutionCount++;
             Device.GotToCleanup = false;

@@ -980,7 +980,7 @@ namespace Ignition.Core.Communication.F5
       private static string ResolveWithinFolder( string baseFolder, string relativePath )
       {
          string basePath = Path.GetFullPath( baseFolder );
-         string fullPath = Path.GetFullPath( Path.Combine( basePath, relativePath.TrimStart( Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar ) ) );
+         string fullPath = Path.GetFullPath( relativePath.StartsWith( basePath ) ? relativePath : Path.Combine( basePath, relativePath.TrimStart( Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar ) ) );
          string prefix = basePath.EndsWith( Path.DirectorySeparatorChar.ToString() ) ? basePath : basePath + Path.DirectorySeparatorChar;
          if ( !fullPath.StartsWith( prefix, StringComparison.OrdinalIgnoreCase ) && !string.Equals( fullPath, basePath, StringComparison.OrdinalIgnoreCase ) )
          {
