@@ -1,0 +1,111 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Common.Interfaces;
+using Eto.Forms;
+using Ignition.Core;
+using Ignition.Core.Communication;
+using Ignition.Core.Communication.F5;
+using Ignition.Core.Interfaces;
+using Ignition.Core.ViewModels;
+using PrivoVik;
+using Xunit;
+
+namespace Ignition.Tests
+{
+    /// <summary>
+    /// The service's registration and store pages in the program's browser, and logging out from
+    /// the gear menu.
+    /// </summary>
+    [Collection("Program")]
+    public class WebPageTests
+    {
+        private const string UserKey = @"Software\Ignition\Registration\UserGuid";
+        private readonly ProgramFixture Program;
+        private readonly UpdateServiceFixture Service;
+
+        public WebPageTests(ProgramFixture program, UpdateServiceFixture service)
+        {
+            Program = program;
+            Service = service;
+        }
+
+        private F5Broker Broker(VolumeDetails drive)
+        {
+            var di = Program.Di;
+            return new F5Broker(drive, new TaskDataServiceConsumer(di.New<IDataServiceClient>()), di.New<IHandshaking>(), Program.Main,
+                di.One<IApplicationSettingsReader>(), di.New<IUpdate>(), di.One<ILog>(), di.One<IPlatformBroker>(), di.One<ISessionToken>());
+        }
+
+        /// <summary>Runs a script in the page the browser shows once the page has the element.</summary>
+        private string Script(string selector, string script)
+        {
+            var view = ((EtoViews.WebBrowser)Program.Di.One<IWebBrowser>()).WebView;
+            for (var tries = 0; tries < 300; tries++)
+            {
+                var result = Application.Instance.Invoke(() => view.ExecuteScript($"var e = document.querySelector('{selector}'); if (!e) return ''; {script}"));
+                if (!string.IsNullOrEmpty(result))
+                    return result;
+                Thread.Sleep(100);
+            }
+            throw new System.TimeoutException("The page has no " + selector);
+        }
+
+        [Fact]
+        public void RegistrationPageSavesTheNewUserAndTheUpdateGoesOn()
+        {
+            var session = Program.Connect(Broker(ProgramFixture.CopyDevice("F5")), null);
+            ProgramFixture.WaitFor<UserRegistrationViewModel>(session);
+
+            Script("input[name=userName]", "e.value = 'Dee Fox'; e.form.submit(); return 'sent';");
+            ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative();
+            ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
+
+            var saved = Program.Di.One<IPlatformBroker>().GetPersistentSetting(UserKey);
+            Assert.Contains(saved, File.ReadAllText(Path.Combine(Service.State, "users.json")));
+            Assert.Equal("Dee Fox", Program.Main.MenuViewModel.UserName);
+        }
+
+        [Fact]
+        public void StorePageShowsTheDeviceAndClosingItRestoresTheScreen()
+        {
+            var user = Service.RegisterUser(Program.Di, "F5-FD-200", "F5A10003", "Eli Gray").Result;
+            var session = Program.Connect(Broker(ProgramFixture.CopyDevice("F5-FD-200")), user);
+            var store = ProgramFixture.WaitFor<StoreViewModel>(session);
+
+            Assert.Contains("Serial=F5A10003", store.Address);
+            Assert.Contains("SKU=F5-FD-200", store.Address);
+            Assert.True(session.InfoViewModel.SessionInfoMinimized);
+            Script("a", "e.click(); return 'clicked';");
+            ProgramFixture.WaitFor<InstallationStepViewModel>(session);
+            Assert.False(session.InfoViewModel.SessionInfoMinimized);
+        }
+
+        [Fact]
+        public void LogoutRemovesTheSavedUserAndDisablesTheItem()
+        {
+            var platform = Program.Di.One<IPlatformBroker>();
+            var menu = Program.Main.MenuViewModel;
+            var items = menu.MenuItems.ToArray();
+            platform.SavePersistentSetting(UserKey, "8d6f2c1e-0000-4000-8000-000000000001");
+            try
+            {
+                var main = Program.Di.New<IgnitionMainViewModel>();
+                var logout = menu.MenuItems.Single();
+                Assert.Equal("Logout", logout.Title);
+                menu.UserName = "Fay Hall";
+
+                logout.Execute(System.EventArgs.Empty);
+
+                Assert.Null(platform.GetPersistentSetting(UserKey));
+                Assert.Null(menu.UserName);
+                Assert.False(logout.IsEnabled);
+                Assert.Equal("Logged Out", ((PromptUserViewModel)main.SessionsGrid.SelectedViewModel).Title);
+            }
+            finally
+            {
+                menu.InitializeMenu(items);
+            }
+        }
+    }
+}
