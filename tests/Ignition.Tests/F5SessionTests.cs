@@ -1,12 +1,9 @@
 using System.IO;
 using System.Linq;
-using Common.Interfaces;
-using Ignition.Core;
 using Ignition.Core.Communication;
 using Ignition.Core.Communication.F5;
 using Ignition.Core.ViewModels;
 using Newtonsoft.Json.Linq;
-using PrivoVik;
 using Xunit;
 
 namespace Ignition.Tests
@@ -24,21 +21,13 @@ namespace Ignition.Tests
             Service = service;
         }
 
-        /// <summary>The broker as the F5 detector makes it for a drive.</summary>
-        private F5Broker Broker(VolumeDetails drive)
-        {
-            var di = Program.Di;
-            return new F5Broker(drive, new TaskDataServiceConsumer(di.New<IDataServiceClient>()), di.New<IHandshaking>(), Program.Main,
-                di.One<IApplicationSettingsReader>(), di.New<IUpdate>(), di.One<ILog>(), di.One<IPlatformBroker>(), di.One<ISessionToken>());
-        }
-
         [Fact]
         public void DeviceIsUpdatedAfterThePromptAndIsThenUpToDate()
         {
             var user = Service.RegisterUser(Program.Di, "F5-GM-100", "F5A10001", "Bo Ek").Result;
             var drive = ProgramFixture.CopyDevice("F5");
 
-            var session = Program.Connect(Broker(drive), user);
+            var session = Program.Connect(Program.NewBroker<F5Detector>(drive), user);
             ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative();
             var finished = ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
 
@@ -50,7 +39,7 @@ namespace Ignition.Tests
             Assert.True((bool)receipt["IsSuccess"]);
             Assert.Equal("F5A10001", (string)receipt["Installation"]["Serial"]);
 
-            var again = Program.Connect(Broker(drive), user);
+            var again = Program.Connect(Program.NewBroker<F5Detector>(drive), user);
             var upToDate = ProgramFixture.WaitFor<NoUpdatesViewModel>(again);
             Assert.Equal("", upToDate.History);
             Assert.Equal("F5 r12 (0 files)", again.InfoViewModel.PackageName);
@@ -59,7 +48,7 @@ namespace Ignition.Tests
         [Fact]
         public void UnknownSkuEndsOnTheFailureScreenWithTheSupportMessage()
         {
-            var session = Program.Connect(Broker(ProgramFixture.CopyDevice("F5-unknown-sku")), null);
+            var session = Program.Connect(Program.NewBroker<F5Detector>(ProgramFixture.CopyDevice("F5-unknown-sku")), null);
             var failed = ProgramFixture.WaitFor<InstallationFailedViewModel>(session);
 
             Assert.Contains("F5-XX-999", failed.Message);
@@ -73,7 +62,7 @@ namespace Ignition.Tests
             var user = Service.RegisterUser(Program.Di, "F5-GM-100", "F5A10001", "Cy Dahl").Result;
             var drive = ProgramFixture.CopyDevice("F5");
 
-            var session = Program.Connect(Broker(drive), user);
+            var session = Program.Connect(Program.NewBroker<F5Detector>(drive), user);
             ProgramFixture.WaitFor<PromptUserViewModel>(session).Negative();
             var failed = ProgramFixture.WaitFor<InstallationFailedViewModel>(session);
 

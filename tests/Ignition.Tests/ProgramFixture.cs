@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -63,6 +64,14 @@ namespace Ignition.Tests
         public IDI Di { get; private set; }
         public Form Window { get; private set; }
         public IgnitionMainViewModel Main { get; private set; }
+
+        /// <summary>The broker the program's detector of the given kind makes for the drives.</summary>
+        public IDeviceBroker NewBroker<TDetector>(params VolumeDetails[] drives) where TDetector : IDeviceDetector
+        {
+            var detector = Di.Many<IDeviceDetector>().OfType<TDetector>().Single();
+            var newBroker = typeof(TDetector).GetMethod("NewBroker", BindingFlags.Instance | BindingFlags.NonPublic);
+            return (IDeviceBroker)newBroker.Invoke(detector, new object[] { drives, Main });
+        }
 
         /// <summary>
         /// Joins a device's broker to the main view model as a detector's connection does, and

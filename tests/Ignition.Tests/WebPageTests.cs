@@ -1,14 +1,12 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Common.Interfaces;
 using Eto.Forms;
 using Ignition.Core;
 using Ignition.Core.Communication;
 using Ignition.Core.Communication.F5;
 using Ignition.Core.Interfaces;
 using Ignition.Core.ViewModels;
-using PrivoVik;
 using Xunit;
 
 namespace Ignition.Tests
@@ -30,13 +28,6 @@ namespace Ignition.Tests
             Service = service;
         }
 
-        private F5Broker Broker(VolumeDetails drive)
-        {
-            var di = Program.Di;
-            return new F5Broker(drive, new TaskDataServiceConsumer(di.New<IDataServiceClient>()), di.New<IHandshaking>(), Program.Main,
-                di.One<IApplicationSettingsReader>(), di.New<IUpdate>(), di.One<ILog>(), di.One<IPlatformBroker>(), di.One<ISessionToken>());
-        }
-
         /// <summary>Runs a script in the page the browser shows once the page has the element.</summary>
         private string Script(string selector, string script)
         {
@@ -54,7 +45,7 @@ namespace Ignition.Tests
         [Fact]
         public void RegistrationPageSavesTheNewUserAndTheUpdateGoesOn()
         {
-            var session = Program.Connect(Broker(ProgramFixture.CopyDevice("F5")), null);
+            var session = Program.Connect(Program.NewBroker<F5Detector>(ProgramFixture.CopyDevice("F5")), null);
             ProgramFixture.WaitFor<UserRegistrationViewModel>(session);
 
             Script("input[name=userName]", "e.value = 'Dee Fox'; e.form.submit(); return 'sent';");
@@ -70,7 +61,7 @@ namespace Ignition.Tests
         public void StorePageShowsTheDeviceAndClosingItRestoresTheScreen()
         {
             var user = Service.RegisterUser(Program.Di, "F5-FD-200", "F5A10003", "Eli Gray").Result;
-            var session = Program.Connect(Broker(ProgramFixture.CopyDevice("F5-FD-200")), user);
+            var session = Program.Connect(Program.NewBroker<F5Detector>(ProgramFixture.CopyDevice("F5-FD-200")), user);
             var store = ProgramFixture.WaitFor<StoreViewModel>(session);
 
             Assert.Contains("Serial=F5A10003", store.Address);
