@@ -117,6 +117,9 @@ namespace Ignition.Tests
         {
             foreach (var detector in Di.Many<Core.Interfaces.IDeviceDetector>())
                 detector.Shutdown();
+            // A UI callback still running when the test domain unloads would hang the test run.
+            Application.Instance.AsyncInvoke(() => Application.Instance.Quit());
+            UiThread.Join(TimeSpan.FromSeconds(30));
         }
     }
 

@@ -190,7 +190,7 @@ namespace Ignition.Core.Communication
             args.NeedsAdditionalUpdate = installation.Step != null && installation.Step.Length > 1 && installation.Step[0] < installation.Step[1];
             var userName = metadata.Value<string>("UserName");
             if (userName != null)
-                Menu.UserName = userName;
+                Platformer.AsyncInvokeUI(() => Menu.UserName = userName);
         }
 
         /// <summary>

@@ -550,7 +550,9 @@ namespace Ignition.Core.ViewModels
 
                 if (message_result == null)
                 {
-                    UpdateI.Log(JsonConvert.SerializeObject(new { Message = "Technical support information not available to ignition. (deviceSpecs record missing or connection error).", JobController = session.Device.SerialNumber, LogType = "warning" }));
+                    // A device that could not be read has no serial number either; the failure is shown all the same.
+                    try { UpdateI.Log(JsonConvert.SerializeObject(new { Message = "Technical support information not available to ignition. (deviceSpecs record missing or connection error).", JobController = session.Device.SerialNumber, LogType = "warning" })); }
+                    catch { }
                     message_result = (IDictionary<string, JToken>)JsonConvert.DeserializeObject("{ \"Message\" : \"Please call technical support.\", \"PhoneNumber\" : \"(555) 010-0199\" }");
                 }
 
