@@ -194,8 +194,9 @@ namespace Ignition.Core.Communication
         }
 
         /// <summary>
-        /// Step lines ("@@@" first) go to the step history; the text, percentage (or spinner, or
-        /// no bar) and title go to the progress screen.
+        /// Step lines ("@@@" first) go to the step history, once however often a step reports its
+        /// progress; the text, percentage (or spinner, or no bar) and title go to the progress
+        /// screen.
         /// </summary>
         private void OnProgress(string stepName, int? progress, string title)
         {
@@ -203,7 +204,8 @@ namespace Ignition.Core.Communication
             {
                 stepName = stepName.Substring(3);
                 lock (_StepHistory)
-                    _StepHistory.Add(stepName);
+                    if (_StepHistory.LastOrDefault() != stepName)
+                        _StepHistory.Add(stepName);
             }
 
             InstallationStepViewModel step;

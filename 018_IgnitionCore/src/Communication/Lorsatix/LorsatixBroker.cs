@@ -722,7 +722,7 @@ namespace Ignition.Core.Communication.Lorsatix
                 {
                     if (FileCacheByteCount + fileData.Length < usableSpace)
                     {
-                        LorsatixComponent.StreamTransfer(fileData.Stream, FileCacheWriter, fileData.Length, pct => ProgressCallback(null, pct, null));
+                        LorsatixComponent.StreamTransfer(fileData.Stream, FileCacheWriter, fileData.Length, pct => ProgressCallback(updateMessage, pct, null));
                         FileCacheByteCount += fileData.Length;
                         FilesCopied++;
                         await WriteItfg();
@@ -734,7 +734,7 @@ namespace Ignition.Core.Communication.Lorsatix
                         await WriteItfg();
                         await WaitForReconnect();
                         CleanupFileCache();
-                        LorsatixComponent.StreamTransfer(fileData.Stream, FileCacheWriter, fileData.Length, pct => ProgressCallback(null, pct, null));
+                        LorsatixComponent.StreamTransfer(fileData.Stream, FileCacheWriter, fileData.Length, pct => ProgressCallback(updateMessage, pct, null));
                         FileCacheByteCount += fileData.Length;
                         FilesCopied++;
                         await WriteItfg();
@@ -750,7 +750,7 @@ namespace Ignition.Core.Communication.Lorsatix
                         await WaitForReconnect();
                         CleanupFileCache();
                     }
-                    LorsatixComponent.StreamTransfer(fileData.Stream, FileCacheWriter, fileData.Length, pct => ProgressCallback(null, pct, null));
+                    LorsatixComponent.StreamTransfer(fileData.Stream, FileCacheWriter, fileData.Length, pct => ProgressCallback(updateMessage, pct, null));
                     FileCacheByteCount += fileData.Length;
                     FilesCopied++;
                 }
