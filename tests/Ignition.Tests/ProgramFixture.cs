@@ -108,6 +108,9 @@ namespace Ignition.Tests
         {
             foreach (var detector in Di.Many<Core.Interfaces.IDeviceDetector>())
                 detector.Shutdown();
+            // The polls stop within a round; one cut off by the test host's exit instead reports
+            // the abort as a session error on the closing UI.
+            Thread.Sleep(1000);
         }
     }
 

@@ -34,6 +34,8 @@ namespace Ignition.Core.Communication
 
         /// <summary>
         /// Gives the volume the label through the system's disk utility, unless it already has it.
+        /// The volume is then mounted under the label beside its old mount, which becomes the
+        /// drive's name, path and label.
         /// </summary>
         public static void RenameDrive(VolumeDetails drive, string label)
         {
@@ -46,7 +48,7 @@ namespace Ignition.Core.Communication
                 if (px.ExitCode != 0)
                     throw new IOException($"Renaming {drive.Name} to {label} failed.");
             }
-            drive.VolumeLabel = label;
+            drive.Name = drive.Path = drive.VolumeLabel = Path.Combine(Path.GetDirectoryName(drive.Name), label);
         }
 
         /// <summary>
@@ -57,7 +59,7 @@ namespace Ignition.Core.Communication
         public static void TrySaveGcfAndWipeDrive(VolumeDetails drive, string keep)
         {
             var firmware = FirmwareFiles(drive.Name).ToList();
-            var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ignition", "Saved_GCF");
+            var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ignition", "Saved_GCF");
             try
             {
                 Directory.CreateDirectory(saved);

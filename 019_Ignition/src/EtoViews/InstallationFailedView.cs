@@ -1,6 +1,6 @@
 /*
- * Reports a failed installation, with message, synopsis and detail labels bound to an
- * InstallationFailedViewModel and an OK button, all centred in a stack. Clicking OK calls the
+ * Reports a failed installation, with message, synopsis, instructions and detail labels bound to
+ * an InstallationFailedViewModel and an OK button, all centred in a stack. Clicking OK calls the
  * model's OkButton method, so SetModel must have supplied that model first.
  */
 using NonWindowsCommon;
@@ -20,6 +20,7 @@ namespace Ignition.EtoViews
             Message.TextBinding.BindDataContext<InstallationFailedViewModel>(o => o.Message);
             Synopsis.TextBinding.BindDataContext<InstallationFailedViewModel>(o => o.Synopsis);
             Detail.TextBinding.BindDataContext<InstallationFailedViewModel>(o => o.Detail);
+            Instructions.TextBinding.BindDataContext<InstallationFailedViewModel>(o => o.Instructions);
         }
 
         public void SetModel(object newModel)
@@ -30,6 +31,7 @@ namespace Ignition.EtoViews
         protected Label Message { get; set; }
         protected Label Synopsis { get; set; }
         protected Label Detail { get; set; }
+        protected Label Instructions { get; set; } = new Label { TextColor = new Color(1, 1, 1), Font = new Font("sans-serif", 24, FontStyle.None) };
         protected Button OkButton { get; set; }
 
         protected StackLayout Container { get; set; }
@@ -70,6 +72,7 @@ namespace Ignition.EtoViews
             Container = new StackLayout { VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center, Spacing = 20 };
             Container.Items.Add(new StackLayoutItem { Control = Message, Expand = false });
             Container.Items.Add(new StackLayoutItem { Control = Synopsis, Expand = false });
+            Container.Items.Add(new StackLayoutItem { Control = Instructions, Expand = false });
             Container.Items.Add(new StackLayoutItem { Control = Detail, Expand = false });
             Container.Items.Add(new StackLayoutItem { Control = OkButton, Expand = false });
 

@@ -16,7 +16,7 @@ namespace Ignition.EtoViews
                 NewLabel(vm => vm.SerialNumber),
                 NewLabel(vm => vm.Sku),
                 NewLabel(vm => vm.PackageName),
-                NewLabel(vm => vm.CurrentStatus)));
+                NewLabel(vm => vm.CurrentStatus))) { Spacing = new Size(30, 0) };
         }
 
         public void SetModel(object newModel)

@@ -160,20 +160,20 @@ namespace Ignition.Core.Communication.Generic
                 List<string> devicesAvailable = new List<string>();
                 foreach (VolumeDetails d in PotentialDrives)
                 {
-                    devicesAvailable.Add(d.Name + d.VolumeLabel);
+                    devicesAvailable.Add(d.Name);
                 }
                 string[] driveDescriptions = devicesAvailable.ToArray();
 
                 string selectedDevice = await prompter.ChooseDrive(driveDescriptions);
-                string shortDriveName = PotentialDrives.First(d => d.Name + d.VolumeLabel == selectedDevice).Name;
+                string shortDriveName = PotentialDrives.First(d => d.Name == selectedDevice).Name;
                 Drive = Platformer.FindDeviceDrives(new Regex(@".*")).Where(d => d.Name == shortDriveName).FirstOrDefault();
 
                 // Now prompt the for the device type
-                String driveLabel = Drive.Name + Drive.VolumeLabel;
+                String driveLabel = Drive.Name;
 
                 string[] deviceList = SkuNameMap.Keys.ToArray();
 
-                string deviceSelected = await prompter.ShowRenameDrive(Drive.Name + Drive.VolumeLabel, deviceList);
+                string deviceSelected = await prompter.ShowRenameDrive(Drive.Name, deviceList);
 
                 RenameDrive(Drive, SkuToDriveNameMap[deviceSelected]);
 

@@ -26,7 +26,7 @@ namespace Ignition.Core.Communication.Generic
         private Dictionary<string, VolumeDetails> _KnownDrives;
 
         /// <summary>
-        /// The drives that were there when the detector first looked, the system's own among them;
+        /// The drives that were there when the detector started, the system's own among them;
         /// only a drive attached later is taken.
         /// </summary>
         protected Dictionary<string, VolumeDetails> KnownDrives
@@ -67,6 +67,7 @@ namespace Ignition.Core.Communication.Generic
         public override void Startup(IgnitionMainViewModel rootViewModel)
         {
             RootViewModel = rootViewModel;
+            _ = KnownDrives;
             PollDriveCancellationTokenSource = new CancellationTokenSource();
             var PollDriveCancellationToken = PollDriveCancellationTokenSource.Token;
 

@@ -39,9 +39,10 @@ namespace Ignition.Core.Communication.Pritatia
                     var driveLabelMap = deserializedReturn[1];
                     var renameMap = deserializedReturn[2];
                     this._Sku = FindSkuFromFirmware(Drive, this._Sku, skuMap);
-                    if (((this._Sku == null)) && driveLabelMap.ContainsKey(Drive.VolumeLabel))
+                    var label = Path.GetFileName(Drive.VolumeLabel);
+                    if (((this._Sku == null)) && driveLabelMap.ContainsKey(label))
                     {
-                        this._Sku = driveLabelMap[Drive.VolumeLabel];
+                        this._Sku = driveLabelMap[label];
                     }
 
                     RenameDrive(Drive, renameMap[this._Sku]);
@@ -500,7 +501,7 @@ namespace Ignition.Core.Communication.Pritatia
 
             return await Task.Run<string>(() =>
             {
-                string fullpath = path + "VersionNumber.txt";
+                string fullpath = Path.Combine(path, "VersionNumber.txt");
                 string ver = F5.F5Component.ReadTextFile(fullpath).Result;
                 if (ver == null)
                     ver = "NeedsUpdate";
