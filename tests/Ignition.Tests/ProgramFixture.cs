@@ -117,6 +117,9 @@ namespace Ignition.Tests
         {
             foreach (var detector in Di.Many<Core.Interfaces.IDeviceDetector>())
                 detector.Shutdown();
+            // The polls stop within a round; one cut off by the test host's exit instead reports
+            // the abort as a session error on the closing UI.
+            Thread.Sleep(1000);
             // A UI callback still running when the test domain unloads would hang the test run.
             Application.Instance.AsyncInvoke(() => Application.Instance.Quit());
             UiThread.Join(TimeSpan.FromSeconds(30));

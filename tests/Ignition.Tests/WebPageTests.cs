@@ -31,10 +31,10 @@ namespace Ignition.Tests
         /// <summary>Runs a script in the page the browser shows once the page has the element.</summary>
         private string Script(string selector, string script)
         {
-            var view = ((EtoViews.WebBrowser)Program.Di.One<IWebBrowser>()).WebView;
+            var browser = (EtoViews.WebBrowser)Program.Di.One<IWebBrowser>();
             for (var tries = 0; tries < 300; tries++)
             {
-                var result = Application.Instance.Invoke(() => view.ExecuteScript($"var e = document.querySelector('{selector}'); if (!e) return ''; {script}"));
+                var result = Application.Instance.Invoke(() => browser.WebView?.ExecuteScript($"var e = document.querySelector('{selector}'); if (!e) return ''; {script}"));
                 if (!string.IsNullOrEmpty(result))
                     return result;
                 Thread.Sleep(100);
