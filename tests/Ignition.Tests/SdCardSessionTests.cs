@@ -74,8 +74,8 @@ namespace Ignition.Tests
 
             Assert.Equal("SD Card Successfully Renamed.", failed.Synopsis);
             Assert.Equal("Click OK to continue the update", failed.Instructions);
-            Assert.False(Directory.Exists(original));
-            Assert.Equal(new[] { "PT300.gcf" }, Directory.GetFileSystemEntries(Path.Combine(Path.GetDirectoryName(original), "PRITATIA")).Select(Path.GetFileName));
+            Assert.Equal("PRITATIA", File.ReadAllText(original + ".label").Trim());
+            Assert.Equal(new[] { "PT300.gcf" }, Directory.GetFileSystemEntries(original).Select(Path.GetFileName));
             failed.OkButton();
         }
 
@@ -100,8 +100,8 @@ namespace Ignition.Tests
             });
 
             Assert.Equal("SD Card Successfully Renamed.", failed.Synopsis);
-            Assert.False(Directory.Exists(original));
-            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Path.GetDirectoryName(original), "PRITATIA")));
+            Assert.Equal("PRITATIA", File.ReadAllText(original + ".label").Trim());
+            Assert.Empty(Directory.GetFileSystemEntries(original));
             failed.OkButton();
         }
 
@@ -130,14 +130,14 @@ namespace Ignition.Tests
 
         /// <summary>
         /// Runs the action with a disk utility first on the PATH whose rename does to a card folder
-        /// what the stand-in does to its mount: the card appears beside itself under the new label.
+        /// what the stand-in does to its mount: it keeps the new label beside the card.
         /// </summary>
         private static T WithDiskutil<T>(Func<T> action)
         {
             var bin = Path.Combine(Path.GetTempPath(), "ignition-bin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(bin);
             var diskutil = Path.Combine(bin, "diskutil");
-            File.WriteAllText(diskutil, "#!/bin/sh\n[ \"$1\" = rename ] && mv \"$2\" \"$(dirname \"$2\")/$3\"\nexit 0\n");
+            File.WriteAllText(diskutil, "#!/bin/sh\n[ \"$1\" = rename ] && echo \"$3\" > \"$2.label\"\nexit 0\n");
             Process.Start("chmod", $"+x \"{diskutil}\"").WaitForExit();
             var path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);

@@ -33,9 +33,8 @@ namespace Ignition.Core.Communication
         }
 
         /// <summary>
-        /// Gives the volume the label through the system's disk utility, unless it already has it.
-        /// The volume is then mounted under the label beside its old mount, which becomes the
-        /// drive's name, path and label.
+        /// Gives the volume the label through the system's disk utility, unless it already has it;
+        /// the volume stays where it is.
         /// </summary>
         public static void RenameDrive(VolumeDetails drive, string label)
         {
@@ -48,7 +47,7 @@ namespace Ignition.Core.Communication
                 if (px.ExitCode != 0)
                     throw new IOException($"Renaming {drive.Name} to {label} failed.");
             }
-            drive.Name = drive.Path = drive.VolumeLabel = Path.Combine(Path.GetDirectoryName(drive.Name), label);
+            drive.VolumeLabel = label;
         }
 
         /// <summary>

@@ -165,7 +165,7 @@ namespace Ignition.Core.Communication.Generic
                 string[] driveDescriptions = devicesAvailable.ToArray();
 
                 string selectedDevice = await prompter.ChooseDrive(driveDescriptions);
-                string shortDriveName = PotentialDrives.First(d => d.Name == selectedDevice).Name;
+                string shortDriveName = selectedDevice;
                 Drive = Platformer.FindDeviceDrives(new Regex(@".*")).Where(d => d.Name == shortDriveName).FirstOrDefault();
 
                 // Now prompt the for the device type
