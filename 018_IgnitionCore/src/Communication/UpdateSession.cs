@@ -99,10 +99,9 @@ namespace Ignition.Core.Communication
 
         /// <summary>
         /// Runs one installation for the user (the last one given when null). A new user starts the
-        /// session afresh and is shown in the gear menu. Items marked DO_ONE_TIME run in the
-        /// first execution only. The
-        /// completion carries what the service's metadata asks for next, or the exception that
-        /// ended the run.
+        /// session afresh and is shown in the gear menu. Items marked DO_ONE_TIME run in the first
+        /// execution only. The completion carries what the service's metadata asks for next, or
+        /// the exception that ended the run.
         /// </summary>
         public async Task Execute(string userGuid, bool isNewUser, bool sendReceipt, List<string> updateInfo)
         {
