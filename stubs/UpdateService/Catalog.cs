@@ -160,21 +160,7 @@ namespace UpdateService
     /// <summary>CRC-32 (IEEE), the checksum of package files in checksums.json and in downloads.</summary>
     public static class Crc32
     {
-        private static readonly uint[] Table = Enumerable.Range(0, 256).Select(n =>
-        {
-            var c = (uint)n;
-            for (var k = 0; k < 8; k++)
-                c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-            return c;
-        }).ToArray();
-
-        public static uint Of(byte[] data)
-        {
-            var crc = 0xFFFFFFFF;
-            foreach (var b in data)
-                crc = Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            return ~crc;
-        }
+        public static uint Of(byte[] data) => ~Common.CRCStream.CRC32(new MemoryStream(data), data.Length);
 
         public static string Hex(byte[] data) => Of(data).ToString("x8");
     }
