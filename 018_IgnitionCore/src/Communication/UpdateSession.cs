@@ -39,18 +39,20 @@ namespace Ignition.Core.Communication
         protected IUpdate UpdateI { get; }
         protected ILog Logger { get; }
         protected GearMenuViewModel Menu { get; }
-        protected IDataService Data { get; }
         protected IPlatformBroker Platformer { get; }
 
         public event PackageCompletedDelegate PackageCompleted;
 
+        /// <summary>
+        /// The data service is part of the shape the program constructs sessions with; the session
+        /// itself does not query it.
+        /// </summary>
         [ImportingConstructor]
         public UpdateSession(IUpdate updater, ILog logger, GearMenuViewModel menu, IDataService data, IPlatformBroker platformer)
         {
             UpdateI = updater;
             Logger = logger;
             Menu = menu;
-            Data = data;
             Platformer = platformer;
         }
 
