@@ -28,7 +28,7 @@ namespace Ignition.Tests
             var drive = ProgramFixture.CopyDevice("F5");
 
             var session = Program.Connect(Program.NewBroker<F5Detector>(drive), user);
-            ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative();
+            ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
             var finished = ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
 
             Assert.Equal("F5A10001", session.InfoViewModel.SerialNumber);
@@ -63,7 +63,7 @@ namespace Ignition.Tests
             var drive = ProgramFixture.CopyDevice("F5");
 
             var session = Program.Connect(Program.NewBroker<F5Detector>(drive), user);
-            ProgramFixture.WaitFor<PromptUserViewModel>(session).Negative();
+            ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Negative);
             var failed = ProgramFixture.WaitFor<InstallationFailedViewModel>(session);
 
             Assert.Equal("Update Cancelled", failed.Synopsis);

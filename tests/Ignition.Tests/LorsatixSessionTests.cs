@@ -30,7 +30,7 @@ namespace Ignition.Tests
             var broker = Program.NewBroker<LorsatixDetector>(drive);
 
             var session = Program.Connect(broker, user);
-            ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative();
+            ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
             ProgramFixture.WaitFor<ConnectDeviceViewModel>(session);
             Assert.True(SpinWait.SpinUntil(() => broker.IsExpectedToReconnect, 10000));
             broker.Resume(); // as the detector does when the device comes back after its reboot
@@ -45,7 +45,7 @@ namespace Ignition.Tests
             Assert.True((bool)receipt["IsSuccess"]);
             Assert.Equal("LX200301", (string)receipt["Installation"]["Serial"]);
 
-            info.MoreClicked();
+            ProgramFixture.Click(info.MoreClicked);
             var versions = File.ReadAllText(Path.Combine(Program.Home, ".sessioninfo.txt"));
             Assert.Contains("system-rev: 2 \n", versions);
             Assert.Contains("vin: -- \n", versions);

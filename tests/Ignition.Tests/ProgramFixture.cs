@@ -21,7 +21,7 @@ namespace Ignition.Tests
     /// <summary>
     /// Starts the program once, as its start does: composes it, opens the main window and runs
     /// the UI loop on a thread of its own. HOME points at a fresh folder, so no saved setting of
-    /// this machine is read.
+    /// this machine is read; it holds a saved user id, as after a registration.
     /// </summary>
     public class ProgramFixture : IDisposable
     {
@@ -32,6 +32,7 @@ namespace Ignition.Tests
             Home = Path.Combine(Path.GetTempPath(), "ignition-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
+            File.WriteAllText(Path.Combine(Home, ".ignitionrc"), UserKey + "=8d6f2c1e-0000-4000-8000-000000000001\n");
 
             var started = new ManualResetEventSlim();
             Exception error = null;
@@ -58,6 +59,8 @@ namespace Ignition.Tests
             if (error != null)
                 throw error;
         }
+
+        public const string UserKey = @"Software\Ignition\Registration\UserGuid";
 
         public string Home { get; }
         public Mac.Program Program { get; private set; }
@@ -86,6 +89,13 @@ namespace Ignition.Tests
             Task.Run(() => session.Execute(userGuid, false, true, null));
             return session;
         }
+
+        /// <summary>Runs what a user's click (or choice) runs, on the UI thread.</summary>
+        public static void Click(Action click) => Application.Instance.Invoke(click);
+
+        /// <summary>The model of the screen the window's main area shows.</summary>
+        public object MainArea() => Application.Instance.Invoke(() =>
+            ((Panel)typeof(EtoViews.IgnitionMainView).GetField("MainContent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window)).Content?.DataContext);
 
         /// <summary>Waits until the session shows a screen of the given kind.</summary>
         public static T WaitFor<T>(UpdateSession session) where T : class

@@ -42,7 +42,7 @@ namespace Ignition.Tests
             var drive = ProgramFixture.CopyDevice("PRITATIA");
 
             var session = Program.Connect(Program.NewBroker<PritatiaDetector>(drive), user);
-            ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative();
+            ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
             ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
 
             var info = Assert.IsType<PritatiaSessionInfoViewModel>(session.InfoViewModel);
@@ -68,7 +68,7 @@ namespace Ignition.Tests
                 var session = Program.Connect(GenericBroker(card), null);
                 var question = ProgramFixture.WaitFor<PromptUserViewModel>(session);
                 Assert.Contains("your product is a PT300", question.Message);
-                question.Affirmative();
+                ProgramFixture.Click(question.Affirmative);
                 return ProgramFixture.WaitFor<InstallationFailedViewModel>(session);
             });
 
@@ -76,7 +76,7 @@ namespace Ignition.Tests
             Assert.Equal("Click OK to continue the update", failed.Instructions);
             Assert.Equal("PRITATIA", File.ReadAllText(original + ".label").Trim());
             Assert.Equal(new[] { "PT300.gcf" }, Directory.GetFileSystemEntries(original).Select(Path.GetFileName));
-            failed.OkButton();
+            ProgramFixture.Click(failed.OkButton);
         }
 
         [Fact]
@@ -91,18 +91,17 @@ namespace Ignition.Tests
                 var session = Program.Connect(GenericBroker(card), null);
                 var chooseDrive = ProgramFixture.WaitFor<ChooseDriveViewModel>(session);
                 Assert.Equal(new[] { original }, chooseDrive.DriveSelection);
-                chooseDrive.Ok();
+                ProgramFixture.Click(chooseDrive.Ok);
                 var chooseDevice = ProgramFixture.WaitFor<RenameDriveViewModel>(session);
                 Assert.Equal(new[] { "PT200", "PT300" }, chooseDevice.DriveSelection);
-                chooseDevice.SetResult("PT300");
-                chooseDevice.Ok();
+                ProgramFixture.Click(() => { chooseDevice.SetResult("PT300"); chooseDevice.Ok(); });
                 return ProgramFixture.WaitFor<InstallationFailedViewModel>(session);
             });
 
             Assert.Equal("SD Card Successfully Renamed.", failed.Synopsis);
             Assert.Equal("PRITATIA", File.ReadAllText(original + ".label").Trim());
             Assert.Empty(Directory.GetFileSystemEntries(original));
-            failed.OkButton();
+            ProgramFixture.Click(failed.OkButton);
         }
 
         [Fact]

@@ -20,8 +20,7 @@ namespace Ignition.Tests
 
             Assert.Same(Fixture.Di.One<GearMenuViewModel>(), main.MenuViewModel);
             var item = Assert.Single(main.MenuViewModel.MenuItems);
-            Assert.Equal("(Connect device to log in)", item.Title);
-            Assert.False(item.IsEnabled);
+            Assert.Equal("Logout", item.Title); // the fixture's home holds a saved user
             Assert.NotNull(main.SessionsGrid);
         }
     }

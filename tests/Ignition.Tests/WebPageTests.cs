@@ -18,7 +18,6 @@ namespace Ignition.Tests
     [Collection("Program")]
     public class WebPageTests
     {
-        private const string UserKey = @"Software\Ignition\Registration\UserGuid";
         private readonly ProgramFixture Program;
         private readonly UpdateServiceFixture Service;
 
@@ -49,10 +48,10 @@ namespace Ignition.Tests
             ProgramFixture.WaitFor<UserRegistrationViewModel>(session);
 
             Script("input[name=userName]", "e.value = 'Dee Fox'; e.form.submit(); return 'sent';");
-            ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative();
+            ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
             ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
 
-            var saved = Program.Di.One<IPlatformBroker>().GetPersistentSetting(UserKey);
+            var saved = Program.Di.One<IPlatformBroker>().GetPersistentSetting(ProgramFixture.UserKey);
             Assert.Contains(saved, File.ReadAllText(Path.Combine(Service.State, "users.json")));
             Assert.Equal("Dee Fox", Program.Main.MenuViewModel.UserName);
         }
@@ -73,30 +72,24 @@ namespace Ignition.Tests
         }
 
         [Fact]
-        public void LogoutRemovesTheSavedUserAndDisablesTheItem()
+        public void LogoutForgetsTheSavedUserAndThePromptLeadsToTheConnectScreen()
         {
             var platform = Program.Di.One<IPlatformBroker>();
             var menu = Program.Main.MenuViewModel;
-            var items = menu.MenuItems.ToArray();
-            platform.SavePersistentSetting(UserKey, "8d6f2c1e-0000-4000-8000-000000000001");
-            try
-            {
-                var main = Program.Di.New<IgnitionMainViewModel>();
-                var logout = menu.MenuItems.Single();
-                Assert.Equal("Logout", logout.Title);
-                menu.UserName = "Fay Hall";
+            var logout = menu.MenuItems.Single();
+            Assert.Equal("Logout", logout.Title);
+            ProgramFixture.Click(() => menu.UserName = "Fay Hall"); // as a session names the user
 
-                logout.Execute(System.EventArgs.Empty);
+            ProgramFixture.Click(() => logout.Execute(System.EventArgs.Empty));
 
-                Assert.Null(platform.GetPersistentSetting(UserKey));
-                Assert.Null(menu.UserName);
-                Assert.False(logout.IsEnabled);
-                Assert.Equal("Logged Out", ((PromptUserViewModel)main.SessionsGrid.SelectedViewModel).Title);
-            }
-            finally
-            {
-                menu.InitializeMenu(items);
-            }
+            Assert.Null(platform.GetPersistentSetting(ProgramFixture.UserKey));
+            Assert.Null(menu.UserName);
+            Assert.False(logout.IsEnabled);
+            var prompt = Assert.IsType<PromptUserViewModel>(Program.MainArea());
+            Assert.Equal("Logged Out", prompt.Title);
+            Assert.StartsWith("Fay Hall has been logged out.", prompt.Message);
+            ProgramFixture.Click(prompt.Affirmative);
+            Assert.IsType<ConnectDeviceViewModel>(Program.MainArea());
         }
     }
 }

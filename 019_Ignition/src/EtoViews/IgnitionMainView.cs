@@ -3,7 +3,8 @@
  * the spare height, and an info area. At start-up the menu and a connect-device screen are created
  * through the platform broker. After SetModel supplies an IgnitionMainViewModel, each update
  * session added to its sessions grid puts its screens into the main and info areas. Later changes
- * to a session's ViewModel or InfoViewModel replace those screens again.
+ * to a session's ViewModel or InfoViewModel replace those screens again, and so does a change of
+ * the sessions grid's SelectedViewModel (the screen shown outside the sessions) in the main area.
  */
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -41,6 +42,16 @@ namespace Ignition.EtoViews
         {
             DataContext = viewModel;
             (DataContext as IgnitionMainViewModel).SessionsGrid.Sessions.CollectionChanged += SessionsChanged;
+            (DataContext as IgnitionMainViewModel).SessionsGrid.PropertyChanged += SessionsGridPropertyChanged;
+        }
+
+        void SessionsGridPropertyChanged(object sender, PropertyChangedEventArgs args)
+        {
+            if (args.PropertyName == "SelectedViewModel")
+            {
+                var vm = (sender as SessionsGridViewModel).SelectedViewModel;
+                MainContent.Content = vm == null ? null : Platformer.CreateWindowFor(vm, true) as Control;
+            }
         }
 
         void SessionsChanged(object source, NotifyCollectionChangedEventArgs changeArgs)
