@@ -50,20 +50,34 @@ namespace UpdateService
         private static JObject Read(string folder, string name) => JObject.Parse(File.ReadAllText(Path.Combine(folder, name)));
     }
 
-    /// <summary>A file the device is to get: its path on the device and the identifier it is
-    /// downloaded by; Generated holds the bytes of a file made for this installation only.</summary>
+    /// <summary>One item of an installation: the identifier a file is downloaded or uploaded by
+    /// ("" for a step that moves no file), the item's metadata (UpdateType and what that kind of
+    /// step reads), and for a file made for this installation only, its bytes.</summary>
     public class Delivery
     {
-        public string Destination;
         public string Identifier;
+        public Dictionary<string, string> Metadata;
         public byte[] Generated;
+
+        public Delivery(string identifier, params (string Key, string Value)[] metadata)
+        {
+            Identifier = identifier;
+            Metadata = metadata.ToDictionary(m => m.Key, m => m.Value);
+        }
+
+        public static Delivery File(string identifier, string destination) =>
+            new Delivery(identifier, ("UpdateType", "File"), ("Destination", destination));
+
+        public static Delivery Delete(string destination) =>
+            new Delivery("", ("UpdateType", "Delete"), ("Destination", destination));
     }
 
     /// <summary>
-    /// One package: manifest.json (Package, Platform, Notes, for Lorsatix Components) and the files
-    /// beside it, each installed at the same path on the device. How a device is found out of date
-    /// depends on the platform: F5 by the checksums in its DeviceInfo/checksums.json, Lorsatix by the
-    /// revisions in its info.xml, Pritatia by its VersionNumber.txt.
+    /// One package: manifest.json (Package, Platform, Notes, Uploads; for F5 Firmware, Removes and
+    /// Folders; for Lorsatix Components) and the files beside it, each installed at the same path on
+    /// the device. How a device is found out of date depends on the platform: F5 by the checksums in
+    /// its DeviceInfo/checksums.json, Lorsatix by the revisions in its info.xml, Pritatia by its
+    /// VersionNumber.txt. An out-of-date device first sends back the files Uploads lists.
     /// </summary>
     public class Package
     {
@@ -78,6 +92,10 @@ namespace UpdateService
             Platform = (string)manifest["Platform"];
             Notes = manifest["Notes"]?.ToObject<string[]>() ?? new string[0];
             Components = manifest["Components"]?.ToObject<Component[]>() ?? new Component[0];
+            Uploads = manifest["Uploads"]?.ToObject<Upload[]>() ?? new Upload[0];
+            Firmware = (string)manifest["Firmware"];
+            Removes = manifest["Removes"]?.ToObject<string[]>() ?? new string[0];
+            Folders = manifest["Folders"]?.ToObject<string[]>() ?? new string[0];
             Files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
             foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
             {
@@ -85,7 +103,7 @@ namespace UpdateService
                 if (path != "manifest.json")
                     Files[path] = File.ReadAllBytes(file);
             }
-            if (Components.SelectMany(c => c.Files).Any(f => !Files.ContainsKey(f))
+            if (Components.SelectMany(c => c.Files).Any(f => !Files.ContainsKey(f)) || (Firmware != null && !Files.ContainsKey(Firmware))
                 || (Platform == "Pritatia" && !Files.ContainsKey(PritatiaVersion)))
                 throw new InvalidDataException($"Package {Key} lacks a file its manifest needs.");
         }
@@ -95,13 +113,26 @@ namespace UpdateService
         public string Platform { get; }
         public string[] Notes { get; }
         public Component[] Components { get; }
+        public Upload[] Uploads { get; }
+        public string Firmware { get; }
+        public string[] Removes { get; }
+        public string[] Folders { get; }
         public SortedDictionary<string, byte[]> Files { get; }
 
+        /// <summary>A Lorsatix component: the files it installs and the files it removes.</summary>
         public class Component
         {
             public string XPath;
             public string Rev;
             public string[] Files;
+            public string[] Removes = new string[0];
+        }
+
+        /// <summary>A device file sent back, stored by the service under its file name.</summary>
+        public class Upload
+        {
+            public string Path;
+            public string What;
         }
 
         /// <summary>
@@ -116,43 +147,59 @@ namespace UpdateService
                 case "F5":
                     var sums = state["Checksums"] as JObject ?? new JObject();
                     var stale = Files.Keys.Where(p => !string.Equals((string)sums[p], Crc32.Hex(Files[p]), StringComparison.OrdinalIgnoreCase)).ToList();
-                    if (stale.Count == 0)
+                    var removed = Removes.Where(p => sums[p] != null).ToList();
+                    if (stale.Count == 0 && removed.Count == 0)
                         return new List<Delivery>();
+                    var steps = removed.Select(Delivery.Delete)
+                        .Concat(Folders.Select(f => new Delivery("", ("UpdateType", "NewFolder"), ("NewFolderPath", f))))
+                        .Concat(stale.Where(p => p != Firmware).Select(p => Delivery.File(Key + "/" + p, p)));
+                    if (stale.Contains(Firmware))
+                        steps = steps.Concat(new[]
+                        {
+                            new Delivery(Key + "/" + Firmware, ("UpdateType", "Firmware"), ("Filename", Firmware)),
+                            new Delivery("", ("UpdateType", "Prompt"), ("PromptType", "RebootNotification"), ("Title", "REBOOT DEVICE"),
+                                ("Message", "Reboot your device to finish installing its firmware.")),
+                        });
                     var fresh = JsonConvert.SerializeObject(Files.ToDictionary(f => f.Key, f => Crc32.Hex(f.Value)), Newtonsoft.Json.Formatting.Indented);
-                    return Deliver(stale, F5Checksums, Encoding.UTF8.GetBytes(fresh), installationId);
+                    return Deliver(steps, F5Checksums, Encoding.UTF8.GetBytes(fresh), installationId);
 
                 case "Lorsatix":
                     var info = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
                     info.LoadXml((string)state["info.xml"] ?? "");
                     var files = new List<string>();
+                    var removes = new List<string>();
                     foreach (var component in Components)
                     {
                         var node = info.SelectSingleNode(component.XPath);
                         if (node?.Value == component.Rev)
                             continue;
                         files.AddRange(component.Files.Except(files));
+                        removes.AddRange(component.Removes.Except(removes));
                         if (node != null)
                             node.Value = component.Rev;
                     }
                     return files.Count == 0 ? new List<Delivery>()
-                        : Deliver(files, "info.xml", Encoding.UTF8.GetBytes(info.OuterXml), installationId);
+                        : Deliver(removes.Select(Delivery.Delete).Concat(files.Select(p => Delivery.File(Key + "/" + p, p))),
+                            "info.xml", Encoding.UTF8.GetBytes(info.OuterXml), installationId);
 
                 case "Pritatia":
                     var version = Encoding.UTF8.GetString(Files[PritatiaVersion]).Trim();
                     if (((string)state["Firmware"])?.Trim() == version)
                         return new List<Delivery>();
                     return Files.Keys.Where(p => p != PritatiaVersion).Concat(new[] { PritatiaVersion })
-                        .Select(p => new Delivery { Destination = p, Identifier = Key + "/" + p }).ToList();
+                        .Select(p => Delivery.File(Key + "/" + p, p)).ToList();
 
                 default:
                     throw new InvalidDataException($"Package {Key} has an unknown platform {Platform}.");
             }
         }
 
-        private List<Delivery> Deliver(IEnumerable<string> paths, string lastPath, byte[] last, string installationId)
+        /// <summary>The uploads, the steps, and last the file made for this installation.</summary>
+        private List<Delivery> Deliver(IEnumerable<Delivery> steps, string lastPath, byte[] last, string installationId)
         {
-            var list = paths.Select(p => new Delivery { Destination = p, Identifier = Key + "/" + p }).ToList();
-            list.Add(new Delivery { Destination = lastPath, Identifier = $"{Key}/{installationId}/{lastPath}", Generated = last });
+            var list = Uploads.Select(u => new Delivery(System.IO.Path.GetFileName(u.Path), ("UpdateType", "Upload"), ("Destination", u.Path), ("What", u.What)))
+                .Concat(steps).ToList();
+            list.Add(new Delivery($"{Key}/{installationId}/{lastPath}", ("UpdateType", "File"), ("Destination", lastPath)) { Generated = last });
             return list;
         }
     }

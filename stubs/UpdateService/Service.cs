@@ -100,11 +100,7 @@ namespace UpdateService
                 }
             }
 
-            var items = deliveries.Select(d => (UpdateItem)new NamedUpdateItem
-            {
-                Identifier = d.Identifier,
-                Metadata = JsonConvert.SerializeObject(new Dictionary<string, string> { { "UpdateType", "File" }, { "Destination", d.Destination } }),
-            }).ToList();
+            var items = deliveries.Select(d => (UpdateItem)new NamedUpdateItem { Identifier = d.Identifier, Metadata = JsonConvert.SerializeObject(d.Metadata) }).ToList();
             Store.AddInstallation(id, new JObject
             {
                 ["InstallationId"] = id, ["Serial"] = serial, ["Sku"] = sku, ["Package"] = package.Name,

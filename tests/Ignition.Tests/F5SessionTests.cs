@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Ignition.Core;
 using Ignition.Core.Communication;
 using Ignition.Core.Communication.F5;
+using Ignition.Core.Interfaces;
 using Ignition.Core.ViewModels;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -22,27 +25,64 @@ namespace Ignition.Tests
         }
 
         [Fact]
-        public void DeviceIsUpdatedAfterThePromptAndIsThenUpToDate()
+        public void DeviceIsUpdatedThroughItsUploadFirmwareAndRebootAndIsThenUpToDate()
         {
             var user = Service.RegisterUser(Program.Di, "F5-GM-100", "F5A10001", "Bo Ek").Result;
             var drive = ProgramFixture.CopyDevice("F5");
+            var eeprom = File.ReadAllBytes(Path.Combine(drive.Name, "DeviceInfo", "Eeprom", "eeprom.json"));
+            var broker = Program.NewBroker<F5Detector>(drive);
 
-            var session = Program.Connect(Program.NewBroker<F5Detector>(drive), user);
+            var session = Program.Connect(broker, user);
             ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
+            Assert.Equal("REBOOT DEVICE", ProgramFixture.WaitFor<ConnectDeviceViewModel>(session).Title);
+            Assert.Equal(eeprom, File.ReadAllBytes(Path.Combine(Service.State, "uploads", "F5A10001", "eeprom.json")));
+            Assert.False(File.Exists(Path.Combine(drive.Name, "Tunes", "GM", "old.tun")));
+            Assert.True(Directory.Exists(Path.Combine(drive.Name, "Tunes", "Custom")));
+            Assert.Equal("F5 application r12\n", File.ReadAllText(Path.Combine(drive.Name, "Firmware", "app.bin")));
+            Reboot(drive, broker, "update.aok", "Update finished");
             var finished = ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
 
             Assert.Equal("F5A10001", session.InfoViewModel.SerialNumber);
-            Assert.Equal("F5-GM-100", session.InfoViewModel.Sku);
-            Assert.Equal("F5 application r12\n", File.ReadAllText(Path.Combine(drive.Name, "Firmware", "app.bin")));
-            Assert.Contains("Downloaded and Installed Files (4/4)", finished.History);
+            Assert.Equal(new[] { "Read Eeprom (2/8)", "Deleted file (3/8)", "Creating new folder", "Downloaded and Installed Files (5/8)",
+                "Downloaded and Installed Files (6/8)", "Downloaded and Installed Files (8/8)" }, finished.History.Split(new[] { "\r\n" }, 0));
+            var logged = File.ReadLines(Path.Combine(Service.State, "log.jsonl")).Select(l => JObject.Parse(l)["Entry"]);
+            Assert.Contains(logged, e => (string)e["Message"] == "Update finished\n" && (string)e["SerialNumber"] == "F5A10001");
             var receipt = File.ReadLines(Path.Combine(Service.State, "receipts.jsonl")).Select(JObject.Parse).Last();
             Assert.True((bool)receipt["IsSuccess"]);
-            Assert.Equal("F5A10001", (string)receipt["Installation"]["Serial"]);
 
             var again = Program.Connect(Program.NewBroker<F5Detector>(drive), user);
-            var upToDate = ProgramFixture.WaitFor<NoUpdatesViewModel>(again);
-            Assert.Equal("", upToDate.History);
+            Assert.Equal("", ProgramFixture.WaitFor<NoUpdatesViewModel>(again).History);
             Assert.Equal("F5 r12 (0 files)", again.InfoViewModel.PackageName);
+        }
+
+        [Fact]
+        public void ErrorTheDeviceReportsAfterItsRebootEndsOnTheFailureScreen()
+        {
+            var user = Service.RegisterUser(Program.Di, "F5-GM-100", "F5A10001", "Al Berg").Result;
+            var drive = ProgramFixture.CopyDevice("F5");
+            var broker = Program.NewBroker<F5Detector>(drive);
+
+            var session = Program.Connect(broker, user);
+            ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
+            ProgramFixture.WaitFor<ConnectDeviceViewModel>(session);
+            Reboot(drive, broker, "update.err", "Firmware image rejected");
+            var failed = ProgramFixture.WaitFor<InstallationFailedViewModel>(session);
+
+            Assert.StartsWith("Firmware image rejected\n", failed.Synopsis);
+            var receipt = File.ReadLines(Path.Combine(Service.State, "receipts.jsonl")).Select(JObject.Parse).Last();
+            Assert.False((bool)receipt["IsSuccess"]);
+        }
+
+        /// <summary>
+        /// The device's reboot: it writes the file that tells how its update ended and comes back,
+        /// and the detector resumes the broker that expects it.
+        /// </summary>
+        private static void Reboot(VolumeDetails drive, IDeviceBroker broker, string signal, string text)
+        {
+            Assert.True(SpinWait.SpinUntil(() => broker.IsExpectedToReconnect, 10000));
+            Thread.Sleep(500);
+            File.WriteAllText(Path.Combine(drive.Name, signal), text + "\n");
+            broker.Resume().Wait();
         }
 
         [Fact]

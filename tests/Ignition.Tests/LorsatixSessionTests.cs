@@ -22,10 +22,11 @@ namespace Ignition.Tests
         }
 
         [Fact]
-        public void DeviceIsUpdatedThroughItsGroupFileAndRebootAndMoreWritesItsVersions()
+        public void DeviceIsUpdatedThroughItsUploadGroupFileAndRebootAndMoreWritesItsVersions()
         {
             var user = Service.RegisterUser(Program.Di, "I2_GM", "LX200301", "Di Lund").Result;
             var drive = ProgramFixture.CopyDevice("LORSATIX");
+            var log = File.ReadAllBytes(Path.Combine(drive.Name, "logs", "events.log"));
             drive.AvailableSpace = 1L << 30; // a copied folder reports none; .itf files are cached only when they fit
             var broker = Program.NewBroker<LorsatixDetector>(drive);
 
@@ -38,9 +39,11 @@ namespace Ignition.Tests
 
             var info = (LorsatixSessionInfoViewModel)session.InfoViewModel;
             Assert.Equal(("LX200301", "I2_GM", "Lorsatix r5 (4 files)", "Installed"), (info.SerialNumber, info.Sku, info.PackageName, info.CurrentStatus));
+            Assert.Equal(log, File.ReadAllBytes(Path.Combine(Service.State, "uploads", "LX200301", "events.log")));
+            Assert.False(File.Exists(Path.Combine(drive.Name, "db", "gm_tune_old.db")));
             Assert.Equal("Lorsatix gui r5\n", File.ReadAllText(Path.Combine(drive.Name, "apps", "gui.bin")));
             Assert.EndsWith("Lorsatix system image r2\n", File.ReadAllText(Path.Combine(drive.Name, "group_update1.itfg")));
-            Assert.Equal(string.Join("\r\n", new[] { 2, 3, 4, 5 }.Select(n => $"Downloaded Files ({n}/5)")), finished.History);
+            Assert.Equal(string.Join("\r\n", new[] { "Read Log (2/7)", "Deleted file (3/7)" }.Concat(new[] { 4, 5, 6, 7 }.Select(n => $"Downloaded Files ({n}/7)"))), finished.History);
             var receipt = File.ReadLines(Path.Combine(Service.State, "receipts.jsonl")).Select(JObject.Parse).Last();
             Assert.True((bool)receipt["IsSuccess"]);
             Assert.Equal("LX200301", (string)receipt["Installation"]["Serial"]);

@@ -70,12 +70,13 @@ namespace Ignition.Tests
             Assert.Equal("Ann Lee", (string)metadata["UserName"]);
             Assert.Equal(new[] { 1, 1 }, installation.Step);
             var items = installation.Items.Cast<NamedUpdateItem>().ToList();
-            Assert.All(items, i => Assert.Contains("\"UpdateType\":\"File\"", i.Metadata));
-            Assert.Equal(new[] { "Database/vehicles.db", "Firmware/app.bin", "DeviceInfo/checksums.json" },
-                items.Select(i => (string)JObject.Parse(i.Metadata)["Destination"]));
+            Assert.Equal(new[] { "Upload", "Delete", "NewFolder", "File", "Firmware", "Prompt", "File" }, items.Select(i => (string)JObject.Parse(i.Metadata)["UpdateType"]));
+            string Target(NamedUpdateItem i) => (string)(JObject.Parse(i.Metadata)["Destination"] ?? JObject.Parse(i.Metadata)["Filename"]);
+            var downloads = items.Where(i => i.Identifier != "" && !i.Metadata.Contains("\"Upload\"")).ToList();
+            Assert.Equal(new[] { "Database/vehicles.db", "Firmware/app.bin", "DeviceInfo/checksums.json" }, downloads.Select(Target));
 
             var downloaded = new Dictionary<string, byte[]>();
-            foreach (var item in items)
+            foreach (var item in downloads)
             {
                 var file = await files.DownloadFile(token, item.Identifier);
                 var stream = await files.GetDownloadStreamAsync(token, item.Identifier);
@@ -83,7 +84,7 @@ namespace Ignition.Tests
                 stream.Stream.CopyTo(streamed);
                 Assert.Equal(file.File, streamed.ToArray());
                 Assert.Equal(file.File.Length, stream.Length);
-                downloaded[(string)JObject.Parse(item.Metadata)["Destination"]] = file.File;
+                downloaded[Target(item)] = file.File;
             }
             Assert.Equal("F5 application r12\n", Encoding.UTF8.GetString(downloaded["Firmware/app.bin"]));
 

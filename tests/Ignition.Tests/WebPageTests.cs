@@ -49,7 +49,7 @@ namespace Ignition.Tests
 
             Script("input[name=userName]", "e.value = 'Dee Fox'; e.form.submit(); return 'sent';");
             ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
-            ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
+            Assert.Equal("REBOOT DEVICE", ProgramFixture.WaitFor<ConnectDeviceViewModel>(session).Title);
 
             var saved = Program.Di.One<IPlatformBroker>().GetPersistentSetting(ProgramFixture.UserKey);
             Assert.Contains(saved, File.ReadAllText(Path.Combine(Service.State, "users.json")));
