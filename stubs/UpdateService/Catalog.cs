@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -77,7 +78,9 @@ namespace UpdateService
     /// Folders; for Lorsatix Components) and the files beside it, each installed at the same path on
     /// the device. How a device is found out of date depends on the platform: F5 by the checksums in
     /// its DeviceInfo/checksums.json, Lorsatix by the revisions in its info.xml, Pritatia by its
-    /// VersionNumber.txt. An out-of-date device first sends back the files Uploads lists.
+    /// VersionNumber.txt. An out-of-date device first sends back the files Uploads lists. A package
+    /// whose manifest names a Zip folder is delivered as one file, Zip.zip, holding its files in
+    /// that folder.
     /// </summary>
     public class Package
     {
@@ -103,6 +106,9 @@ namespace UpdateService
                 if (path != "manifest.json")
                     Files[path] = File.ReadAllBytes(file);
             }
+            Zip = (string)manifest["Zip"];
+            if (Zip != null)
+                Files[Zip + ".zip"] = ZipOf(Zip, Files);
             if (Components.SelectMany(c => c.Files).Any(f => !Files.ContainsKey(f)) || (Firmware != null && !Files.ContainsKey(Firmware))
                 || (Platform == "Pritatia" && !Files.ContainsKey(PritatiaVersion)))
                 throw new InvalidDataException($"Package {Key} lacks a file its manifest needs.");
@@ -117,6 +123,7 @@ namespace UpdateService
         public string Firmware { get; }
         public string[] Removes { get; }
         public string[] Folders { get; }
+        public string Zip { get; }
         public SortedDictionary<string, byte[]> Files { get; }
 
         /// <summary>A Lorsatix component: the files it installs and the files it removes.</summary>
@@ -186,12 +193,24 @@ namespace UpdateService
                     var version = Encoding.UTF8.GetString(Files[PritatiaVersion]).Trim();
                     if (((string)state["Firmware"])?.Trim() == version)
                         return new List<Delivery>();
+                    if (Zip != null)
+                        return new List<Delivery> { Delivery.File(Key + "/" + Zip + ".zip", Zip + ".zip") };
                     return Files.Keys.Where(p => p != PritatiaVersion).Concat(new[] { PritatiaVersion })
                         .Select(p => Delivery.File(Key + "/" + p, p)).ToList();
 
                 default:
                     throw new InvalidDataException($"Package {Key} has an unknown platform {Platform}.");
             }
+        }
+
+        private static byte[] ZipOf(string folder, IDictionary<string, byte[]> files)
+        {
+            var data = new MemoryStream();
+            using (var zip = new ZipArchive(data, ZipArchiveMode.Create))
+                foreach (var file in files)
+                    using (var entry = zip.CreateEntry(folder + "/" + file.Key).Open())
+                        entry.Write(file.Value, 0, file.Value.Length);
+            return data.ToArray();
         }
 
         /// <summary>The uploads, the steps, and last the file made for this installation.</summary>

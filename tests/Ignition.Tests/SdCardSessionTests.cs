@@ -105,6 +105,26 @@ namespace Ignition.Tests
         }
 
         [Fact]
+        public void RenamedCardIsUpdatedFromTheZipAndItsFirmwareGoesBackUnderPritatia()
+        {
+            var user = Service.RegisterUser(Program.Di, "PT300", "One", "Ida Moe").Result;
+            var card = ProgramFixture.CopyDevice("SDCARD");
+            var firmware = File.ReadAllBytes(Path.Combine(card.Name, "PT300.gcf"));
+            BrokerBase.TrySaveGcfAndWipeDrive(card, null); // as the renaming left it, now mounted as PRITATIA
+            var drive = new VolumeDetails(card.Name, DriveType.Fixed, card.Path, "PRITATIA", 0, 0);
+
+            var session = Program.Connect(Program.NewBroker<PritatiaDetector>(drive), user);
+            ProgramFixture.Click(ProgramFixture.WaitFor<PromptUserViewModel>(session).Affirmative);
+            ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
+
+            Assert.Equal(new[] { "PRITATIA", "PT300.gcf", "VersionNumber.txt" }, Directory.GetFileSystemEntries(card.Name).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "PT300.gcf", "stock.ptn" }, Directory.GetFiles(Path.Combine(card.Name, "PRITATIA")).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(card.Name, "PRITATIA", "PT300.gcf")));
+            var again = Program.Connect(Program.NewBroker<PritatiaDetector>(drive), user);
+            Assert.Equal("", ProgramFixture.WaitFor<NoUpdatesViewModel>(again).History);
+        }
+
+        [Fact]
         public void DrivesPresentWhenTheGenericDetectorStartsAreNotTaken()
         {
             var detector = new WatchedGenericDetector();

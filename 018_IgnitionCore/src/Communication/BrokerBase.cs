@@ -14,6 +14,9 @@ namespace Ignition.Core.Communication
     {
         public const string FIRMWARE_MASK = "*.gcf";
 
+        /// <summary>Where a card's firmware is kept while the card is cleared.</summary>
+        public static readonly string SAVED_GCF_FOLDER = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ignition", "Saved_GCF");
+
         /// <summary>
         /// The SKU that the name of a firmware file on the drive maps to, else the given SKU.
         /// </summary>
@@ -58,7 +61,7 @@ namespace Ignition.Core.Communication
         public static void TrySaveGcfAndWipeDrive(VolumeDetails drive, string keep)
         {
             var firmware = FirmwareFiles(drive.Name).ToList();
-            var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ignition", "Saved_GCF");
+            var saved = SAVED_GCF_FOLDER;
             try
             {
                 Directory.CreateDirectory(saved);

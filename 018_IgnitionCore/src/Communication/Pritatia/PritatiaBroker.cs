@@ -337,27 +337,27 @@ namespace Ignition.Core.Communication.Pritatia
                 foreach (System.IO.FileInfo fi in extractInner.GetFiles())
                 {
                     // Skip this file if it already exists
-                    if(File.Exists(Drive.Name + fi.Name))
+                    if(File.Exists(Path.Combine(Drive.Name, fi.Name)))
                     {
                         continue;
                     }
-                    fi.MoveTo(Drive.Name + fi.Name);
+                    fi.MoveTo(Path.Combine(Drive.Name, fi.Name));
                 }
                 foreach (System.IO.DirectoryInfo di in extractInner.GetDirectories())
                 {
                     // Skip this directory if it already exists
-                    if(Directory.Exists(Drive.Name + di.Name))
+                    if(Directory.Exists(Path.Combine(Drive.Name, di.Name)))
                     {
                         continue;
                     }
-                    di.MoveTo(Drive.Name + di.Name);
+                    di.MoveTo(Path.Combine(Drive.Name, di.Name));
                 }
                 extractInner.Delete(true);
 
                 // Restore GCF files and remove temp folder
                 var pritatiaFolderPath = Directory.GetDirectories(Drive.Name, "PRITATIA").FirstOrDefault();
-                var gcfTempDir = @"C:\ProgramData\Ignition\Saved_GCF";
-                if(Directory.Exists(@"C:\ProgramData\Ignition\Saved_GCF\")) 
+                var gcfTempDir = SAVED_GCF_FOLDER;
+                if(Directory.Exists(gcfTempDir)) 
                 {
                     var gcfTemp = new DirectoryInfo(gcfTempDir);
                     foreach(var file1 in gcfTemp.GetFiles())
