@@ -66,9 +66,6 @@ namespace UpdateService
             Metadata = metadata.ToDictionary(m => m.Key, m => m.Value);
         }
 
-        public static Delivery File(string identifier, string destination) =>
-            new Delivery(identifier, ("UpdateType", "File"), ("Destination", destination));
-
         public static Delivery Delete(string destination) =>
             new Delivery("", ("UpdateType", "Delete"), ("Destination", destination));
     }
@@ -99,6 +96,7 @@ namespace UpdateService
             Firmware = (string)manifest["Firmware"];
             Removes = manifest["Removes"]?.ToObject<string[]>() ?? new string[0];
             Folders = manifest["Folders"]?.ToObject<string[]>() ?? new string[0];
+            Zip = (string)manifest["Zip"];
             Files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
             foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
             {
@@ -106,7 +104,6 @@ namespace UpdateService
                 if (path != "manifest.json")
                     Files[path] = File.ReadAllBytes(file);
             }
-            Zip = (string)manifest["Zip"];
             if (Zip != null)
                 Files[Zip + ".zip"] = ZipOf(Zip, Files);
             if (Components.SelectMany(c => c.Files).Any(f => !Files.ContainsKey(f)) || (Firmware != null && !Files.ContainsKey(Firmware))
@@ -159,7 +156,7 @@ namespace UpdateService
                         return new List<Delivery>();
                     var steps = removed.Select(Delivery.Delete)
                         .Concat(Folders.Select(f => new Delivery("", ("UpdateType", "NewFolder"), ("NewFolderPath", f))))
-                        .Concat(stale.Where(p => p != Firmware).Select(p => Delivery.File(Key + "/" + p, p)));
+                        .Concat(stale.Where(p => p != Firmware).Select(FileItem));
                     if (stale.Contains(Firmware))
                         steps = steps.Concat(new[]
                         {
@@ -186,7 +183,7 @@ namespace UpdateService
                             node.Value = component.Rev;
                     }
                     return files.Count == 0 ? new List<Delivery>()
-                        : Deliver(removes.Select(Delivery.Delete).Concat(files.Select(p => Delivery.File(Key + "/" + p, p))),
+                        : Deliver(removes.Select(Delivery.Delete).Concat(files.Select(FileItem)),
                             "info.xml", Encoding.UTF8.GetBytes(info.OuterXml), installationId);
 
                 case "Pritatia":
@@ -194,14 +191,18 @@ namespace UpdateService
                     if (((string)state["Firmware"])?.Trim() == version)
                         return new List<Delivery>();
                     if (Zip != null)
-                        return new List<Delivery> { Delivery.File(Key + "/" + Zip + ".zip", Zip + ".zip") };
+                        return new List<Delivery> { FileItem(Zip + ".zip") };
                     return Files.Keys.Where(p => p != PritatiaVersion).Concat(new[] { PritatiaVersion })
-                        .Select(p => Delivery.File(Key + "/" + p, p)).ToList();
+                        .Select(FileItem).ToList();
 
                 default:
                     throw new InvalidDataException($"Package {Key} has an unknown platform {Platform}.");
             }
         }
+
+        /// <summary>The package file installed at the same path on the device.</summary>
+        private Delivery FileItem(string path) =>
+            new Delivery(Key + "/" + path, ("UpdateType", "File"), ("Destination", path));
 
         private static byte[] ZipOf(string folder, IDictionary<string, byte[]> files)
         {

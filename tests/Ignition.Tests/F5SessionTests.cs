@@ -80,7 +80,7 @@ namespace Ignition.Tests
         private static void Reboot(VolumeDetails drive, IDeviceBroker broker, string signal, string text)
         {
             Assert.True(SpinWait.SpinUntil(() => broker.IsExpectedToReconnect, 10000));
-            Thread.Sleep(500);
+            Thread.Sleep(500); // the broker sets up its wait just after it expects the device back
             File.WriteAllText(Path.Combine(drive.Name, signal), text + "\n");
             broker.Resume().Wait();
         }

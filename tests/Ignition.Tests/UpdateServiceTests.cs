@@ -70,9 +70,10 @@ namespace Ignition.Tests
             Assert.Equal("Ann Lee", (string)metadata["UserName"]);
             Assert.Equal(new[] { 1, 1 }, installation.Step);
             var items = installation.Items.Cast<NamedUpdateItem>().ToList();
-            Assert.Equal(new[] { "Upload", "Delete", "NewFolder", "File", "Firmware", "Prompt", "File" }, items.Select(i => (string)JObject.Parse(i.Metadata)["UpdateType"]));
-            string Target(NamedUpdateItem i) => (string)(JObject.Parse(i.Metadata)["Destination"] ?? JObject.Parse(i.Metadata)["Filename"]);
-            var downloads = items.Where(i => i.Identifier != "" && !i.Metadata.Contains("\"Upload\"")).ToList();
+            var types = items.Select(i => (string)JObject.Parse(i.Metadata)["UpdateType"]).ToList();
+            Assert.Equal(new[] { "Upload", "Delete", "NewFolder", "File", "Firmware", "Prompt", "File" }, types);
+            var downloads = items.Where((i, n) => types[n] == "File" || types[n] == "Firmware").ToList();
+            string Target(NamedUpdateItem i) { var m = JObject.Parse(i.Metadata); return (string)(m["Destination"] ?? m["Filename"]); }
             Assert.Equal(new[] { "Database/vehicles.db", "Firmware/app.bin", "DeviceInfo/checksums.json" }, downloads.Select(Target));
 
             var downloaded = new Dictionary<string, byte[]>();
