@@ -57,16 +57,16 @@ namespace PrivoVik
                     var data = JsonConvert.DeserializeObject(jsonQuery) as IDictionary<string, JToken>;
                     JToken tokenvalue = "";
                     data.TryGetValue( "SerialNumber", out tokenvalue );
-                    string bayId = tokenvalue.ToString();
+                    string bayId = tokenvalue?.ToString();
                     data.TryGetValue( "UpdateLocation", out tokenvalue );
-                    string logString = tokenvalue.ToString();
+                    string logString = tokenvalue?.ToString();
                     logString = "Update Agent Update Information. ";
                     data.TryGetValue( "StartingVersion", out tokenvalue );
-                    logString += "Starting Version: " + tokenvalue.ToString();
+                    logString += "Starting Version: " + tokenvalue?.ToString();
                     data.TryGetValue( "UpdateVersion", out tokenvalue );
-                    logString += " UpdateVersion: " + tokenvalue.ToString();
+                    logString += " UpdateVersion: " + tokenvalue?.ToString();
                     data.TryGetValue( "CompletedTime", out tokenvalue );
-                    logString += " Completed Time: " + tokenvalue.ToString();
+                    logString += " Completed Time: " + tokenvalue?.ToString();
 
                     var json = JsonConvert.SerializeObject(
                         new {

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Eto.Forms;
 using Ignition.Core;
 using Ignition.Core.Communication;
 using Ignition.Core.Communication.F5;
@@ -43,6 +44,8 @@ namespace Ignition.Tests
             var finished = ProgramFixture.WaitFor<NoUpdatesViewModel>(session);
 
             Assert.Equal("F5A10001", session.InfoViewModel.SerialNumber);
+            var shown = Application.Instance.Invoke(() => ((Panel)Program.Di.One<IPlatformBroker>().CreateWindowFor(session.InfoViewModel, true)).Children.OfType<Label>().Select(l => l.Text).ToList());
+            Assert.Contains("Installed", shown);
             Assert.Equal(new[] { "Read Eeprom (2/8)", "Deleted file (3/8)", "Creating new folder", "Downloaded and Installed Files (5/8)",
                 "Downloaded and Installed Files (6/8)", "Downloaded and Installed Files (8/8)" }, finished.History.Split(new[] { "\r\n" }, 0));
             var logged = File.ReadLines(Path.Combine(Service.State, "log.jsonl")).Select(l => JObject.Parse(l)["Entry"]);

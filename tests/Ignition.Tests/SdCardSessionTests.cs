@@ -58,6 +58,18 @@ namespace Ignition.Tests
         }
 
         [Fact]
+        public void PritatiaDeviceOfNoKnownSkuIsLeftToTheServiceToRefuse()
+        {
+            var copy = ProgramFixture.CopyDevice("PRITATIA");
+            File.Delete(Path.Combine(copy.Name, "PT200.gcf"));
+            var drive = new VolumeDetails(copy.Name, DriveType.Fixed, copy.Path, "PRITATIA 2", 0, 0);
+
+            var session = Program.Connect(Program.NewBroker<PritatiaDetector>(drive), null);
+
+            Assert.StartsWith("Unknown SKU", ProgramFixture.WaitFor<InstallationFailedViewModel>(session).Message);
+        }
+
+        [Fact]
         public void CardWithFirmwareIsRenamedForItsSkuAndWipedButForTheFirmware()
         {
             var card = ProgramFixture.CopyDevice("SDCARD");
@@ -84,6 +96,7 @@ namespace Ignition.Tests
         {
             var card = ProgramFixture.CopyDevice("SDCARD");
             File.Delete(Path.Combine(card.Name, "PT300.gcf"));
+            Directory.CreateDirectory(Path.Combine(card.Name, "PT300")); // named as the SKU chosen, so the wipe keeps it
             var original = card.Name;
 
             var failed = WithDiskutil(() =>
@@ -100,7 +113,7 @@ namespace Ignition.Tests
 
             Assert.Equal("SD Card Successfully Renamed.", failed.Synopsis);
             Assert.Equal("PRITATIA", File.ReadAllText(original + ".label").Trim());
-            Assert.Empty(Directory.GetFileSystemEntries(original));
+            Assert.Equal(new[] { "PT300" }, Directory.GetFileSystemEntries(original).Select(Path.GetFileName));
             ProgramFixture.Click(failed.OkButton);
         }
 

@@ -88,11 +88,15 @@ namespace Ignition.Tests
                 downloaded[Target(item)] = file.File;
             }
             Assert.Equal("F5 application r12\n", Encoding.UTF8.GetString(downloaded["Firmware/app.bin"]));
+            var upload = items[types.IndexOf("Upload")];
+            await Assert.ThrowsAnyAsync<Exception>(() => files.UploadFile(token, new byte[] { 1, 2, 3 }, upload.Identifier, "Eeprom", null, "F5A10001")); // its progress handler is unassigned
 
             state["DeviceState"]["Checksums"] = JObject.Parse(Encoding.UTF8.GetString(downloaded["DeviceInfo/checksums.json"]));
             var current = update.CheckForUpdates(token, state.ToString());
             Assert.True((bool)JObject.Parse(current.Metadata)["UpToDate"]);
             Assert.Empty(current.Items);
+            state["UpdateLocation"] = "http://localhost/updates"; // without the other update agent keys
+            Assert.True((bool)JObject.Parse(update.CheckForUpdates(token, state.ToString()).Metadata)["UpToDate"]);
 
             await new TaskUpdateServiceConsumer(update, Di.One<ILog>()).SendReceiptToServer(token, installation.InstallationId, null, "F5-GM-100", "F5A10001", null);
             var receipt = File.ReadLines(Path.Combine(Service.State, "receipts.jsonl")).Select(JObject.Parse)

@@ -44,6 +44,7 @@ namespace Ignition.Tests
         [Fact]
         public void RegistrationPageSavesTheNewUserAndTheUpdateGoesOn()
         {
+            File.AppendAllText(Path.Combine(Program.Home, ".ignitionrc"), "\nLanguage=en\n"); // a blank line, as an edit may leave
             var session = Program.Connect(Program.NewBroker<F5Detector>(ProgramFixture.CopyDevice("F5")), null);
             ProgramFixture.WaitFor<UserRegistrationViewModel>(session);
 
@@ -54,6 +55,9 @@ namespace Ignition.Tests
             var saved = Program.Di.One<IPlatformBroker>().GetPersistentSetting(ProgramFixture.UserKey);
             Assert.Contains(saved, File.ReadAllText(Path.Combine(Service.State, "users.json")));
             Assert.Equal("Dee Fox", Program.Main.MenuViewModel.UserName);
+            Assert.Equal("en", Program.Di.One<IPlatformBroker>().GetPersistentSetting("Language"));
+            Assert.Equal(saved, Program.Main.UserGuid);
+            Assert.True(Program.Main.MenuViewModel.MenuItems.Single().IsEnabled);
         }
 
         [Fact]

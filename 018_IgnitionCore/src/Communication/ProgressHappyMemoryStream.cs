@@ -46,7 +46,7 @@ namespace Ignition.Core.Communication
                 Trace.WriteLine("caught exception in ProgressHappyMemoryStream.Read: " + ex.Message);
                 Error = ex;
                 Signal.Set();
-                return 0;
+                throw;
             }
         }
     }

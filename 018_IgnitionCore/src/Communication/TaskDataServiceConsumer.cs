@@ -61,8 +61,8 @@ namespace Ignition.Core.Communication
 
             responseMessage.EnsureSuccessStatusCode();
 
-            var checksum = responseMessage.Headers.GetValues("checksum").FirstOrDefault() ?? "";
-            var length = responseMessage.Headers.GetValues("length").FirstOrDefault() ?? "";
+            var checksum = (responseMessage.Headers.TryGetValues("checksum", out var checksums) ? checksums.FirstOrDefault() : null) ?? "";
+            var length = (responseMessage.Headers.TryGetValues("length", out var lengths) ? lengths.FirstOrDefault() : null) ?? "";
             var result = new StreamResult()
             {
                 Checksum = Int32.TryParse(checksum, out var checksum2) ? checksum2 : 0,

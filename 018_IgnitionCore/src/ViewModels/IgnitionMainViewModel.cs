@@ -595,6 +595,8 @@ namespace Ignition.Core.ViewModels
                 // Ask the user to log into the registration service.
                 var guid = await Platformer.RegisterUserAsync(session, args.UpdateId);
                 Platformer.SavePersistentSetting("Software\\Ignition\\Registration\\UserGuid", guid);
+                UserGuid = guid;
+                LogoutMenuItem.IsEnabled = true;
 
                 Task.Run(() => session.Execute(guid, true, true, null));
             }

@@ -1,6 +1,6 @@
 /*
  * Shows session details as nine labels bound by property to an F5SessionInfoViewModel, laid out in
- * rows of three, three and two. The bindings are made in InitializeComponent and take effect once
+ * three rows of three. The bindings are made in InitializeComponent and take effect once
  * SetModel assigns the data context.
  */
 using Ignition.Core.ViewModels;
@@ -101,7 +101,7 @@ namespace Ignition.EtoViews
 
             var row1 = new TableRow(new TableCell[] { new TableCell(SerialNumber, false), new TableCell(Sku, false), new TableCell(OemConnected, false) });
             var row2 = new TableRow(new TableCell[] { new TableCell(VinLock, false), new TableCell(VinConnected, false), new TableCell(TuneLevel, false) });
-            TableRow row3 = new TableRow(new TableCell[] { new TableCell(Details, false), new TableCell(PackageName, false) });
+            TableRow row3 = new TableRow(new TableCell[] { new TableCell(Details, false), new TableCell(PackageName, false), new TableCell(CurrentStatus, false) });
             Container = new TableLayout(
                 row1,
                 row2,

@@ -54,6 +54,7 @@ namespace Ignition.EtoViews
                 Items =
                 {
                     new StackLayoutItem(Title),
+                    new StackLayoutItem(ProgressRing),
                     new StackLayoutItem(Progress),
                     new StackLayoutItem(Message)
                 }

@@ -1,7 +1,7 @@
 /*
  * Shows a vertical stack of views, one per object in a bindable list, each built by a broker.
  * Assigning the list rebuilds all views, then a change handler inserts or removes views at
- * matching positions.
+ * matching positions, or clears them all.
  */
 namespace Ignition.EtoViews
 {
@@ -9,6 +9,7 @@ namespace Ignition.EtoViews
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Collections.ObjectModel;
+    using System.Collections.Specialized;
     using System.Linq;
     using System.Linq.Expressions;
     using Common;
@@ -53,6 +54,22 @@ namespace Ignition.EtoViews
 
             Items.CollectionChanged += (sender, e) =>
             {
+                // The collection was cleared
+                if (e.Action == NotifyCollectionChangedAction.Reset)
+                {
+                    base.Items.Clear();
+                }
+
+                // An item was removed from the collection (first, so that a replaced item's view
+                // goes before its new one takes its place)
+                if (e.OldItems != null && e.OldItems.Count > 0)
+                {
+                    for (int i = 0; i < e.OldItems.Count; i++)
+                    {
+                        base.Items.RemoveAt(e.OldStartingIndex + i);
+                    }
+                }
+
                 // An item was added to the collection
                 if (e.NewItems != null && e.NewItems.Count > 0)
                 {
@@ -66,15 +83,6 @@ namespace Ignition.EtoViews
                         // added at 2 land at 2 and 3.
                         base.Items.Insert(e.NewStartingIndex + counter, new StackLayoutItem(item as Control));
                         counter++;
-                    }
-                }
-
-                // An item was removed from the collection
-                if (e.OldItems != null && e.OldItems.Count > 0)
-                {
-                    for (int i = 0; i < e.OldItems.Count; i++)
-                    {
-                        base.Items.RemoveAt(e.OldStartingIndex + i);
                     }
                 }
             };

@@ -65,9 +65,9 @@ namespace Ignition.Linux
 
         /// <summary>
         /// Parses the file afresh on each read, keeping the text before the first '=' as key and
-        /// the text up to the next '=' as value. For example, "Lang=en" yields Lang→en. A missing
-        /// file gives an empty dictionary. A line without '=', or a repeated key, throws inside the
-        /// loop, and the catch returns the entries added before that line.
+        /// the rest of the line as value. For example, "Lang=en" yields Lang→en. A missing file
+        /// gives an empty dictionary. A line without '=' is skipped; of a repeated key, the last
+        /// line counts.
         /// </summary>
         protected Dictionary<string, string> RegistryIsh
         {
@@ -80,8 +80,11 @@ namespace Ignition.Linux
                     {
                         File.ReadAllLines(REGISTRY_FILE).ForEach(line =>
                         {
-                            var pair = line.Split(new char[] { '=' });
-                            registry.Add(pair[0], pair[1]);
+                            var pair = line.Split(new char[] { '=' }, 2);
+                            if (pair.Length == 2)
+                            {
+                                registry[pair[0]] = pair[1];
+                            }
                         });
                     }
                 }

@@ -29,6 +29,7 @@ namespace Ignition.Linux
         {
             // Registered actions run in registration order before Quit. With none registered, the
             // null-conditional call goes straight to Quit.
+            Exiting = true;
             ExitHook?.Invoke(exitCode);
             App.Quit();
         }

@@ -19,6 +19,7 @@ namespace PrivoVik.Exceptions
         public ChannelException(string message, string exceptionMessage, string stackTrace)
             : base(exceptionMessage)
         {
+            ErrorMessage = message;
             StackTrace = stackTrace;
         }
     }

@@ -47,7 +47,7 @@ namespace Ignition.Core.Communication.F5
                             if(Directory.Exists(relativePath)) {
                                 zipFile.AddDirectory(relativePath);
                             } else if(File.Exists(relativePath)) {
-                                zipFile.AddFile(relativePath);
+                                zipFile.AddFile(relativePath, "");
                             }
                         }
                         zipFile.Save(stream);

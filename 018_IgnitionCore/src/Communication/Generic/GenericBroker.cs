@@ -175,12 +175,14 @@ namespace Ignition.Core.Communication.Generic
 
                 string deviceSelected = await prompter.ShowRenameDrive(Drive.Name, deviceList);
 
-                RenameDrive(Drive, SkuToDriveNameMap[deviceSelected]);
-
-                if(driveLabel == "ERROR")
+                if(deviceSelected == "ERROR")
                 {
                     throw new CustomerCancellationException("User cancelled update", null);
                 }
+
+                renameToSku = deviceSelected;
+
+                RenameDrive(Drive, SkuToDriveNameMap[deviceSelected]);
             }
             else
             {

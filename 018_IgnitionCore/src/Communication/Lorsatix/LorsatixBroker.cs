@@ -631,6 +631,12 @@ namespace Ignition.Core.Communication.Lorsatix
                     {
                         validatingEeprom = false;
                     }
+                    else
+                    {
+                        // Read info.xml afresh on the next pass, once the device has written it
+                        ClearDeviceStateCache();
+                        await Task.Delay(1000);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -1006,6 +1012,7 @@ namespace Ignition.Core.Communication.Lorsatix
                 throw failure;
             }
             ClearDeviceStateCache();
+            InfoXmlPath = Path.Combine(Drive.Name, "info.xml");
             var newDrive = Platformer.FindDeviceDrives(new Regex($@"({Drive.VolumeLabel}) ?(\d+)?$"), DriveType.Removable).FirstOrDefault();
             if (newDrive != null)
             {

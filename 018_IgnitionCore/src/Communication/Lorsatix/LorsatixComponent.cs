@@ -62,7 +62,7 @@ namespace Ignition.Core.Communication.Lorsatix
                             }
                             else if (File.Exists(targetPath))
                             {
-                                zip.AddFile(targetPath);
+                                zip.AddFile(targetPath, Path.GetDirectoryName(spec));
                             }
                         }
 

@@ -188,6 +188,8 @@ namespace Ignition.Core.Communication.Lorsatix
                 {
                     this.Devices[d.SerialNumber].IsPresent = true;
                     this.Devices[d.SerialNumber].WhenConnected = DateTime.Now;
+                    this.Devices[d.SerialNumber].Name = d.Name;
+                    this.Devices[d.SerialNumber].Path = d.Path;
                     Logger.Diag("Common.Program", $"t={iter}: Reconnected {d.SerialNumber}, path {d.Path} at {d.WhenConnected}");
                 }
                 else
@@ -232,6 +234,10 @@ namespace Ignition.Core.Communication.Lorsatix
                         }
                     }
                 }
+                catch (IOException)
+                {
+                    //  No info.xml (yet), or the drive went away: the drive is left out of this poll
+                }
                 catch (Exception ex)
                 {
                     //  If this fails but contained a valid serial number, send some context to Loggly
@@ -262,7 +268,7 @@ namespace Ignition.Core.Communication.Lorsatix
                         UpdateI.Log(JsonConvert.SerializeObject(new { sn, logLine = "This device state failed parsing. Customer may see no activity on plugging in device.", log, failure = "failure" }));
                     }
 
-                    throw ex;
+                    //  The drive is left out of this poll; the next one reads info.xml again
                 }
             }
 

@@ -45,7 +45,10 @@ namespace Ignition.Core.Communication.Pritatia
                         this._Sku = driveLabelMap[label];
                     }
 
-                    RenameDrive(Drive, renameMap[this._Sku]);
+                    if (this._Sku != null && renameMap.ContainsKey(this._Sku))
+                    {
+                        RenameDrive(Drive, renameMap[this._Sku]);
+                    }
                 }
 
                 return this._Sku;
