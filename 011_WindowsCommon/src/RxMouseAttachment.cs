@@ -49,17 +49,19 @@ namespace WindowsCommon
             MouseDrags = down;
             // Positions are relative to the element and truncated to int; Buttons is a mask of
             // left 1, right 2 and middle 4, so left plus middle gives 5.
-            var mouseDeltas = down.Select(d => new DragDelta
+            var mouseDeltas = Moves.SkipUntil(Downs).TakeUntil(Ups).Select(d => new DragDelta
             {
                 X = (int)d.EventArgs.GetPosition(view).X, 
                 Y = (int)d.EventArgs.GetPosition(view).Y,
                 Buttons = (d.EventArgs.LeftButton == MouseButtonState.Pressed? 1 : 0) | (d.EventArgs.RightButton == MouseButtonState.Pressed ? 2 : 0) | (d.EventArgs.MiddleButton == MouseButtonState.Pressed ? 4 : 0)
             });
              
-            // Buffer(2) takes moves in non-overlapping pairs: moves at X 10, 13, 15, 20 give
-            // deltas 3 and 5, with Buttons from each pair's first move.
+            // Buffer(2, 1) takes each move with the one before it within one drag: moves at X 10, 13,
+            // 15, 20 give deltas 3, 2 and 5, with Buttons from each pair's first move; Repeat then
+            // waits for the next drag, so no pair spans two drags.
             MouseDragDeltas = mouseDeltas
-                .Buffer(2)
+                .Buffer(2, 1)
+                .Where(pair => pair.Count == 2)
                 .Select(pair => new {pair, array = pair.ToArray()})
                 .Select(a => new {a, lastPoint = new Point(a.array[0].X, a.array[0].Y)})
                 .Select(a => new { a, currPoint = new Point(a.a.array[1].X, a.a.array[1].Y) })
@@ -71,7 +73,7 @@ namespace WindowsCommon
                     DeltaY = (int)((a.currPoint.Y - a.a.lastPoint.Y)),
                     Buttons = a.a.a.array[0].Buttons
                 })
-                ;
+                .Repeat();
         }
     }
 }

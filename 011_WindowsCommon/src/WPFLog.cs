@@ -27,7 +27,7 @@ namespace WindowsCommon
         /// Caches each category's enable flag after its first lookup, so config changes made later
         /// are not picked up by Diag.
         /// </summary>
-        private Dictionary<string, bool> DiagSectionEnables;
+        private ConcurrentDictionary<string, bool> DiagSectionEnables;
         private bool FirstLog;
         private bool IsShowDiagsInWindow;
 
@@ -52,7 +52,7 @@ namespace WindowsCommon
             DebugString = string.Empty;
             Lock = new ReaderWriterLockSlim();
 
-            DiagSectionEnables = new Dictionary<string, bool>();
+            DiagSectionEnables = new ConcurrentDictionary<string, bool>();
         }
 
         public void Warn(string msg, params object[] args)

@@ -115,11 +115,13 @@ namespace Ignition
             string keyValue = keyName.Substring(lastSlash + 1);
             // OpenSubKey takes a path relative to HKEY_CURRENT_USER, so no root name is put in
             // front here; a missing key leaves nothing to delete.
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(regPath, true);
-            if (rk != null)
+            using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(regPath, true))
             {
-                // Passing false means a missing value is not an error.
-                rk.DeleteValue(keyValue, false);
+                if (rk != null)
+                {
+                    // Passing false means a missing value is not an error.
+                    rk.DeleteValue(keyValue, false);
+                }
             }
         }
 

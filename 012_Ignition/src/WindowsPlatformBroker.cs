@@ -134,7 +134,8 @@ namespace Ignition
             }
             string path = keyName.Substring(0, separator);
             string key = keyName.Substring(separator + 1);
-            Registry.CurrentUser.OpenSubKey(path, true)?.DeleteValue(key, false);
+            using (var rk = Registry.CurrentUser.OpenSubKey(path, true))
+                rk?.DeleteValue(key, false);
         }
 
         public ISoftwareUpdateService GetSoftwareUpdateService()
@@ -266,6 +267,7 @@ namespace Ignition
                 viewModel.ButtonText = "Show Store";
                 viewModel.GoToStore();
                 session.ViewModel = viewModel;
+                process.SetResult(Unit.Default);
             }
             catch (Exception ex)
             {

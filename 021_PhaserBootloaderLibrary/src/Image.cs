@@ -7,17 +7,6 @@ using Salsa20LibraryCS;
 
 namespace PhaserBootloaderLibrary
 {
-    public interface IFlash
-    {
-        byte FlashType { get;}
-        int ElementSize { get; }
-        List<Sector> SectorList { get; }
-        bool SectorSpan(out List<int> sectorIndexList, uint address, uint count);
-        void FillAppHeader(Image image);
-        bool KeepReading(Image image, Sector sector);
-        void PadIfNeeded(Segment segment);
-    }
-    
     public class Image
     {
         public byte Part;

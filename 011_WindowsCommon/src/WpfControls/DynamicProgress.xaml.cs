@@ -202,7 +202,7 @@ namespace WindowsCommon.WpfControls
 
         private void UpdateCompletedBlocks()
         {
-            // For 50 percent of 10 blocks this is 5, and the loop fills indices 0 through 5; the
+            // For 50 percent of 10 blocks this is 5, and the loop fills indices 0 through 4; the
             // cast truncates, so 33 percent of 10 gives 3.
             int posToUpdate = (int)((float)PercentFill / 100.0 * this.DataBlocks.Count);
 
@@ -211,12 +211,12 @@ namespace WindowsCommon.WpfControls
                 Rectangle rect = this.DataBlocks.ElementAt(i);
                 // The Tag check skips blocks whose state already matches, so Fill is assigned only
                 // on a change.
-                if (i <= posToUpdate && (bool)rect.Tag == false) //if the element is currently empty, fill it up
+                if (i < posToUpdate && (bool)rect.Tag == false) //if the element is currently empty, fill it up
                 {
                     rect.Fill = this.BlockForground;
                     rect.Tag = true;
                 }
-                if (i > posToUpdate && (bool)rect.Tag == true) // if its full, empty it
+                if (i >= posToUpdate && (bool)rect.Tag == true) // if its full, empty it
                 {
                     rect.Fill = this.BlockBackground;
                     rect.Tag = false;

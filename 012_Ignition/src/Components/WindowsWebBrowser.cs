@@ -34,9 +34,9 @@ namespace Ignition.Components
                 // A callback set while no browser exists is stored, but no handler is attached.
                 if (Browser != null)
                 {
+                    Browser.Navigating -= BrowserNavigating;
                     if (_DocumentLoading != null)
                         Browser.Navigating += BrowserNavigating;
-                    else Browser.Navigating -= BrowserNavigating;
                 }
             }
         }

@@ -12,6 +12,11 @@ namespace Ignition.Views
     /// </summary>
     public partial class DealerLoginView : UserControl
     {
+        public DealerLoginView()
+        {
+            InitializeComponent();
+        }
+
         public void PasswordBoxPasswordChanged(object sender, RoutedEventArgs args)
         {
             if (DataContext != null)

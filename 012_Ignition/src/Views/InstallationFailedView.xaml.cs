@@ -12,6 +12,7 @@ namespace Ignition.Views
         /// </summary>
         public InstallationFailedView()
         {
+            InitializeComponent();
         }
     }
 }

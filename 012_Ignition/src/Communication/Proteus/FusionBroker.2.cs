@@ -179,6 +179,8 @@ namespace Ignition.Communication.Proteus
             ProgressTitle = "Please wait as we upload files from your device";
             ProgressHandler = new EdgeDeviceLibrary.DeviceConnector.ProgressReportEventHandler(Main_ProgressReportEvent);
             OverallProgressHandler = new EdgeDeviceLibrary.DeviceConnector.ProgressReportEventHandler(Main_OverallProgressReportEvent);
+            dc.OverallProgressReportEvent -= OverallProgressHandler;
+            dc.ProgressReportEvent -= ProgressHandler;
             dc.OverallProgressReportEvent += OverallProgressHandler;
             dc.ProgressReportEvent += ProgressHandler;
             ProgressTitle = "Please wait as we upload files from your device";
@@ -194,6 +196,7 @@ namespace Ignition.Communication.Proteus
             using (MemoryStream ms = new MemoryStream())
             {
                 dc.communicator.UploadFileList(ms);
+                ms.Seek(0, SeekOrigin.Begin);
                 using (StreamReader rdr = new StreamReader(ms))
                 {
                     FileListString = rdr.ReadToEnd();
@@ -323,7 +326,7 @@ namespace Ignition.Communication.Proteus
 
             if (installationObject.Items != null)
             { 
-                if (installationObject.Items.Select(i => i.Metadata.Contains("FusionUpdate")) != null)
+                if (installationObject.Items.Any(i => i.Metadata.Contains("FusionUpdate")))
                 {
                     if (NeedsFusionUpdate)
                     {
@@ -698,8 +701,8 @@ namespace Ignition.Communication.Proteus
                                 }
                             }
                         }
+                        dc.SetUpdateComplete();
                     }
-                    dc.SetUpdateComplete();
 
                     ProgressCallback("Finalizing...", 100, null);
 
@@ -718,6 +721,7 @@ namespace Ignition.Communication.Proteus
                     throw new Exceptions.ShowErrorException(
                     "The device may be in demo mode and/or still connected to the vehicle.  If connected to the vehicle, please disconnect the device from the vehicle and the computer then reconnect the device to the computer and reopen Fusion.  If in demo mode, please disconnect and reconnect the device making sure to avoid pressing a button or touching the screen then reopen Fusion.", pe);
                 }
+                throw;
             }
         }
 
@@ -870,7 +874,10 @@ namespace Ignition.Communication.Proteus
         #endregion
 
         public void Dispose()
-        { }
+        {
+            Connector.OverallProgressReportEvent -= OverallProgressHandler;
+            Connector.ProgressReportEvent -= ProgressHandler;
+        }
 
         public async Task RenewToken()
         {

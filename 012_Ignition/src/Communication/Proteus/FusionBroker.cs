@@ -395,6 +395,8 @@ namespace Ignition.Communication.Proteus
             this.ProgressTitle = "Please wait as we upload files from your device";
             this.ProgressHandler = Main_ProgressReportEvent;
             this.OverallProgressHandler = Main_OverallProgressReportEvent;
+            dc.OverallProgressReportEvent -= OverallProgressHandler;
+            dc.ProgressReportEvent -= this.ProgressHandler;
             dc.OverallProgressReportEvent += OverallProgressHandler;
             dc.ProgressReportEvent += this.ProgressHandler;
 
@@ -405,6 +407,7 @@ namespace Ignition.Communication.Proteus
             using (var ms = new MemoryStream())
             {
                 dc.communicator.UploadFileList(ms);
+                ms.Seek(0, SeekOrigin.Begin);
 
                 using (var sr = new StreamReader(ms))
                 {
@@ -876,8 +879,8 @@ namespace Ignition.Communication.Proteus
         /// Runs the five steps in order: download firmware, download calibration, send firmware,
         /// send calibration, then restore settings and reset. A cancelled firmware download skips
         /// everything, including SetUpdateComplete. A cancelled calibration download skips flashing
-        /// but still finalizes. Only a DeviceAccess/NotSupported ProteusCmdException becomes a
-        /// user-facing error; any other ProteusCmdException ends the method without an error.
+        /// and SetUpdateComplete but still finalizes. Only a DeviceAccess/NotSupported
+        /// ProteusCmdException becomes a user-facing error; any other ProteusCmdException is rethrown.
         /// </summary>
         protected void PerformUpdate()
         {
@@ -980,9 +983,9 @@ namespace Ignition.Communication.Proteus
                                 }
                             }
                         }
+                        main.SetUpdateComplete();
                     }
 
-                    main.SetUpdateComplete();
                     ProgressCallback("Finalizing...", 100, null);
                     // Holds the "Finalizing..." message for five seconds before the streams are
                     // closed.
@@ -1001,6 +1004,7 @@ namespace Ignition.Communication.Proteus
                 {
                     throw new ShowErrorException("The device may be in demo mode and/or still connected to the vehicle.  If connected to the vehicle, please disconnect the device from the vehicle and the computer then reconnect the device to the computer and reopen Fusion.  If in demo mode, please disconnect and reconnect the device making sure to avoid pressing a button or touching the screen then reopen Fusion.", ex);
                 }
+                throw;
             }
         }
 
@@ -1161,10 +1165,12 @@ namespace Ignition.Communication.Proteus
         }
 
         /// <summary>
-        /// Holds no resources of its own to release.
+        /// Removes the progress handlers that GetDeviceState added to the shared connector.
         /// </summary>
         public void Dispose()
         {
+            Connector.OverallProgressReportEvent -= OverallProgressHandler;
+            Connector.ProgressReportEvent -= ProgressHandler;
         }
     }
 }

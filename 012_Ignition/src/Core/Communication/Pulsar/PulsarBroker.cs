@@ -141,6 +141,8 @@ namespace Ignition.Core.Communication.Pulsar
             TokenFactory = () => { return Task.FromResult(handershake.NewToken("Lorsatix")); };
             
             Device = device;
+            RootViewModel = rootViewModel;
+            ResumeSignal = new TaskCompletionSource<Exception>();
             Token = TokenFactory().Result;
             SessionToken = sessionToken;
             sessionToken.Token = Token;
@@ -339,7 +341,7 @@ namespace Ignition.Core.Communication.Pulsar
                     // For a reboot notice, the text is shown, the code waits for the device to
                     // power off, then asks the user to turn the key on and waits for startup. The
                     // state is re-read before the previous view is restored.
-                    if (metadata["PromptType"] == "RebootNotification")
+                    if (promptType == "RebootNotification")
                     {
                         var vm = new ViewModels.ConnectDeviceViewModel();
                         vm.UpdateText = message;
@@ -361,7 +363,7 @@ namespace Ignition.Core.Communication.Pulsar
                         SetSessionInfo(UpdateDetails);
                         SetViewHandler(currentVm);
                     }
-                    else if (metadata["PromptType"] == "Waiting")
+                    else if (promptType == "Waiting")
                     {
                         // A "Waiting" prompt shows nothing to the user. It only clears the
                         // device's DTCs.
