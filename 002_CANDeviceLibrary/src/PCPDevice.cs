@@ -360,6 +360,7 @@ namespace CANDeviceLibrary
             uint iterCnt = 0;
             int blocks;
             int counter;
+            uint chunkStart;
             Progress = 0;
 
 
@@ -373,6 +374,7 @@ namespace CANDeviceLibrary
             while (iterCnt < data.Length)
             {
                 Progress = (int)(((float)iterCnt / (float)data.Length) * 100);
+                chunkStart = iterCnt;
 
                 if (this.DownloadLargeByteBlocks)
                 {
@@ -382,9 +384,9 @@ namespace CANDeviceLibrary
                         int blockLength = (data.Length - (int)iterCnt);
                         if (blockLength > maxBytes)
                             blockLength = maxBytes;
-                        int blockRemainder = blockLength % 4;
-                        msg.Data = new byte[blockLength];
-                        msg.Length = (byte)(blockLength / 4); //length is multiply by 4 because of how carts are implemented.
+                        int blockRemainder = (4 - blockLength % 4) % 4;
+                        msg.Data = new byte[blockLength + blockRemainder];
+                        msg.Length = (byte)((blockLength + blockRemainder) / 4); //length is multiply by 4 because of how carts are implemented.
                         msg.UseProgram = useProgram;
                         for (counter = 0; counter < blockLength + blockRemainder; counter++)
                         {
@@ -435,18 +437,21 @@ namespace CANDeviceLibrary
                         else if (readMsg.Data[1] == 0x20) //FrameWriteError
                         {
                             tries = 0;
+                            iterCnt = chunkStart;
                             IncludeTextMessage(String.Format("Program response failure at {0}",iterCnt));
                             break;
                         }
                         else
                         {
                             tries = 0;
+                            iterCnt = chunkStart;
                             IncludeTextMessage(String.Format("Program response failure 2 at {0}",iterCnt));
                             break;
                         }
                     }
                     else
                     {
+                        iterCnt = chunkStart;
                         if (tries-- > 0)
                             await Task.Delay(100);
                         else
@@ -458,6 +463,7 @@ namespace CANDeviceLibrary
                 }
                 else
                 {
+                    iterCnt = chunkStart;
                     if (tries-- > 0)
                         await Task.Delay(100);
                     else
@@ -608,6 +614,11 @@ namespace CANDeviceLibrary
                                     }
                                 }
 
+                            }
+                            else
+                            {
+                                IncludeTextMessage(string.Format("Frame Write failure at {0}", bytesTransferedCount));
+                                break;
                             }
 
                         }

@@ -240,6 +240,8 @@ namespace USBAssembly
         public void Dispose()
         {
             this.CloseThreads();
+            foreach (string device in new ArrayList(_htDevices.Keys))
+                CloseUSBDevice(device, 0);
             GC.SuppressFinalize(this);
         }
 
@@ -447,6 +449,9 @@ namespace USBAssembly
                     if (overlapped) readflags |= (int)SLSUSBInterface.SLS_ENABLE_OVERLAPPED;
 
 
+                    if (_htDevices.ContainsKey(sDeviceSerial))
+                        CloseUSBDevice(sDeviceSerial, 0);
+
                     byte[] OpenByData = new byte[64];
                     ByteArray.FromString(sDeviceSerial, ref OpenByData, 0);
                     WriteHandle = USBDev.SLSNETAPI.SLS_W32_CreateFile(
@@ -469,6 +474,7 @@ namespace USBAssembly
                         0,
                         (int)SLSUSBInterface.SLS_GET_READ_HANDLE
                         );
+                    _htDevices[sDeviceSerial] = ReadHandle;
                 }
                 flag = true;
             }
@@ -630,51 +636,61 @@ namespace USBAssembly
                     EventHandle = USBDev.SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null)
                 };
 
-                if (!USBDev.SLSNETAPI.SLS_W32_ReadFile(ReadHandle, readBuffer,
-                    unchecked((int)bufferSize), ref read, ref o))
+                try
                 {
-                    Int32 nativeOvlError = Marshal.GetLastWin32Error();
-                    if (nativeOvlError == unchecked(USBDev.SLSNETAPI.ERROR_IO_PENDING))
+                    if (!USBDev.SLSNETAPI.SLS_W32_ReadFile(ReadHandle, readBuffer,
+                        unchecked((int)bufferSize), ref read, ref o))
                     {
-                        int r = USBDev.SLSNETAPI.WaitForSingleObject(o.EventHandle, (uint)timeoutMilliseconds);
-                        switch (r)
+                        Int32 nativeOvlError = Marshal.GetLastWin32Error();
+                        if (nativeOvlError == unchecked(USBDev.SLSNETAPI.ERROR_IO_PENDING))
                         {
-                            case USBDev.SLSNETAPI.WAIT_ABANDONED:
-                                throw new UsbException("ReadFile abandoned");
-                            case USBDev.SLSNETAPI.WAIT_OBJECT_0:
-                                Int32 bytes2read = 0;
-                                if (USBDev.SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref o, ref bytes2read, true))
-                                {
-                                    read += bytes2read;                                    
-                                }
-                                else
-                                {
-                                    int devError = Marshal.GetLastWin32Error();
-
-                                    string err = null;
-
-                                    if (Enum.IsDefined(typeof(USBDev.SLSNETAPI.Device_State), devError))
+                            int r = USBDev.SLSNETAPI.WaitForSingleObject(o.EventHandle, (uint)timeoutMilliseconds);
+                            switch (r)
+                            {
+                                case USBDev.SLSNETAPI.WAIT_ABANDONED:
+                                    throw new UsbException("ReadFile abandoned");
+                                case USBDev.SLSNETAPI.WAIT_OBJECT_0:
+                                    Int32 bytes2read = 0;
+                                    if (USBDev.SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref o, ref bytes2read, true))
                                     {
-                                        err = "SLS_W32_GetOverlappedResult Read Failed - DeviceStatus: " + ((USBDev.SLSNETAPI.Device_State)devError).ToString();
+                                        read += bytes2read;                                    
                                     }
                                     else
                                     {
-                                        err = "SLS_W32_GetOverlappedResult Read Failed - Error: 0x" + devError.ToString("X");
-                                    }
+                                        int devError = Marshal.GetLastWin32Error();
 
-                                    throw new UsbException(err);
-                                }
-                                break;
-                            case USBDev.SLSNETAPI.WAIT_TIMEOUT:
-                                throw new UsbTimeoutException("Read timeout");
-                            default:
-                                break;
+                                        string err = null;
+
+                                        if (Enum.IsDefined(typeof(USBDev.SLSNETAPI.Device_State), devError))
+                                        {
+                                            err = "SLS_W32_GetOverlappedResult Read Failed - DeviceStatus: " + ((USBDev.SLSNETAPI.Device_State)devError).ToString();
+                                        }
+                                        else
+                                        {
+                                            err = "SLS_W32_GetOverlappedResult Read Failed - Error: 0x" + devError.ToString("X");
+                                        }
+
+                                        throw new UsbException(err);
+                                    }
+                                    break;
+                                case USBDev.SLSNETAPI.WAIT_TIMEOUT:
+                                    Int32 cancelledRead = 0;
+                                    USBDev.SLSNETAPI.SLS_W32_CancelIo(ReadHandle);
+                                    USBDev.SLSNETAPI.SLS_W32_GetOverlappedResult(ReadHandle, ref o, ref cancelledRead, true);
+                                    throw new UsbTimeoutException("Read timeout");
+                                default:
+                                    break;
+                            }
+                        }
+                        else if (nativeOvlError != 0)
+                        {
+                            Trace.WriteLine("ReadFile error: " + nativeOvlError.ToString("X2"));
                         }
                     }
-                    else if (nativeOvlError != 0)
-                    {
-                        Trace.WriteLine("ReadFile error: " + nativeOvlError.ToString("X2"));
-                    }
+                }
+                finally
+                {
+                    CloseHandle(o.EventHandle);
                 }
 
                 buffer = readBuffer;
@@ -1511,63 +1527,73 @@ namespace USBAssembly
                         false,
                         null)
                 };
-                if (!USBDev.SLSNETAPI.SLS_W32_WriteFile(WriteHandle, buffer,
-                    unchecked((int)bufferSize), ref written, ref o))
+                try
                 {
-                    Int32 nativeError = Marshal.GetLastWin32Error();
-
-                    if (nativeError == unchecked(USBDev.SLSNETAPI.ERROR_IO_PENDING))
+                    if (!USBDev.SLSNETAPI.SLS_W32_WriteFile(WriteHandle, buffer,
+                        unchecked((int)bufferSize), ref written, ref o))
                     {
-                        int r = USBDev.SLSNETAPI.WaitForSingleObject(o.EventHandle, (uint)timeoutMilliseconds);
-                        switch (r)
+                        Int32 nativeError = Marshal.GetLastWin32Error();
+
+                        if (nativeError == unchecked(USBDev.SLSNETAPI.ERROR_IO_PENDING))
                         {
-                            case USBDev.SLSNETAPI.WAIT_ABANDONED:
-                                throw new Exception("WriteFile abandoned");
-                            case USBDev.SLSNETAPI.WAIT_OBJECT_0:
-                                Int32 bytes2Written = 0;
-                                if (USBDev.SLSNETAPI.SLS_W32_GetOverlappedResult(WriteHandle, ref o, ref bytes2Written, true))
-                                {
-                                    written += bytes2Written;
-                                    if (written != bufferSize)
+                            int r = USBDev.SLSNETAPI.WaitForSingleObject(o.EventHandle, (uint)timeoutMilliseconds);
+                            switch (r)
+                            {
+                                case USBDev.SLSNETAPI.WAIT_ABANDONED:
+                                    throw new Exception("WriteFile abandoned");
+                                case USBDev.SLSNETAPI.WAIT_OBJECT_0:
+                                    Int32 bytes2Written = 0;
+                                    if (USBDev.SLSNETAPI.SLS_W32_GetOverlappedResult(WriteHandle, ref o, ref bytes2Written, true))
                                     {
-                                        throw new Exception("WriteFileOverlapped failed to write completely");
-                                    }
-                                }
-                                else
-                                {
-                                    int devError = Marshal.GetLastWin32Error();
-
-                                    string err = null;
-
-                                    if (Enum.IsDefined(typeof(USBDev.SLSNETAPI.Device_State), devError))
-                                    {
-                                        err = "GOR Write Failed - DeviceStatus: " + ((USBDev.SLSNETAPI.Device_State)devError).ToString();
+                                        written += bytes2Written;
+                                        if (written != bufferSize)
+                                        {
+                                            throw new Exception("WriteFileOverlapped failed to write completely");
+                                        }
                                     }
                                     else
                                     {
-                                        err = "GOR Write Failed - Error: 0x" + devError.ToString("X");
-                                    }
+                                        int devError = Marshal.GetLastWin32Error();
 
-                                    throw new Exception(err);
-                                }
-                                break;
-                            case USBDev.SLSNETAPI.WAIT_TIMEOUT:
-                                throw new Exception("WriteFile timed out");
-                            default:
-                                throw new Exception("Unknown write result: " + r.ToString());
+                                        string err = null;
+
+                                        if (Enum.IsDefined(typeof(USBDev.SLSNETAPI.Device_State), devError))
+                                        {
+                                            err = "GOR Write Failed - DeviceStatus: " + ((USBDev.SLSNETAPI.Device_State)devError).ToString();
+                                        }
+                                        else
+                                        {
+                                            err = "GOR Write Failed - Error: 0x" + devError.ToString("X");
+                                        }
+
+                                        throw new Exception(err);
+                                    }
+                                    break;
+                                case USBDev.SLSNETAPI.WAIT_TIMEOUT:
+                                    Int32 cancelledWrite = 0;
+                                    USBDev.SLSNETAPI.SLS_W32_CancelIo(WriteHandle);
+                                    USBDev.SLSNETAPI.SLS_W32_GetOverlappedResult(WriteHandle, ref o, ref cancelledWrite, true);
+                                    throw new Exception("WriteFile timed out");
+                                default:
+                                    throw new Exception("Unknown write result: " + r.ToString());
+                            }
+                        }
+                        else if (nativeError != 0)
+                        {
+                            if (Enum.IsDefined(typeof(USBDev.SLSNETAPI.Device_State), nativeError))
+                            {
+                                Trace.WriteLine("WriteFile error: " + ((USBDev.SLSNETAPI.Device_State)nativeError));
+                            }
+                            else
+                            {
+                                Trace.WriteLine("WriteFile error: " + nativeError.ToString("X2"));
+                            }
                         }
                     }
-                    else if (nativeError != 0)
-                    {
-                        if (Enum.IsDefined(typeof(USBDev.SLSNETAPI.Device_State), nativeError))
-                        {
-                            Trace.WriteLine("WriteFile error: " + ((USBDev.SLSNETAPI.Device_State)nativeError));
-                        }
-                        else
-                        {
-                            Trace.WriteLine("WriteFile error: " + nativeError.ToString("X2"));
-                        }
-                    }
+                }
+                finally
+                {
+                    CloseHandle(o.EventHandle);
                 }
                 result = written;
             }
@@ -1619,7 +1645,13 @@ namespace USBAssembly
         /// <param name="timeoutMilliseconds">Time in milliseconds to wait before timeout</param>
         public void CloseUSBDevice(string sSerialNumberOrDescription, double timeoutMilliseconds)
         {
-            USBDev.SLSNETAPI.SLS_W32_CloseHandle(StringToHandle(sSerialNumberOrDescription));
+            int hDevice = StringToHandle(sSerialNumberOrDescription);
+            USBDev.SLSNETAPI.SLS_W32_CloseHandle(hDevice);
+            if (hDevice == ReadHandle) // opened by serial number: release its write handle too
+            {
+                USBDev.SLSNETAPI.SLS_W32_CloseHandle(WriteHandle);
+                ReadHandle = WriteHandle = 0;
+            }
             if (_htDevices.ContainsKey(sSerialNumberOrDescription))
             {
                 _htDevices.Remove(sSerialNumberOrDescription);
@@ -1741,6 +1773,12 @@ namespace USBAssembly
         /// </summary>
 
         private static Object locker = new object();
+
+        /// <summary>
+        /// Releases the event handle created for each overlapped read or write
+        /// </summary>
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
 
         #endregion
     }

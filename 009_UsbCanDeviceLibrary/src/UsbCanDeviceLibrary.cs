@@ -399,6 +399,10 @@ namespace UsbCanDeviceLibrary
             {
                 m_UsbCanDeviceList = new Dictionary<string, string>();
             }
+            else
+            {
+                m_UsbCanDeviceList.Clear();
+            }
             string[] deviceList = null;
             if (m_UsbCanDriver.ListDevices(ref deviceList) == 0)
             {

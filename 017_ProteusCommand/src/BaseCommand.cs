@@ -385,7 +385,7 @@ namespace ProteusCommand
 
             int hour = ( timeRaw & DEV_MASK_CREATIONTIME_HOUR ) >> DEV_SHIFT_CREATIONTIME_HOUR;
             int min = ( timeRaw & DEV_MASK_CREATIONTIME_MINUTE ) >> DEV_SHIFT_CREATIONTIME_MINUTE;
-            int sec = timeRaw & DEV_MASK_CREATIONTIME_SECOND;
+            int sec = ( timeRaw & DEV_MASK_CREATIONTIME_SECOND ) * 2;
 
             if( year >= 1980 && month >= 1 && month <= 12 && day >= 1 && day <= 31 &&
                 hour >= 0 && hour <= 23 && min >= 0 && min <= 59 && sec >= 0 && sec <= 59 )
@@ -412,7 +412,7 @@ namespace ProteusCommand
 
             timeRaw = (UInt16)( ( (UInt16)( dateTime.Hour << DEV_SHIFT_CREATIONTIME_HOUR ) & DEV_MASK_CREATIONTIME_HOUR ) |
                                 ( (UInt16)( dateTime.Minute << DEV_SHIFT_CREATIONTIME_MINUTE ) & DEV_MASK_CREATIONTIME_MINUTE ) |
-                                ( (UInt16)( dateTime.Second << DEV_SHIFT_CREATIONTIME_SECOND ) & DEV_MASK_CREATIONTIME_SECOND ) );
+                                ( (UInt16)( ( dateTime.Second / 2 ) << DEV_SHIFT_CREATIONTIME_SECOND ) & DEV_MASK_CREATIONTIME_SECOND ) );
         }
 
         #endregion

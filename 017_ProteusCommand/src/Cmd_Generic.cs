@@ -15,7 +15,7 @@ namespace ProteusCommand
         }
 
         public Cmd_Generic(List<byte> commandPacket, bool encrypted)
-            : base(encrypted, commandPacket[0])
+            : base(encrypted, commandPacket == null ? (byte)0 : commandPacket[0])
         {
             if(commandPacket == null)
             {

@@ -75,6 +75,11 @@ namespace ProteusCommand
             else
             {
                 _length = length;
+                if( length < flashData.Length )
+                {
+                    Array.Resize( ref flashData, (int)length );
+                    this.PacketData = (byte[])flashData.Clone();
+                }
             }
 
             // Add a header to the updated flash if needed.

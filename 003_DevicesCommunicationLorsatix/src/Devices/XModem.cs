@@ -70,7 +70,7 @@ namespace Devices.Communication.Lorsatix.Devices
 		{
 			if (this.SerialPort != null)
 			{
-				try { this.SerialPort.BaseStream.Flush(); }
+				try { this.SerialPort.DiscardInBuffer(); }
 				catch (System.InvalidOperationException) { }
 			}
 		}

@@ -150,11 +150,10 @@ namespace Devices.Communication.Lorsatix.Toolkit
 			ProtocolCommand cmdx = null;
 
 			bool isDone = false;
+			uint lastStreamId = 0;
+			uint lastSequenceId = 0;
 			while (!isDone)
 			{
-				uint lastStreamId = 0;
-				uint lastSequenceId = 0;
-
 				TimeSpan? timeout = null;
 				if (cmdx == null)
 					timeout = context.IsLongWait ? TimeSpan.FromMinutes(5) : TimeSpan.FromSeconds(30);

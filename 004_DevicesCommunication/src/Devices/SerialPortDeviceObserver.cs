@@ -90,6 +90,14 @@ namespace Devices.Communication.Devices
                 DataReceivedObserver.Dispose();
                 DataReceivedObserver = null;
             }
+            lock (locker)
+            {
+                if (NoDataCounter != null)
+                {
+                    NoDataCounter.Dispose();
+                    NoDataCounter = null;
+                }
+            }
         }
         
         protected void RaiseDataAvailable()
@@ -114,7 +122,8 @@ namespace Devices.Communication.Devices
                     locked();
                 }
 
-                NoDataCounter = Scheduler.Schedule(CurrentThreadScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), RaiseNoActivity);
+                if (DataReceivedObserver != null)
+                    NoDataCounter = Scheduler.Schedule(CurrentThreadScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), RaiseNoActivity);
             }
         }
     }

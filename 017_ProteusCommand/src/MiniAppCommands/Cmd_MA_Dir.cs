@@ -304,7 +304,7 @@ namespace ProteusCommand.MiniAppCommands
                 {
                     _data.Add(b);
 
-                    if (b == 0x00 && _data.Count >= _loc_Data_FilenameStart)
+                    if (b == 0x00 && _data.Count > _loc_Data_FilenameStart)
                     {
                         stringTerminator = _data.Count - 1;
 
@@ -312,11 +312,13 @@ namespace ProteusCommand.MiniAppCommands
                         {
                             stringTerminator--;
                         }
+                        break;
                     }
                     else if (_data.Count > _loc_Data_FilenameEnd)
                     {
                         //file name is too long!, abort this entry - yuck!
                         stringTerminator = _data.Count - 1;
+                        break;
                     }
                 }
 

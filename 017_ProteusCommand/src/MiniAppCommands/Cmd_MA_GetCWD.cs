@@ -132,6 +132,7 @@ namespace ProteusCommand.MiniAppCommands
                         {
                             stringTerminator--;
                         }
+                        break;
                     }
                 }
 

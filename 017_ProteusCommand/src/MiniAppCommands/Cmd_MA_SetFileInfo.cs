@@ -264,8 +264,8 @@ namespace ProteusCommand.MiniAppCommands
                 _errorCode = response[_loc_ErrorCode];
                 _extendedErrorCode = ByteArray.ToUInt32(response, _loc_ExtendedErrorCodeStart);
 
-                _dateTimeSet = (response[_loc_ErrorCode] & _mask_SetDateTime) > 0;
-                _securitySet = (response[_loc_ErrorCode] & _mask_SetSecurity) > 0;
+                _dateTimeSet = _setDateTime && _errorCode == 0;
+                _securitySet = _setSecurity && _errorCode == 0;
 
                 return true;
             }

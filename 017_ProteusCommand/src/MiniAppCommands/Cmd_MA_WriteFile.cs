@@ -143,7 +143,7 @@ namespace ProteusCommand.MiniAppCommands
             _sizeTooBig = (response[_loc_Resp_SizeTooBig] & _mask_Resp_SizeTooBig) != 0;
             _createEmptyFail = (response[_loc_Resp_CreateEmptyFail] & _mask_Resp_CreateEmptyFail) != 0;
             _respFileName = ByteArray.ToString(response, _loc_Resp_FileNameStart, _loc_Resp_FileNameEnd);
-            _respMaxFileSize = ByteArray.ToUInt64(response, _loc_Resp_FileSizeStart);
+            _respMaxFileSize = ByteArray.ToUInt32(response, _loc_Resp_FileSizeStart);
             
             return true;
         }

@@ -105,7 +105,8 @@ namespace Devices.Communication.Lorsatix.Protocol.Message
             PartiallyReceivedMessage partialFrame = null;
             if (bytesRead < MinimumBytesNeededToInfer || bookend == -1)
             {
-                partialFrame = (incomplete == null ? new PartiallyReceivedMessage(new LorsatixXmlRpcMessage(readIn, bytesRead) { IsPausedOnEscapeSequence = esc }) : incomplete);
+                partialFrame = (incomplete == null ? new PartiallyReceivedMessage(new LorsatixXmlRpcMessage(readIn.Take(bytesRead).ToArray(), bytesRead) { IsPausedOnEscapeSequence = esc }) : incomplete);
+                if (incomplete?.ReceivedMessage is LorsatixXmlRpcMessage) ((LorsatixXmlRpcMessage)incomplete.ReceivedMessage).IsPausedOnEscapeSequence = esc;
                 partialFrame.IsPartial = true;
             }
             return partialFrame;

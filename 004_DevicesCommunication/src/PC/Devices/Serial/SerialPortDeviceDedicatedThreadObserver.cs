@@ -79,7 +79,7 @@ namespace Devices.Communication.PC.Devices.Serial
                         {
                             RaiseNoActivity();
                         }
-                    } catch (InvalidOperationException)
+                    } catch (Exception e) when (e is InvalidOperationException || e is System.IO.IOException || e is TimeoutException)
                     {
                         IsClosing = true;
                     }
