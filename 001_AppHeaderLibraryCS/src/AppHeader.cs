@@ -113,17 +113,16 @@ namespace AppHeaderLibraryCS
             crcParams.finalXOR = (UInt32)0x00000000;
             crcParams.reflectInput = false;
             crcParams.reflectOutput = false;
-            byte[] buf = new byte[size];
+            // Whole 32-bit words; a last partial word is padded with zeros
+            byte[] buf = new byte[(size + 3) / 4 * 4];
 
-            for (UInt32 i = 0; i < size; i += 4)
+            for (UInt32 i = 0; i < size; i++)
             {
-                buf[i] = ptr[startIndex + i + 3];
-                buf[i+1] = ptr[startIndex + i + 2];
-                buf[i+2] = ptr[startIndex + i + 1];
-                buf[i+3] = ptr[startIndex + i];
+                // Each byte goes to its place in its word, read big-endian
+                buf[i ^ 3] = ptr[startIndex + i];
             }
 
-            UInt32 result = CRC.Calculate(buf, size, crcParams);
+            UInt32 result = CRC.Calculate(buf, (UInt32)buf.Length, crcParams);
             return result;
         }
     }

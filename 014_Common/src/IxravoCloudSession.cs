@@ -4,8 +4,8 @@
  * overload builds a request-writing delegate and passes it to the delegate form of StringResult,
  * which does the actual work. StringResult starts the request asynchronously. A polling loop run
  * through IAsyncStub watches a finished flag that the response callback sets, and delivers either
- * the text or a timeout. An Auth cookie received from the server is kept in CookieJar, so later
- * requests carry it.
+ * the text (with the request's error, if it failed) or a timeout. An Auth cookie received from the
+ * server is kept in CookieJar, so later requests carry it.
  */
 using Common.Interfaces;
 using Newtonsoft.Json;
@@ -163,6 +163,7 @@ namespace Common
             // completely.
             var requestHasFinished = false;
             var responseText = string.Empty;
+            Exception requestError = null;
 
             try
             {
@@ -171,7 +172,9 @@ namespace Common
                     // The request itself travels as the async state, supplied as the second
                     // argument to BeginGetRequestStream.
                     var newRequest = (HttpWebRequest)asyncRequest.AsyncState;
-                    var stream = newRequest.EndGetRequestStream(asyncRequest);
+                    Stream stream;
+                    try { stream = newRequest.EndGetRequestStream(asyncRequest); }
+                    catch (Exception e) { requestError = e; requestHasFinished = true; return; }
 
                     // Call the return requester
                     populateRequest(newRequest, stream);
@@ -184,7 +187,9 @@ namespace Common
                     newRequest.BeginGetResponse(asyncRequestInside =>
                     {
                         var insideRequest = (HttpWebRequest)asyncRequestInside.AsyncState;
-                        var response = (HttpWebResponse)insideRequest.EndGetResponse(asyncRequestInside);
+                        HttpWebResponse response;
+                        try { response = (HttpWebResponse)insideRequest.EndGetResponse(asyncRequestInside); }
+                        catch (Exception e) { requestError = e; requestHasFinished = true; return; }
                         using (var stream1 = response.GetResponseStream())
                         {
                             using (var stream2 = new StreamReader(stream1))
@@ -230,7 +235,7 @@ namespace Common
                         retval = false;
                         if (responseCallback != null)
                         {
-                            responseCallback(responseText, null);
+                            responseCallback(responseText, requestError);
                             // Cleared so that the timeout check below, or a later tick, cannot
                             // deliver a second result.
                             responseCallback = null;

@@ -21,7 +21,10 @@ namespace Common
             var threadAndMethodId = Thread.CurrentThread.ManagedThreadId.ToString() + st.GetFrame(1).GetMethod().Name;
 
             log.Debug(String.Format("{0} got the lock.", threadAndMethodId));
-            lockGetters.Add(threadAndMethodId);
+            lock (lockGetters)
+            {
+                lockGetters.Add(threadAndMethodId);
+            }
 
             var timer = Stopwatch.StartNew();
 
@@ -33,13 +36,16 @@ namespace Common
             var st = new StackTrace();
             var threadAndMethodId = Thread.CurrentThread.ManagedThreadId.ToString() + st.GetFrame(1).GetMethod().Name;
 
-            if (lockGetters.Contains(threadAndMethodId))
+            lock (lockGetters)
             {
-                log.Debug(String.Format("{0} returned the lock.", threadAndMethodId));
-                lockGetters.Remove(threadAndMethodId);
-            } else
-            {
-                log.Debug(String.Format("OFFENDER: {0} returned a lock that didn't belong to it.", threadAndMethodId));
+                if (lockGetters.Contains(threadAndMethodId))
+                {
+                    log.Debug(String.Format("{0} returned the lock.", threadAndMethodId));
+                    lockGetters.Remove(threadAndMethodId);
+                } else
+                {
+                    log.Debug(String.Format("OFFENDER: {0} returned a lock that didn't belong to it.", threadAndMethodId));
+                }
             }
             var timer = Stopwatch.StartNew();
 

@@ -31,6 +31,12 @@ namespace Common
             // Get the count, also, zero out what we dont need
             for ( int line = 0; line < fileLines.Length; line++ )
             {
+                // Blank lines hold no record, and the copy below skips them
+                if ( String.IsNullOrWhiteSpace( fileLines[ line ] ) )
+                {
+                    continue;
+                }
+
                 if ( fileLines[ line ].StartsWith( "S0" ) )
                 {
                     fileLines[ line ] = String.Empty;

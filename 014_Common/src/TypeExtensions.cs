@@ -53,7 +53,7 @@ namespace Common
 				{
 					Type t1 = myG[i];
 					Type t2 = otG[i];
-					if (!t1.Equals(t2) && !t1.IsSubclassOf(t2))
+					if (!t2.IsGenericParameter && !t1.Equals(t2) && !t1.IsSubclassOf(t2))
 					{
 						res = false;
 						break;

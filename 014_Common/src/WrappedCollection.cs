@@ -107,8 +107,10 @@ namespace Common
 
             if (newIndex >= 0)
             {
+                // An item already before the position moves it one back once it is removed
+                var oldIndex = Unwrapped.ToList().IndexOf(item is TWrap ? UnwrapFunc((TWrap)(object)item) : item);
                 Remove(item);
-                Insert(newIndex, item);
+                Insert(oldIndex >= 0 && oldIndex < newIndex ? newIndex - 1 : newIndex, item);
             }
 
         }

@@ -20,6 +20,16 @@ namespace Ignition.Tests
             // 00 00 00 04 (the length) before the header, "1234" after it.
             Assert.Equal(0x130476DCu, header.CRC__pre_header);
             Assert.Equal(0x619119D1u, header.CRC__post_header);
+
+            // A last partial word counts as padded with zeros.
+            var odd = new byte[530];
+            Encoding.ASCII.GetBytes("432100").CopyTo(odd, 524);
+            var padded = new byte[532];
+            odd.CopyTo(padded, 0);
+            AppHeader.FillInAppHeader(odd);
+            AppHeader.FillInAppHeader(padded);
+            Assert.Equal(6, AppHeader.GetAppPostHeaderLength(odd));
+            Assert.Equal(new AppHeader.app_hdr_t(padded).CRC__post_header, new AppHeader.app_hdr_t(odd).CRC__post_header);
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace Ignition.Tests
             Assert.Equal(new DateTime(2004, 1, 1, 10, 30, 0), utc.DateTimeUTC);
             Assert.Equal(0, utc.Timezone);
             Assert.Equal(DateTime.Parse("2004-01-01 10:30:00").ToUniversalTime(), noZone.DateTimeUTC);
-            Assert.Equal(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours, noZone.Timezone);
+            Assert.Equal(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Parse("2004-01-01 10:30:00")).Hours, noZone.Timezone);
             Assert.Throws<FormatException>(() => DateTimeWithZone.Parse("no date+05:30"));
         }
 
@@ -49,6 +49,7 @@ namespace Ignition.Tests
             Assert.Equal(5, later.Timezone);
             Assert.True(date < later);
             Assert.True(date == new DateTimeWithZone(new DateTime(2004, 1, 1, 18, 0, 0, DateTimeKind.Utc), 0));
+            Assert.Contains(new DateTimeWithZone(new DateTime(2004, 1, 1, 18, 0, 0, DateTimeKind.Utc), 0), new HashSet<DateTimeWithZone> { date });
         }
 
         [Fact]

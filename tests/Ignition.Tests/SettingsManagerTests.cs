@@ -14,6 +14,13 @@ namespace Ignition.Tests
         {
             public string Port { get; set; }
             public int Timeout { get; set; }
+            public bool Secure { get; set; }
+            public FileAccess Access { get; set; }
+        }
+
+        public class Profile
+        {
+            public Link Link { get; set; }
         }
 
         private static string WriteSettings()
@@ -32,7 +39,8 @@ namespace Ignition.Tests
             var manager = new SettingsManager(file);
 
             manager.ApplySetting("Device.Can.Baud", "250");
-            manager.GetSettings().ApplyObject("Device", new Link { Port = "COM2", Timeout = 30 });
+            manager.GetSettings().ApplyObject("Device", new Link { Port = "COM2", Timeout = 30, Secure = true, Access = FileAccess.Write });
+            manager.GetSettings().ApplyObject("Device", new Profile { Link = new Link { Port = null, Timeout = 5 } });
             manager.Save();
 
             var read = new SettingsManager(file);
@@ -41,6 +49,23 @@ namespace Ignition.Tests
             Assert.Equal("Device", read.GetGroup("Device.Can").GetParent().Name);
             Assert.Equal("COM2", link.Port);
             Assert.Equal(30, link.Timeout);
+            Assert.True(link.Secure);
+            Assert.Equal(FileAccess.Write, link.Access);
+            Assert.Equal("5", read.GetSetting("Device.Link.Timeout").Value);
+            Assert.Null(read.GetSetting("Device.Link.Port").Value);
+        }
+
+        [Fact]
+        public void SettingsOfAMissingGroupReadAsNoneAndAreMadeInANewFile()
+        {
+            var file = Path.Combine(Path.GetDirectoryName(WriteSettings()), "new.xml");
+            var manager = new SettingsManager(file);
+
+            Assert.Null(manager.GetSetting("Device.Can.Baud"));
+            manager.ApplySetting("Device.Can.Baud", "250");
+            manager.Save();
+
+            Assert.Equal("250", new SettingsManager(file).GetSetting("Device.Can.Baud").Value);
         }
     }
 }

@@ -114,7 +114,7 @@ namespace Resources.SettingsManager
 			string groupPathName = settingPath.Substring(0, settingPathIndex);
 			var settingName = settingPath.Substring(settingPathIndex + 1);
 
-			return GetGroup(groupPathName, delimiter).GetSetting(settingName);
+			return GetGroup(groupPathName, delimiter)?.GetSetting(settingName);
 		}
 
 		public void ApplySetting(string settingPath, string value, char? delimiter = null)
@@ -137,7 +137,17 @@ namespace Resources.SettingsManager
 			string groupPathName = settingPath.Substring(0, settingPathIndex);
 			var settingName = settingPath.Substring(settingPathIndex + 1);
 
-			GetGroup(groupPathName, delimiter).ApplySetting(settingName, value);
+			var group = GetGroup(groupPathName, delimiter);
+
+			if (group == null)
+			{
+				// The missing group is made one level at a time
+				var firstGroupName = settingPath.Substring(0, settingPath.IndexOf(delimiter.Value));
+				(GetGroup(firstGroupName) ?? AddGroup(firstGroupName)).ApplySetting(settingPath.Substring(firstGroupName.Length + 1), value, delimiter);
+				return;
+			}
+
+			group.ApplySetting(settingName, value);
 		}
 
 		public void ApplyObject<T>(string settingPath, T value)
@@ -151,10 +161,12 @@ namespace Resources.SettingsManager
 					&& prop.PropertyType.BaseType != typeof(ValueType)
 					&& prop.PropertyType.BaseType != typeof(Enum))
 				{
-					if (GetGroup(prop.Name) == null)
+					var propPath = string.IsNullOrEmpty(settingPath) ? prop.Name : settingPath + "." + prop.Name;
+
+					if (GetGroup(propPath, '.') == null)
 					{
 						if (!string.IsNullOrEmpty(settingPath))
-							GetGroup(settingPath).AddGroup(prop.Name);
+							GetGroup(settingPath, '.').AddGroup(prop.Name);
 						else
 							AddGroup(prop.Name);
 					}
@@ -164,15 +176,15 @@ namespace Resources.SettingsManager
 					var objValue = prop.GetValue(value, null);
 					if (objValue != null)
 					{
-						method.Invoke(this, new object[] { prop.Name, objValue });
+						method.Invoke(this, new object[] { propPath, objValue });
 					}
 				}
 				else
 				{
 					if (!string.IsNullOrEmpty(settingPath))
-						GetGroup(settingPath).ApplySetting(prop.Name, prop.GetValue(value, null).ToString());
+						GetGroup(settingPath, '.').ApplySetting(prop.Name, prop.GetValue(value, null)?.ToString());
 					else
-						ApplySetting(prop.Name, prop.GetValue(value, null).ToString());
+						ApplySetting(prop.Name, prop.GetValue(value, null)?.ToString());
 				}
 			}
 		}

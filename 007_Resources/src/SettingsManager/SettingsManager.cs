@@ -145,7 +145,7 @@ namespace Resources.SettingsManager
 
 		public void Save()
 		{
-			using (FileStream file = File.Open(this.LastLoadLocation, FileMode.Truncate))
+			using (FileStream file = File.Open(this.LastLoadLocation, FileMode.Create))
 			{
 				Save(file);
 			}
@@ -194,9 +194,21 @@ namespace Resources.SettingsManager
                         break;
 					default:
 						{
+							if (propertyToSet.PropertyType.IsEnum)
+							{
+								propertyToSet.SetValue(value, Enum.Parse(propertyToSet.PropertyType, setting.Value), null);
+								break;
+							}
+
+							if (propertyToSet.PropertyType.IsPrimitive)
+							{
+								propertyToSet.SetValue(value, Convert.ChangeType(setting.Value, propertyToSet.PropertyType), null);
+								break;
+							}
+
 							var method = GetType().GetMethod("GetSettingObjectGeneric").MakeGenericMethod(propertyToSet.PropertyType);
 
-							method.Invoke(this, new object[] { group, groupPath + "." + setting.Name, propertyToSet.GetValue(value, null) });
+							propertyToSet.SetValue(value, method.Invoke(this, new object[] { group, groupPath + "." + setting.Name, propertyToSet.GetValue(value, null) }), null);
 						}
 						break;
 				}

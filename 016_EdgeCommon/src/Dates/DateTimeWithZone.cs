@@ -54,7 +54,7 @@ namespace Edge.Common.Dates
 		{
 			get
 			{
-				return new DateTimeWithZone(DateTime.Now,GetLocalTimeZone());
+				return new DateTimeWithZone(DateTime.UtcNow,GetLocalTimeZone());
 			}
 		}
 
@@ -87,7 +87,7 @@ namespace Edge.Common.Dates
 		{
 			//convert to time to UTC time
 			_dateTimeUTC = new DateTime(ticks).ToUniversalTime();
-			_zoneUTC = GetLocalTimeZone();
+			_zoneUTC = GetLocalTimeZone(new DateTime(ticks));
 		}
 
 		/// <summary>
@@ -133,7 +133,7 @@ namespace Edge.Common.Dates
 				 * Following code snippet was really simple to find the 
 				 * timezone of a particular location
 				 */
-                _zoneUTC = GetLocalTimeZone();
+                _zoneUTC = GetLocalTimeZone(dateTime);
 			}
 		}
 
@@ -152,7 +152,7 @@ namespace Edge.Common.Dates
         /// 
         /// when false it will use the utc value.</param>
 		public DateTimeWithZone(string date, bool useLocalZone): this(DateTime.Parse(date).ToUniversalTime(),
-			useLocalZone?GetLocalTimeZone():0)
+			useLocalZone?GetLocalTimeZone(DateTime.Parse(date)):0)
 		{
 		}
 
@@ -463,7 +463,7 @@ namespace Edge.Common.Dates
         /// <returns></returns>
         public override int GetHashCode()
         {
-            return this.ToString().GetHashCode();
+            return DateTimeUTC.GetHashCode();
         }
 
         public static bool operator <(DateTimeWithZone a, DateTimeWithZone b)
@@ -527,9 +527,9 @@ namespace Edge.Common.Dates
 
         #endregion //Transformations and cloning
 
-        private static int GetLocalTimeZone()
+        private static int GetLocalTimeZone(DateTime? at = null)
         {
-            return TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours;
+            return TimeZone.CurrentTimeZone.GetUtcOffset(at ?? DateTime.Now).Hours;
         }
     }
 }

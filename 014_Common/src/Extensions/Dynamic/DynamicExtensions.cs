@@ -37,7 +37,7 @@ namespace Common.Extensions.Dynamic
         {
             dynamic me = new ExpandoObject();
             String name = node.Name.LocalName;
-            name = name.EndsWith("s") ? name.TrimEnd('s') : name;
+            name = name.EndsWith("s") ? name.Substring(0, name.Length - 1) : name;
             if (node.Elements(name).Count() > 0)
             {
                 List<Object> list = new List<Object>();
@@ -76,7 +76,7 @@ namespace Common.Extensions.Dynamic
                     }
                 }
 
-                AddProperty(parent, name, me);
+                AddProperty(parent, node.Name.ToString(), me);
             }
         }
 
