@@ -169,8 +169,6 @@ namespace Ignition.Core.Communication.Generic
                 Drive = Platformer.FindDeviceDrives(new Regex(@".*")).Where(d => d.Name == shortDriveName).FirstOrDefault();
 
                 // Now prompt the for the device type
-                String driveLabel = Drive.Name;
-
                 string[] deviceList = SkuNameMap.Keys.ToArray();
 
                 string deviceSelected = await prompter.ShowRenameDrive(Drive.Name, deviceList);

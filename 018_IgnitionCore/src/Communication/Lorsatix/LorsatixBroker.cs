@@ -71,7 +71,7 @@ namespace Ignition.Core.Communication.Lorsatix
 
         public VolumeDetails Drive { get; set; }
 
-        private string InfoXmlPath { get; set; }
+        private string InfoXmlPath => Path.Combine(Drive.Name, "info.xml");
 
         public string Token { get; private set; }
 
@@ -103,7 +103,6 @@ namespace Ignition.Core.Communication.Lorsatix
             SettingsReader = settingsReader;
             UpdateI = update;
             Logger = logger;
-            InfoXmlPath = Path.Combine(Drive.Name, "info.xml");
             FilesNotFound = new List<string>();
             Platform = Platforms.None;
             Updates = new TaskUpdateServiceConsumer(UpdateI, logger);
@@ -1012,7 +1011,6 @@ namespace Ignition.Core.Communication.Lorsatix
                 throw failure;
             }
             ClearDeviceStateCache();
-            InfoXmlPath = Path.Combine(Drive.Name, "info.xml");
             var newDrive = Platformer.FindDeviceDrives(new Regex($@"({Drive.VolumeLabel}) ?(\d+)?$"), DriveType.Removable).FirstOrDefault();
             if (newDrive != null)
             {
