@@ -7,6 +7,7 @@ using System.Xml.XPath;
 using Common;
 using Common.Interfaces;
 using Devices.Communication.Lorsatix.Interfaces;
+using Devices.Communication.Lorsatix.Protocol;
 using Devices.Communication.Lorsatix.Protocol.Command;
 using Devices.Communication.Lorsatix.Protocol.Message;
 using Devices.Communication.Protocol;
@@ -63,17 +64,17 @@ namespace Devices.Communication.Lorsatix.Toolkit
 
 		public static async Task<bool> ExitRpcMode(this ILorsatixProtocol protocol)
 		{
-			Logger.Diag("Lorsatix.Protocol", $"ExitRpcMode(enter): ModeHint WAS {protocol.ModeHint:X8}");
-			if (protocol.ModeHint == 0x8000)
+			Logger.Diag(LoggingCategories.PROTOCOL, $"ExitRpcMode(enter): ModeHint WAS {protocol.ModeHint:X8}");
+			if (protocol.ModeHint == Enums.LORSATIX)
 				return true;
 
 			var success = (await protocol.GenerallySpeaking("exit_rpc_loop")).Success;
 			if (success)
-				protocol.ModeHint = 0x8000;
+				protocol.ModeHint = Enums.LORSATIX;
 			else
 				Logger.Warn("exit_rpc_loop returned FALSE");
 
-			Logger.Diag("Lorsatix.Protocol", $"ExitRpcMode(exit): ModeHint IS {protocol.ModeHint:X8}");
+			Logger.Diag(LoggingCategories.PROTOCOL, $"ExitRpcMode(exit): ModeHint IS {protocol.ModeHint:X8}");
 			return success;
 		}
 

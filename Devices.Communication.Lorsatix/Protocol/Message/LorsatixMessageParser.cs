@@ -17,7 +17,7 @@ namespace Devices.Communication.Lorsatix.Protocol.Message
         /// </summary>
         public int MinimumBytesNeededToInfer { get { return 0; } }
 
-        public long Mode { get { return 0x8000; } }
+        public long Mode { get { return Enums.LORSATIX; } }
 
         public ProtocolMessage DropPackets(Stream device)
         {

@@ -25,7 +25,7 @@ namespace Devices.Communication.Lorsatix.Protocol.Message
         /// </summary>
         public int MinimumBytesNeededToInfer { get { return 16; } }
 
-        public long Mode { get { return 0x8001; } }
+        public long Mode { get { return Enums.LORSATIX_XmlRpc; } }
 
         public ProtocolMessage DropPackets(Stream device)
         {
