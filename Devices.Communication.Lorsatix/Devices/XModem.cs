@@ -28,8 +28,8 @@ namespace Devices.Communication.Lorsatix.Devices
 		public const byte FREEDOM_GET_INFO = (byte)']'; // 0x5d
 
 		public const byte START_COMMUNICATION_OLD = 0x1A;
-		public const byte XMODEM_ACK = (byte)ACK;
-		public const byte XMODEM_NACK = (byte)NAK;
+		public const byte XMODEM_ACK = ACK;
+		public const byte XMODEM_NACK = NAK;
 		public const int DLY_1S = 1000;
 		public const int MAXRETRANS = 25;
 

@@ -35,7 +35,7 @@ namespace Devices.Communication.Lorsatix.Protocol.Command
                     else
                     {
                         PreviousCommandStart = this.Command.BaseStream.Position;
-                        _ReadyData = PacketizeInit?.Invoke(this.Command.BaseStream, (uint)(StreamId ?? 0xFFFFFFFF), SequenceId);
+                        _ReadyData = PacketizeInit?.Invoke(this.Command.BaseStream, StreamId ?? 0xFFFFFFFF, SequenceId);
                     }
                 }
                 return _ReadyData;
