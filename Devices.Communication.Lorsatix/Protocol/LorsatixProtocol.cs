@@ -5,12 +5,12 @@
  */
 using System.ComponentModel.Composition;
 
-using DevicesCommunicationLorsatixInterfaces = Devices.Communication.Lorsatix.Interfaces;
-using DevicesCommunicationLorsatixDevices = Devices.Communication.Lorsatix.Devices;
+using Devices.Communication.Lorsatix.Interfaces;
+using Devices.Communication.Lorsatix.Devices;
 
-using DevicesCommunicationProtocol = Devices.Communication.Protocol;
+using Devices.Communication.Protocol;
 
-using DevicesCommonInterfacesProtocol = Devices.Common.Interfaces.Protocol;
+using Devices.Common.Interfaces.Protocol;
 
 
 namespace Devices.Communication.Lorsatix.Protocol
@@ -18,17 +18,17 @@ namespace Devices.Communication.Lorsatix.Protocol
     /// <summary>
     /// The device protocol
     /// </summary>
-    internal class LorsatixProtocol : DevicesCommunicationProtocol.ProtocolInstance, DevicesCommunicationLorsatixInterfaces.ILorsatixProtocol
+    internal class LorsatixProtocol : ProtocolInstance, ILorsatixProtocol
     {
         /// <summary>
         /// Implemented explicitly, so this typed property is reachable only through an
         /// ILorsatixProtocol reference; other callers still see the base DeviceDetails.
         /// </summary>
-        DevicesCommunicationLorsatixDevices.LorsatixDeviceDetails DevicesCommunicationLorsatixInterfaces.ILorsatixProtocol.DeviceDetails
+        LorsatixDeviceDetails ILorsatixProtocol.DeviceDetails
         {
             // A direct cast, so a null base value comes back as null, while a details object of
             // any other type throws InvalidCastException.
-            get { return (DevicesCommunicationLorsatixDevices.LorsatixDeviceDetails)this.DeviceDetails; }
+            get { return (LorsatixDeviceDetails)this.DeviceDetails; }
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace Devices.Communication.Lorsatix.Protocol
         /// <param name="writer">The writer</param>
         /// <param name="coordinator">The command coordinator</param>
         /// <param name="sequencer">The protocol sequencer</param>
-        public LorsatixProtocol(DevicesCommonInterfacesProtocol.IMessageCollector collector, DevicesCommonInterfacesProtocol.ICommandStreamWriter writer, DevicesCommonInterfacesProtocol.ICommandCoordinator coordinator, DevicesCommonInterfacesProtocol.IProtocolSequencer sequencer) : base(collector, writer, coordinator, sequencer)
+        public LorsatixProtocol(IMessageCollector collector, ICommandStreamWriter writer, ICommandCoordinator coordinator, IProtocolSequencer sequencer) : base(collector, writer, coordinator, sequencer)
         {
         }
     }
