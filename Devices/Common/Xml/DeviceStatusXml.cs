@@ -33,7 +33,7 @@ namespace Devices.Common.Xml
 
                             foreach (VehicleSlot vehicle in deviceStatus.Vehicles)
                             {
-                                ret.Add(new DeviceStatusXml(deviceStatus.OEM, vehicle) as IDeviceStatusXml);
+                                ret.Add(new DeviceStatusXml(deviceStatus.OEM, vehicle));
                             }
                         }
                     }
@@ -167,7 +167,7 @@ namespace Devices.Common.Xml
                                 {
                                     foreach (ecupn e in _vehicle.Engine.ecupns)
                                     {
-                                        _deviceStatusECUPNXmlList.Add(new DeviceStatusECUPNXml(e.Type, e.Text) as IDeviceStatusECUPNXml);
+                                        _deviceStatusECUPNXmlList.Add(new DeviceStatusECUPNXml(e.Type, e.Text));
                                     }
                                 }
                             }

@@ -138,7 +138,7 @@ namespace Devices.Common.Xml
                             {
                                 foreach (FileSlot fileSlot in _vehicleOptions.FileSlots)
                                 {
-                                    _fileSlotXmlList.Add(fileSlot.Number, new FileSlotXml(fileSlot) as IFileSlotXml);
+                                    _fileSlotXmlList.Add(fileSlot.Number, new FileSlotXml(fileSlot));
                                 }
                             }
                         }
