@@ -50,10 +50,9 @@ namespace Devices.Communication.Protocol
             return (await TaskProtocolExtensions.RunCommandList(protocol, Oner<M>, new OnerContext<M>() { Command = command, Timeout = timeout }, null)).Response;
         }
 
-        public static Task<TContext> RunCommandList<TContext>(this IProtocol protocol, CommandListDelegate<TContext> cld, TContext context_, Func<ProtocolMessage, bool> fnIsMatch) where TContext : ToolkitResult
+        public static Task<TContext> RunCommandList<TContext>(this IProtocol protocol, CommandListDelegate<TContext> cld, TContext context, Func<ProtocolMessage, bool> fnIsMatch) where TContext : ToolkitResult
         {
             var tcs = new TaskCompletionSource<TContext>();
-            var context = context_;
             Action<TContext> oner = (ctx) => 
             {
                 if(ctx.Ex != null)
