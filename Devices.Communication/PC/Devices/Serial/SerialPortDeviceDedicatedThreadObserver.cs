@@ -1,5 +1,6 @@
 using Common.Interfaces;
 using Common;
+using Devices.Common;
 using Devices.Common.Interfaces.Devices;
 using System;
 using System.Linq;
@@ -64,7 +65,7 @@ namespace Devices.Communication.PC.Devices.Serial
                             }
                             int available = Port.Read(LastBuffer, 0, toRead);
                             BufferStream.Write(LastBuffer, 0, available);
-                            logger.Diag("Device.ReadThread", "Rx avail={0}, tid {1}", available, Thread.CurrentThread.ManagedThreadId);
+                            logger.Diag(DeviceLoggingDiagnosticCategories.READ_THREAD, "Rx avail={0}, tid {1}", available, Thread.CurrentThread.ManagedThreadId);
 
                             if (IsReadEvent(BufferStream))
                             {
@@ -72,7 +73,7 @@ namespace Devices.Communication.PC.Devices.Serial
                             }
                             else
                             {
-                                logger.Diag("Device.ReadThread", $"Holding on to {available} new bytes (not ready for full frame)");
+                                logger.Diag(DeviceLoggingDiagnosticCategories.READ_THREAD, $"Holding on to {available} new bytes (not ready for full frame)");
                             }
                         }
                         else

@@ -59,10 +59,10 @@ namespace Devices.Communication.PC.Devices.Serial
                         var message = "Rx(" + read + "): " + BitConverter.ToString(b, o, read);
                         if (read <= DeviceLoggingDiagnosticCategories.RawLogSmallSize)
                         {
-                            logger.Diag("Device.RawReadSmall", message);
+                            logger.Diag(DeviceLoggingDiagnosticCategories.RAW_READ_SMALL, message);
                         }
 
-                        logger.Diag("Device.RawRead", message);
+                        logger.Diag(DeviceLoggingDiagnosticCategories.RAW_READ, message);
                     }
 
                     return read;
@@ -84,10 +84,10 @@ namespace Devices.Communication.PC.Devices.Serial
 
                     if (c <= DeviceLoggingDiagnosticCategories.RawLogSmallSize)
                     {
-                        logger.Diag("Device.RawWriteSmall", message);
+                        logger.Diag(DeviceLoggingDiagnosticCategories.RAW_WRITE_SMALL, message);
                     }
 
-                    logger.Diag("Device.RawWrite", message);
+                    logger.Diag(DeviceLoggingDiagnosticCategories.RAW_WRITE, message);
                 }
             };
             stream.CloseCallback = () =>
