@@ -11,6 +11,7 @@ using Devices.Communication.Lorsatix.Protocol;
 using Devices.Communication.Lorsatix.Protocol.Command;
 using Devices.Communication.Lorsatix.Protocol.Message;
 using Devices.Communication.Protocol;
+using Devices.Common;
 using Devices.Common.Protocol.Command;
 using Devices.Common.Protocol.Message;
 
@@ -38,7 +39,7 @@ namespace Devices.Communication.Lorsatix.Toolkit
 		public static async Task<XmlRpcContext> ExecuteQuery(this ILorsatixProtocol protocol, string queryXml,
 			byte[] fileData = null, Action<int> progress = null, bool isLongWait=false)
 		{
-			Logger.Diag("dev_tkit", $"RPCQuery: {queryXml}");
+			Logger.Diag(DeviceLoggingDiagnosticCategories.ProtocolToolkit, $"RPCQuery: {queryXml}");
 
 			var result = await protocol.RunCommandList(XmlRpcIteratorBlock.Worker,
 					new XmlRpcContext
