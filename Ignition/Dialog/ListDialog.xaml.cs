@@ -12,7 +12,7 @@ using DNBSoft.WPF;
 namespace Ignition.Dialog
 {
     /// <summary>
-    /// Interaction logic for DictionaryDialog.xaml
+    /// Interaction logic for ListDialog.xaml
     /// </summary>
     public partial class ListDialog : Window
     {
