@@ -25,11 +25,11 @@ namespace Ignition.Views
 
         private void DriveSelection_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var model = sender as System.Windows.FrameworkElement;
+            var element = sender as System.Windows.FrameworkElement;
             // The selected item's ToString text is sent as the result, so the combo items must
             // print the value the model expects.
             var selection = DriveSelection.Items[DriveSelection.SelectedIndex];
-            ((Core.ViewModels.ChooseDriveViewModel)model.DataContext).SetResult(selection.ToString());
+            ((Core.ViewModels.ChooseDriveViewModel)element.DataContext).SetResult(selection.ToString());
         }
     }
 
