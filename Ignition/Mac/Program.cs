@@ -8,7 +8,6 @@ using Common.Interfaces;
 using System.Collections.Generic;
 using Common.Utilities;
 using System.ComponentModel.Composition.Hosting;
-using System.ComponentModel.Composition.Primitives;
 using System.ComponentModel.Composition;
 
 namespace Ignition.Mac
@@ -68,9 +67,9 @@ namespace Ignition.Mac
                 "NonWindowsCommon.dll",
                 "PrivoVik.dll"
             };
-            var provider = (MefDI)(object)MefDI.DirectoryCatalogContainer("../MonoBundle");
+            var provider = (MefDI)MefDI.DirectoryCatalogContainer("../MonoBundle");
             var batch = new CompositionBatch();
-            batch.AddPart((ComposablePart)new ManualMefExport(typeof(IDI), CreationPolicy.Shared, provider));
+            batch.AddPart(new ManualMefExport(typeof(IDI), CreationPolicy.Shared, provider));
             provider.Container.Compose(batch);
             Container = provider;
 
