@@ -66,7 +66,6 @@ namespace Ignition
 
         public string GetPersistentSetting(string keyName)
         {
-            var result = keyName;
             // The path is split at its last backslash into key path and value name, so
             // "Software\Ignition\Registration\UserGuid" reads value "UserGuid" from
             // "HKEY_CURRENT_USER\Software\Ignition\Registration".
@@ -83,8 +82,7 @@ namespace Ignition
             string keyValue = keyName.Substring(lastSlash + 1);
             // Gives null when the key or value is missing, and also when the value exists but is
             // not a string.
-            result = Registry.GetValue(regPath, keyValue, null) as string;
-            return result;
+            return Registry.GetValue(regPath, keyValue, null) as string;
         }
 
         public void SavePersistentSetting(string keyName, string value)
