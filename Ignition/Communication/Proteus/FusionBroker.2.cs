@@ -881,8 +881,7 @@ namespace Ignition.Communication.Proteus
 
         public async Task RenewToken()
         {
-            var newToken = await TokenFactory();
-            Token = newToken;
+            Token = await TokenFactory();
         }
 
         #endregion
