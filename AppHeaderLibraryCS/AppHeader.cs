@@ -108,9 +108,9 @@ namespace AppHeaderLibraryCS
         private static UInt32 FCE_CRC(byte[] ptr, UInt32 startIndex, UInt32 size)
         {
             CRC.Parameters crcParams = new CRC.Parameters();
-            crcParams.polynomial = (UInt32)0x04C11DB7;
-            crcParams.initialValue = (UInt32)0x00000000;
-            crcParams.finalXOR = (UInt32)0x00000000;
+            crcParams.polynomial = 0x04C11DB7;
+            crcParams.initialValue = 0x00000000;
+            crcParams.finalXOR = 0x00000000;
             crcParams.reflectInput = false;
             crcParams.reflectOutput = false;
             // Whole 32-bit words; a last partial word is padded with zeros
