@@ -27,8 +27,7 @@ namespace AppHeaderLibraryCS
                 }
                 set
                 {
-                    UInt32 val = value;
-                    byte[] buf = BitConverter.GetBytes(val);
+                    byte[] buf = BitConverter.GetBytes(value);
                     Array.Copy(buf, 0, _data, 0x200, buf.Length);
                 }
             }
@@ -41,8 +40,7 @@ namespace AppHeaderLibraryCS
                 }
                 set
                 {
-                    UInt32 val = value;
-                    byte[] buf = BitConverter.GetBytes(val);
+                    byte[] buf = BitConverter.GetBytes(value);
                     Array.Copy(buf, 0, _data, 0x204, buf.Length);
                 }
             }
@@ -55,8 +53,7 @@ namespace AppHeaderLibraryCS
                 }
                 set
                 {
-                    UInt32 val = value;
-                    byte[] buf = BitConverter.GetBytes(val);
+                    byte[] buf = BitConverter.GetBytes(value);
                     Array.Copy(buf, 0, _data, 0x208, buf.Length);
                 }
             }
@@ -69,8 +66,7 @@ namespace AppHeaderLibraryCS
                 }
                 set
                 {
-                    UInt32 val = value;
-                    byte[] buf = BitConverter.GetBytes(val);
+                    byte[] buf = BitConverter.GetBytes(value);
                     Array.Copy(buf, 0, _data, 0x20C, buf.Length);
                 }
             }
@@ -83,8 +79,7 @@ namespace AppHeaderLibraryCS
                 }
                 set
                 {
-                    UInt32 val = value;
-                    byte[] buf = BitConverter.GetBytes(val);
+                    byte[] buf = BitConverter.GetBytes(value);
                     Array.Copy(buf, 0, _data, 0x210, buf.Length);
                 }
             }
@@ -122,8 +117,7 @@ namespace AppHeaderLibraryCS
                 buf[i ^ 3] = ptr[startIndex + i];
             }
 
-            UInt32 result = CRC.Calculate(buf, (UInt32)buf.Length, crcParams);
-            return result;
+            return CRC.Calculate(buf, (UInt32)buf.Length, crcParams);
         }
     }
 }
