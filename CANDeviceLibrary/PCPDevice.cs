@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Phaser_Types;
 using CANInterfaces;
 using CANDeviceLibrary.Interfaces;
 using Salsa20LibraryCS;
