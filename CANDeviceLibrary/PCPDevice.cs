@@ -126,8 +126,7 @@ namespace CANDeviceLibrary
             _devicePath = devicePath;
             _canDevice = canDevice;
             IncludeTextMessage = includeTextMessage;
-            string str = await _canDevice.InitializeAsync(devicePath, includeTextMessage, this.Mask, this.RxAddress);
-            return str;
+            return await _canDevice.InitializeAsync(devicePath, includeTextMessage, this.Mask, this.RxAddress);
         }
         public void Release()
         {
@@ -168,8 +167,7 @@ namespace CANDeviceLibrary
             int i;
             for (i = 0; i < 10; i++)
             { 
-                bool SetMTAsucceeded = await SetMTA(Phaser_Types.ext.XCP_ADDR_EXT_EEP, 0);
-                if (SetMTAsucceeded)
+                if (await SetMTA(Phaser_Types.ext.XCP_ADDR_EXT_EEP, 0))
                     break;
             }
             Timeout = StoreTimeout;
@@ -543,8 +541,7 @@ namespace CANDeviceLibrary
                 else
                 {
                     compressed = new byte[blockSize];
-                    int temp1 = (bytesLeftToSend > blockSize) ? blockSize : bytesLeftToSend;
-                    bytesToSend = temp1;
+                    bytesToSend = (bytesLeftToSend > blockSize) ? blockSize : bytesLeftToSend;
                     compressed = rawData;
                     if (useSalsa)
                         compressionType = Phaser_Types.compression.encrypted_none;
@@ -1244,9 +1241,8 @@ namespace CANDeviceLibrary
                 char intData = (char)(code & 0x000000FF);
                 if (intData == 0)
                     intData = '0';
-                float data2 = data;
 
-                msg += String.Format("   {0}           {1}          {2,3}         {3}           {4}\n", priority, subsystem, assertId, intData, data2);
+                msg += String.Format("   {0}           {1}          {2,3}         {3}           {4}\n", priority, subsystem, assertId, intData, data);
             }
             return msg;
         }
