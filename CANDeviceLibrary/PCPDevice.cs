@@ -601,7 +601,7 @@ namespace CANDeviceLibrary
                             if (_canDevice.Write(ref msg))
                             {
                                 Message sr = await _canDevice.Read(3000);
-                                if ( (ulong)sr.Id != 0)
+                                if (sr.Id != 0)
                                 {
                                     if (sr.Data[1] != 0xFF)
                                     {
@@ -671,7 +671,7 @@ namespace CANDeviceLibrary
                 }
                 else
                 {
-                    resetMessage.Data[i] = (byte)0x00;
+                    resetMessage.Data[i] = 0x00;
                 }
             }
             resetMessage.Length = (byte)resetMessage.Data.Length;
@@ -1040,9 +1040,9 @@ namespace CANDeviceLibrary
                 }
                 devInfo.CalibrationVersion[DeviceIndex] = await UploadInt(Phaser_Types.ext.XCP_ADDR_EXT_EEP, 2);
 
-                if (await UploadInt(Phaser_Types.ext.XCP_ADDR_EXT_EEP, (int)CalibrationFPGAGoodFlagAddress) == unchecked((int)CalibrationBadValue))
+                if (await UploadInt(Phaser_Types.ext.XCP_ADDR_EXT_EEP, CalibrationFPGAGoodFlagAddress) == unchecked((int)CalibrationBadValue))
                     devInfo.CalibrationVersion[DeviceIndex] = -1;
-                if (await UploadInt(Phaser_Types.ext.XCP_ADDR_EXT_EEP, (int)CalibrationFPGAGoodFlagAddress) == (int)FPGABadValue)
+                if (await UploadInt(Phaser_Types.ext.XCP_ADDR_EXT_EEP, CalibrationFPGAGoodFlagAddress) == (int)FPGABadValue)
                     devInfo.FPGAVersion[DeviceIndex] = -1;
 
                 CachedSerialNumber = devInfo.SerialNumber.ToString();
