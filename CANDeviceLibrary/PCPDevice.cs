@@ -204,7 +204,7 @@ namespace CANDeviceLibrary
 
             msg = new Message();
             msg.Id = TxAddress;
-            msg.Data = new byte[] { 0xFF, 0xF6, 0, (byte)extension, (byte)((address & 0xFF000000) >> 24), (byte)((address & 0x00FF0000) >> 16), (byte)((address & 0x0000FF00) >> 8), (byte)(address & 0x000000FF) };
+            msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.set_MTA, 0, (byte)extension, (byte)((address & 0xFF000000) >> 24), (byte)((address & 0x00FF0000) >> 16), (byte)((address & 0x0000FF00) >> 8), (byte)(address & 0x000000FF) };
             msg.Length = (byte)msg.Data.Length;
 
             _canDevice.Flush();
@@ -235,7 +235,7 @@ namespace CANDeviceLibrary
                         retVal = true;
                         break;
                     }
-                    else if (readMsg.Data[1] == 0x24)  //minus access denied value
+                    else if (readMsg.Data[1] == (byte)Phaser_Types.err.err_access_denied)  //minus access denied value
                         throw new Exception(String.Format("Error (Access Denied): SetMTA - {0}.0x{1:X}", extension, address));
                     else
                     {
@@ -258,7 +258,7 @@ namespace CANDeviceLibrary
 
             msg = new Message();
             msg.Id = TxAddress;
-            msg.Data = new byte[] { 0xFF, 0xD2, 0, (byte)extension, 0, 0, 0, 0 };
+            msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.program_start, 0, (byte)extension, 0, 0, 0, 0 };
             msg.Length = (byte)msg.Data.Length;
 
             _canDevice.Flush();
@@ -283,7 +283,7 @@ namespace CANDeviceLibrary
 
             msg = new Message();
             msg.Id = TxAddress;
-            msg.Data = new byte[] { 0xFF, 0xD1, 0, (byte)extension,
+            msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.program_clear, 0, (byte)extension,
                                          (byte)((size & 0xFF000000) >>24), (byte)((size & 0xFF0000) >>16), (byte)((size & 0xFF00) >>8), (byte)(size & 0xFF)};
             msg.Length = (byte)msg.Data.Length;
             _canDevice.Flush();
@@ -309,7 +309,7 @@ namespace CANDeviceLibrary
             int retVal = 0;
             msg = new Message();
             msg.Id = TxAddress;
-            msg.Data = new byte[] { 0xFF, 0xC1, 0, 0,
+            msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.transfer_size, 0, 0,
                                          (byte)((size & 0xFF000000) >>24), (byte)((size & 0xFF0000) >>16), (byte)((size & 0xFF00) >>8), (byte)(size & 0xFF)};
             msg.Length = (byte)msg.Data.Length;
 
@@ -395,7 +395,7 @@ namespace CANDeviceLibrary
                     }
                     else
                     {
-                        msg.Data = new byte[] { 0xFF, (byte)(useProgram ? 0xD0 : 0xF0), 0, 0, 0, 0, 0, 0 };
+                        msg.Data = new byte[] { 0xFF, (byte)(useProgram ? Phaser_Types.cmd.program : Phaser_Types.cmd.download), 0, 0, 0, 0, 0, 0 };
                         msg.Length = (byte)msg.Data.Length;
                         msg.Block = Message.BlockTypes.NotABlock;
                         for (counter = 0; (uint)counter < blockCnt; counter++)
@@ -409,7 +409,7 @@ namespace CANDeviceLibrary
                 }
                 else
                 {
-                    msg.Data = new byte[] { 0xFF, (byte)(useProgram ? 0xD0 : 0xF0), 0, 0, 0, 0, 0, 0 };
+                    msg.Data = new byte[] { 0xFF, (byte)(useProgram ? Phaser_Types.cmd.program : Phaser_Types.cmd.download), 0, 0, 0, 0, 0, 0 };
                     msg.Length = (byte)msg.Data.Length;
                     msg.Block = Message.BlockTypes.NotABlock;
                     for (counter = 0; (uint)counter < blockCnt; counter++)
@@ -667,7 +667,7 @@ namespace CANDeviceLibrary
                 }
                 else if (i == 1)
                 {
-                    resetMessage.Data[i] = (byte)0xCF;
+                    resetMessage.Data[i] = (byte)Phaser_Types.cmd.program_reset;
                 }
                 else
                 {
@@ -696,7 +696,7 @@ namespace CANDeviceLibrary
 
             msg = new Message();
             msg.Id = TxAddress;
-            msg.Data = new byte[] { 0xFF, 0xC8, 0, 0,
+            msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.program_verify, 0, 0,
                                          (byte)((checksum & 0xFF000000)>>24), (byte)((checksum & 0xFF0000)>>16), (byte)((checksum& 0xFF00)>>8), (byte)(checksum& 0xFF)};
             msg.Length = (byte)msg.Data.Length;
 
@@ -727,7 +727,7 @@ namespace CANDeviceLibrary
                 msg = new Message();
                 msg.Data = new byte[8];
                 msg.Data[0] = 0xFF;
-                msg.Data[1] = 0xF0;
+                msg.Data[1] = (byte)Phaser_Types.cmd.download;
                 msg.Data[2] = (byte)data.Length;
                 msg.Data[3] = 0;
                 msg.Data[4] = (byte)((data.Length == 0) ? 0 : data[0]);
@@ -774,7 +774,7 @@ namespace CANDeviceLibrary
             {
                 msg = new Message();
                 msg.Id = TxAddress;
-                msg.Data = new byte[] { 0xFF, 0xF5, (byte)sizeof(int), 0, 0, 0, 0, 0 };
+                msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.upload, (byte)sizeof(int), 0, 0, 0, 0, 0 };
                 msg.Length = (byte)msg.Data.Length;
                 if (_canDevice.Write(ref msg))
                 {
@@ -811,7 +811,7 @@ namespace CANDeviceLibrary
             {
                 msg = new Message();
                 msg.Id = TxAddress;
-                msg.Data = new byte[] { 0xFF, 0xF5, (byte)sizeof(int), 0, 0, 0, 0, 0 };
+                msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.upload, (byte)sizeof(int), 0, 0, 0, 0, 0 };
                 msg.Length = (byte)msg.Data.Length;
                 for (int counter = 0; counter < count; counter++)
                 {
@@ -874,7 +874,7 @@ namespace CANDeviceLibrary
             bool retValPosi = false;
             msg = new Message();
             msg.Id = TxAddress;
-            msg.Data = new byte[] { 0xFF, 0xF5, (byte)sizeof(float), 0, 0, 0, 0, 0 };
+            msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.upload, (byte)sizeof(float), 0, 0, 0, 0, 0 };
             msg.Length = (byte)msg.Data.Length;
             if (_canDevice.Write(ref msg))
             {
@@ -908,7 +908,7 @@ namespace CANDeviceLibrary
             {
                 msg = new Message();
                 msg.Id = TxAddress;
-                msg.Data = new byte[] { 0xFF, 0xF5, (byte)sizeof(int), 0, 0, 0, 0, 0 };
+                msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.upload, (byte)sizeof(int), 0, 0, 0, 0, 0 };
                 msg.Length = (byte)msg.Data.Length;
                 for (int counter = 0; counter < count; counter++)
                 {
@@ -946,7 +946,7 @@ namespace CANDeviceLibrary
             {
                 msg = new Message();
                 msg.Id = TxAddress;
-                msg.Data = new byte[] { 0xFF, 0xF5, (byte)sizeof(int), 0, 0, 0, 0, 0 };
+                msg.Data = new byte[] { 0xFF, (byte)Phaser_Types.cmd.upload, (byte)sizeof(int), 0, 0, 0, 0, 0 };
                 msg.Length = (byte)msg.Data.Length;
                 bytesLeftToRead = (int)(count * elementSize);
                 int bytesReadCount = 0;
