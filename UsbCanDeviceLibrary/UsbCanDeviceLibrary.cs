@@ -29,7 +29,7 @@ namespace UsbCanDeviceLibrary
         private UsbCanPTDriver m_UsbCanDriver;
         private static Dictionary<string, string> m_UsbCanDeviceList;
 
-        public string Initialize(string devicePath, Action<string> includeTextMessage, uint mask = (uint)( 0x7ff), uint filter = (uint)(0x7ec))
+        public string Initialize(string devicePath, Action<string> includeTextMessage, uint mask = 0x7ff, uint filter = 0x7ec)
         {
             string initialisationError = null;
 
@@ -274,7 +274,7 @@ namespace UsbCanDeviceLibrary
         private static UsbCanDriver m_UsbCanDriver;
         private static Dictionary<string, string> m_UsbCanDeviceList;
 
-        public string Initialize(string devicePath, Action<string> includeTextMessage, uint mask = (uint)0x7ff, uint filter = (uint)(0x7ec))
+        public string Initialize(string devicePath, Action<string> includeTextMessage, uint mask = 0x7ff, uint filter = 0x7ec)
         {
             string initialisationError = null;
 
