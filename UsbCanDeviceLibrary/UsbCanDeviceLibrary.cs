@@ -57,8 +57,7 @@ namespace UsbCanDeviceLibrary
                     {
                         if (devicePath.Equals("UsbCanDevice 1"))
                         {
-                            var val = m_UsbCanDeviceList.First().Value;
-                            Path = val;
+                            Path = m_UsbCanDeviceList.First().Value;
                         }
 
                     }
@@ -305,8 +304,7 @@ namespace UsbCanDeviceLibrary
                     {
                         if (devicePath.Equals("UsbCanDevice 1"))
                         {
-                            var val = m_UsbCanDeviceList.First().Value;
-                            Path = val;
+                            Path = m_UsbCanDeviceList.First().Value;
                         }
 
                     }
