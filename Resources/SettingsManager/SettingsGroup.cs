@@ -70,9 +70,9 @@ namespace Resources.SettingsManager
 			if (delimiter == null || !groupPath.Contains(delimiter.Value))
 				return GetGroup(groupPath, string.Empty);
 
-			var groupPathArray = groupPath.IndexOf(delimiter.Value);
-			string groupPathName = groupPath.Substring(0, groupPathArray);
-			var subGroupPathName = groupPath.Substring(groupPathArray + 1);
+			var groupPathIndex = groupPath.IndexOf(delimiter.Value);
+			string groupPathName = groupPath.Substring(0, groupPathIndex);
+			var subGroupPathName = groupPath.Substring(groupPathIndex + 1);
 
 			return GetGroup(groupPathName, subGroupPathName, delimiter);
         }
