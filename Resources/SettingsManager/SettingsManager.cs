@@ -153,7 +153,7 @@ namespace Resources.SettingsManager
 
         public T GetSettingObject<T>(ISettingsGroup group, string groupPath) where T : new()
         {
-			return (T)GetSettingObjectGeneric(group, groupPath, new T());
+			return GetSettingObjectGeneric(group, groupPath, new T());
         }
 
 		public T GetSettingObjectGeneric<T> (ISettingsGroup group, string groupPath, T value) where T : new ()
