@@ -9,7 +9,7 @@ using Common.Interfaces;
 
 namespace WindowsCommon
 {
-    [IOCBinder(typeof(IProcess), IOCBinderPolicy.Singleton)]
+    [IOCBinder(typeof(IProcess), IOCBinderPolicy.SINGLETON)]
     internal class WindowsApplicationProcess : IProcess
     {
         private ILog Logger;

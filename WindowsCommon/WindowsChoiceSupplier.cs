@@ -10,7 +10,7 @@ using Common.Interfaces;
 
 namespace WindowsCommon
 {
-    [IOCBinder(typeof(IChoiceSupplier), IOCBinderPolicy.Singleton)]
+    [IOCBinder(typeof(IChoiceSupplier), IOCBinderPolicy.SINGLETON)]
     class WindowsChoiceSupplier : IChoiceSupplier
     {
         public void GetChoice(ChoiceOptions allowCustomChoice, Action<string[]> resultCallback, string choiceInformation, string[] choiceList)
