@@ -45,8 +45,7 @@ namespace WindowsCommon
 
             // Moves are skipped until a button goes down and passed until one comes up; Repeat
             // then resubscribes and waits for the next down.
-            var down = Moves.SkipUntil(Downs).TakeUntil(Ups).Repeat();
-            MouseDrags = down;
+            MouseDrags = Moves.SkipUntil(Downs).TakeUntil(Ups).Repeat();
             // Positions are relative to the element and truncated to int; Buttons is a mask of
             // left 1, right 2 and middle 4, so left plus middle gives 5.
             var mouseDeltas = Moves.SkipUntil(Downs).TakeUntil(Ups).Select(d => new DragDelta

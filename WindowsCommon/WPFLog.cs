@@ -153,8 +153,7 @@ namespace WindowsCommon
         public bool IsDiagCategoryEnabled(string category)
         {
             var val = ConfigurationManager.AppSettings["Diag_" + category];
-            bool enable = val != null && val == "1";
-            return enable;
+            return val != null && val == "1";
         }
     }
 }
