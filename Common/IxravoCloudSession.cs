@@ -153,7 +153,7 @@ namespace Common
             // Every request is a POST. The content type starts as TEXT, and populateRequest may
             // override it.
             var request = (HttpWebRequest)WebRequest.Create(url);
-            Logger.Diag("Common.Session", "Making web request to {0}", url);
+            Logger.Diag(LoggingDiagnosticCategories.SESSION, "Making web request to {0}", url);
             request.CookieContainer = CookieJar;
             request.Method = "POST";
             request.ContentType = IxravoCloudSessionMimes.TEXT;
@@ -212,7 +212,7 @@ namespace Common
                             }
                         }
 
-                        Logger.Diag("Common.Session", "Response from server {0}", responseText);
+                        Logger.Diag(LoggingDiagnosticCategories.SESSION, "Response from server {0}", responseText);
                         requestHasFinished = true;
                         response.Close();
                     }, newRequest);
