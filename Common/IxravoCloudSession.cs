@@ -301,7 +301,7 @@ namespace Common
                     {
                         number = 0L;
                     }
-                    responseCallback(Convert.ToInt64(number), exception); 
+                    responseCallback(number, exception); 
                 }
             });
         }
@@ -337,7 +337,7 @@ namespace Common
         private void PutAuthCookieInJar(System.Collections.IEnumerable cookieCollection)
         {
             // Takes the first cookie named Auth; if there is none, nothing is added.
-            var cookie = cookieCollection.Cast<Cookie>().Where(c => c.Name == "Auth").Select(c => c).FirstOrDefault();
+            var cookie = cookieCollection.Cast<Cookie>().Where(c => c.Name == "Auth").FirstOrDefault();
             if (cookie != null && CookieJar != null)
             {
                 CookieJar.Add(cookie);

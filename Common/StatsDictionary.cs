@@ -97,7 +97,7 @@ namespace Common
             // Example: with 3 stored under key, combFunc x => x + 1 stores and returns 4; with no
             // entry and initial 0, it stores 1. A null dictionary returns initial without calling
             // combFunc.
-            ret = (TValType)combFunc(valueFound ? tmp : initial);
+            ret = combFunc(valueFound ? tmp : initial);
             dict[key] = ret;
             return ret;
         }
