@@ -190,15 +190,15 @@ namespace Common
                         HttpWebResponse response;
                         try { response = (HttpWebResponse)insideRequest.EndGetResponse(asyncRequestInside); }
                         catch (Exception e) { requestError = e; requestHasFinished = true; return; }
-                        using (var stream1 = response.GetResponseStream())
+                        using (var responseStream = response.GetResponseStream())
                         {
-                            using (var stream2 = new StreamReader(stream1))
+                            using (var reader = new StreamReader(responseStream))
                             {
-                                responseText = stream2.ReadToEnd();
-                                stream2.Close();
+                                responseText = reader.ReadToEnd();
+                                reader.Close();
                             }
-                            if (stream1 != null)
-                                stream1.Close();
+                            if (responseStream != null)
+                                responseStream.Close();
                         }
 
                         //don't overwrite authenticated cookies with unauthenticated ones
