@@ -22,14 +22,14 @@ namespace Common
         /// </summary>
         public static IPromise<IEnumerable<T>> When<T>(IEnumerable<IPromise<T>> promiseCollection)
         {
-            IPromise<IEnumerable<T>> temp = new Promise<IEnumerable<T>>();
+            IPromise<IEnumerable<T>> combined = new Promise<IEnumerable<T>>();
 
             var dataCollection = new List<T>();
 
             if (promiseCollection == null || promiseCollection.Count() == 0)
             {
                 // A null or empty collection resolves at once with an empty list.
-                temp.Resolve(dataCollection);
+                combined.Resolve(dataCollection);
             }
             else
             {
@@ -42,7 +42,7 @@ namespace Common
 
                             if (CheckPromisesComplete<T>(promiseCollection))
                             {
-                                temp.Resolve(dataCollection);
+                                combined.Resolve(dataCollection);
                             }
                         },
                         (p, ex) =>
@@ -50,7 +50,7 @@ namespace Common
                             // The first rejection settles the combined promise. Later resolutions
                             // and rejections have no effect, because Resolve and Reject act only
                             // while the promise is unfulfilled.
-                            temp.Reject(ex);
+                            combined.Reject(ex);
                         }
                     );
                 }
@@ -59,11 +59,11 @@ namespace Common
                 // promise.
                 if (CheckPromisesComplete(promiseCollection))
                 {
-                    temp.Resolve(dataCollection);
+                    combined.Resolve(dataCollection);
                 }
             }
 
-            return temp;
+            return combined;
         }
 
         protected static bool CheckPromisesComplete<T>(IEnumerable<IPromise<T>> promises)
