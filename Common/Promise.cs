@@ -130,18 +130,16 @@ namespace Common
 
             if (State == PromiseState.Resolved)
             {
-                T temp = onResolve(this, PromiseData);
-                promise.Resolve(temp);
+                promise.Resolve(onResolve(this, PromiseData));
             }
             else if (State == PromiseState.Rejected)
             {
-                Exception temp = onReject(this, Reason);
-                promise.Reject(temp);
+                promise.Reject(onReject(this, Reason));
             }
             else
             {
-                OnResolved.Enqueue((p, data) => { T temp = onResolve(p, data); promise.Resolve(temp); });
-                OnRejected.Enqueue((p, ex) => { Exception temp = onReject(p, ex); promise.Reject(temp); });
+                OnResolved.Enqueue((p, data) => promise.Resolve(onResolve(p, data)));
+                OnRejected.Enqueue((p, ex) => promise.Reject(onReject(p, ex)));
             }
 
             return promise;
