@@ -26,8 +26,6 @@ namespace Common
                 lockGetters.Add(threadAndMethodId);
             }
 
-            var timer = Stopwatch.StartNew();
-
             Monitor.Enter(obj);
         }
 
@@ -47,7 +45,6 @@ namespace Common
                     log.Debug(String.Format("OFFENDER: {0} returned a lock that didn't belong to it.", threadAndMethodId));
                 }
             }
-            var timer = Stopwatch.StartNew();
 
             // Monitor.Exit is called only when this thread holds the lock, so an unmatched Exit
             // does not throw.
