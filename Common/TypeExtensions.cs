@@ -26,8 +26,7 @@ namespace Common
 		/// <returns></returns>
 		public static Type GetInterface<T>(this Type self, bool ignoreCase)
 		{
-			Type t = typeof(T);
-			return self.GetInterface(t.Name, ignoreCase);
+			return self.GetInterface(typeof(T).Name, ignoreCase);
 		}
 
 		/// <summary>
