@@ -26,8 +26,7 @@ namespace Common.Extensions.Dynamic
 
         public static dynamic ReadDocument(string xml)
         {
-            XDocument document = null;
-            document = XDocument.Parse(xml);
+            XDocument document = XDocument.Parse(xml);
             dynamic root = new ExpandoObject();
             Parse(root, document.Elements().First());
             return root;
