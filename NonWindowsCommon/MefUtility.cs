@@ -59,13 +59,12 @@ namespace NonWindowsCommon
                     if (diskAssembly.CustomAttributes.Where(attribute => attribute.AttributeType == typeof(AssemblyMetadataAttribute) && attribute.ConstructorArguments[0].ToString() == "\"EmbeddedAssemblies\"")
                         .Select(attribute => attribute.ConstructorArguments[1].ToString() == "\"true\"").FirstOrDefault())
                     {
-                        var thisdll = diskAssembly;
-                        var embeddedResources = thisdll.GetManifestResourceNames();
+                        var embeddedResources = diskAssembly.GetManifestResourceNames();
                         foreach (var emres in embeddedResources)
                         {
                             if (emres.ToLower().EndsWith(".dll"))
                             {
-                                using (var stream = thisdll.GetManifestResourceStream(emres))
+                                using (var stream = diskAssembly.GetManifestResourceStream(emres))
                                 {
                                     byte[] assemblyData = new byte[stream.Length];
                                     stream.Read(assemblyData, 0, assemblyData.Length);
