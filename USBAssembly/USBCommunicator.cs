@@ -624,7 +624,6 @@ namespace USBAssembly
         /// <returns>Bytes transferred (as defined by the file read)</returns>
         private int ReadFileOverlapped(int deviceHandle, out byte[] buffer, uint bufferSize, Int32 timeoutMilliseconds)
         {
-            int result;
             lock (locker)
             {
                 int read = 0;
@@ -697,9 +696,8 @@ namespace USBAssembly
                 if (read != bufferSize)
                     Trace.WriteLine("ReadFile error (didn't read full packet: " + read + "/64)");
 
-                result = read;
+                return read;
             }
-            return result;
         }
 
         /// <summary>
@@ -1513,7 +1511,6 @@ namespace USBAssembly
         /// <returns>Bytes transferred (as defined by file write)</returns>
         private int WriteFileOverlapped(string serial, byte[] buffer, uint bufferSize, Int32 timeoutMilliseconds)
         {
-            int result;
             lock (locker)
             {
                 Int32 written = 0;
@@ -1595,9 +1592,8 @@ namespace USBAssembly
                 {
                     CloseHandle(o.EventHandle);
                 }
-                result = written;
+                return written;
             }
-            return result;
         }
 
         /// <summary>
