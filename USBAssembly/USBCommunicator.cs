@@ -812,7 +812,7 @@ namespace USBAssembly
             byte[] increment = new byte[64];
             int hDevice = StringToHandle(serial);
 
-            increment[0] = 0x60;
+            increment[0] = (byte)CommandNumbers.DummyCommand;
 
             try
             {
@@ -922,7 +922,7 @@ namespace USBAssembly
 
                     results = cmd.ParseResponse(resp);
 
-                    if (results == ResponseParseResults.Failed && cmd.CommandNum != 0x07)
+                    if (results == ResponseParseResults.Failed && cmd.CommandNum != (byte)CommandNumbers.EncryptCheck)
                     {
                         #region Check resp Byte 0 For Invalid Status Codes
 
@@ -1059,7 +1059,7 @@ namespace USBAssembly
 
                     results = cmd.ParseResponse(resp);
 
-                    if (results == ResponseParseResults.Failed && cmd.CommandNum != 0x07)
+                    if (results == ResponseParseResults.Failed && cmd.CommandNum != (byte)CommandNumbers.EncryptCheck)
                     {
                         #region Check resp Byte 0 For Invalid Status Codes
 
@@ -1085,7 +1085,7 @@ namespace USBAssembly
                     #region This packs it for the ACK command for some reason
                     System.Array.Clear(cmdPacket, 0, cmdPacket.Length);
                     Array.Copy(resp, cmdPacket, 12);
-                    cmdPacket[63] = 0xED;
+                    cmdPacket[cmd.LOC_RESPONSEDONE] = cmd.RESPONSE_DONE;
                     #endregion
 
                     writeLen = WriteFileWithWakeUp(serial, cmd, cmdPacket, Convert.ToInt32(timeoutMillisecondsWrite));
