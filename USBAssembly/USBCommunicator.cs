@@ -1139,7 +1139,7 @@ namespace USBAssembly
             if (cmdParent.PacketData != null)
             {
                 int dataBegin = 0;
-                byte tansporterRetryCount = 0;
+                byte packetRetryCount = 0;
                 uint packetNumber = 0;
                 byte maxPacketSize = 0;
                 if (cmdParent.SendAsRawData)
@@ -1162,7 +1162,7 @@ namespace USBAssembly
                 bool LASTPACKET = true;
                 byte[] cmdPacket = new byte[64];
 
-                while ((dataBegin < cmdParent.PacketData.Length) && (tansporterRetryCount < packetRetryLimit))
+                while ((dataBegin < cmdParent.PacketData.Length) && (packetRetryCount < packetRetryLimit))
                 {
                     LASTPACKET = ((dataBegin + Cmd_PacketData.MAXPACKETSIZE) >= cmdParent.PacketData.Length);
                     byte[] localbuffer = ByteArray.ToByteArray(cmdParent.PacketData, dataBegin,
@@ -1261,7 +1261,7 @@ namespace USBAssembly
                     {
                         packetNumber++;
                         dataBegin += maxPacketSize;
-                        tansporterRetryCount = 0;
+                        packetRetryCount = 0;
                         updateReportLower++;
                         if (updateReportLower >= updateReportLimit)
                         {
@@ -1274,7 +1274,7 @@ namespace USBAssembly
                     }
                     else
                     {
-                        tansporterRetryCount++;
+                        packetRetryCount++;
                         lock (loggerSyncRoot) //if logs are changed between Logger null check & calling WriteLine => exceprion!
                         {
                             if (Logger != null)
@@ -1283,7 +1283,7 @@ namespace USBAssembly
                     }
                 }
 
-                if (tansporterRetryCount >= packetRetryLimit)
+                if (packetRetryCount >= packetRetryLimit)
                 {
                     Cmd_AbortCommand cAbort = new Cmd_AbortCommand(cmdParent.Encrypted, cmdParent.CommandNum);
                     byte[] abortPacket = cAbort.CommandPacket;
