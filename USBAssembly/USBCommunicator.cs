@@ -346,7 +346,6 @@ namespace USBAssembly
 
                         ReadWriteData data = WriteData;
                         byte[] Buffer = data.Buffer;
-                        int Dev = data.DeviceHandle;
                         uint BufferSize = data.BufferSize;
                         int BytesWritten = WriteFileOverlapped(data.SerialNumberOrDescription,
                             Buffer, //No Need for Copy -> Interface copys to a local buffer 
