@@ -92,16 +92,16 @@ namespace F5Utilities
                 {
                     // The whole run is consumed here and index jumps past it, so bytes inside the
                     // run are never compared one by one.
-                    var runOfRecords = this.RecordFinder(source, sourcePos, dest, destPos);
+                    var runLength = this.RecordFinder(source, sourcePos, dest, destPos);
 
-                    if (runOfRecords == 0)
+                    if (runLength == 0)
                         throw new InvalidOperationException("Found zero size record, but known byte difference was encountered");
 
-                    while (runOfRecords > 0)
+                    while (runLength > 0)
                     {
                         // Header lengths are 16-bit, so a 70000-byte run becomes two records:
                         // 65535 bytes at destPos, then 4465 bytes at destPos + 65535.
-                        var runExtent = (ushort)Math.Min(ushort.MaxValue, runOfRecords);
+                        var runExtent = (ushort)Math.Min(ushort.MaxValue, runLength);
                         byte[] recordData = null;
                         if (populateTableData)
                         {
@@ -123,7 +123,7 @@ namespace F5Utilities
                         });
                         index += runExtent;
                         destPos += runExtent;
-                        runOfRecords -= runExtent;
+                        runLength -= runExtent;
                     }
                 }
                 else
