@@ -93,11 +93,11 @@ namespace ProteusCommand
 
         public uint PACKETSIZE { get { return _packetSize; } }
 
-        public byte LOC_RESPONSEDONE { get { return 0x3F; } }
+        public byte LOC_RESPONSEDONE { get { return _loc_ResponseDone; } }
 
-        public byte RESPONSE_DONE { get { return 0xED; } }
+        public byte RESPONSE_DONE { get { return _response_Done; } }
 
-        public byte RESPONSE_MOREPACKETSTOFOLLOW { get { return 0x00; } }
+        public byte RESPONSE_MOREPACKETSTOFOLLOW { get { return _response_MorePacketsToFollow; } }
 
         private bool _encrypted = false;
         public bool Encrypted
