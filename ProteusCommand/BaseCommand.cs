@@ -214,19 +214,19 @@ namespace ProteusCommand
 
 
             // Was the command we sent unknown by the device?
-            if( response[ 0 ] == 0x7E )
+            if( response[ 0 ] == (byte)CommandNumbers.InvalidCommand )
                 _commandUnknown = true;
             else
                 _commandUnknown = false;
 
             // Was the command we sent unknown by the device while in recovery mode?
-            if( response[ 0 ] == 0x7C )
+            if( response[ 0 ] == (byte)CommandNumbers.InvalidCommand_RecoveryMode )
                 _commandUnknown_RecoveryMode = true;
             else
                 _commandUnknown_RecoveryMode = false;
 
             // Was the command we sent not allowed because the USB mode is not active?
-            if( response[ 0 ] == 0x7B )
+            if( response[ 0 ] == (byte)CommandNumbers.USBModeNotAvailable )
                 _usbModeNotAvailable = true;
             else
                 _usbModeNotAvailable = false;

@@ -19,7 +19,7 @@ namespace ProteusCommand
         /// </summary>
         /// <param name="cmdToAbort">The NUMBER of the command you want to abort (nonzero). A value of 0 will use the last command issued.</param>
         public Cmd_AbortCommand( bool encrypted, byte cmdToAbort )
-            : base( encrypted, 0x00 )
+            : base( encrypted, (byte)CommandNumbers.AbortCommand )
         {
             _cmdToAbort = cmdToAbort;
         }

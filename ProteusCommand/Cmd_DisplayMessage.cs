@@ -23,7 +23,7 @@ namespace ProteusCommand
         /// </summary>
         /// <param name="threadName">Thread name on the Payload Module to display the message.</param>
         public Cmd_DisplayMessage( bool encrypted, string threadName, string message )
-            : base( encrypted, 0x04, Edge.Common.Math.ByteArray.FromString( message ) )
+            : base( encrypted, (byte)CommandNumbers.DisplayMessage, Edge.Common.Math.ByteArray.FromString( message ) )
         {
             _threadName = threadName;
 

@@ -11,7 +11,7 @@ namespace ProteusCommand
         /// Command to perform a check on the encryption unicity.
         /// </summary>
         public Cmd_EncryptCheck()
-            : base( false, 0x07 ) { }
+            : base( false, (byte)CommandNumbers.EncryptCheck ) { }
 
         #region Properties
 

@@ -24,7 +24,7 @@ namespace ProteusCommand
         }
 
         public Cmd_EraseAppFlash( bool encrypted, AppFlashAreas flashArea )
-            : base( encrypted, 0x0A )
+            : base( encrypted, (byte)CommandNumbers.EraseMainAppFlash )
         {
             if( flashArea == AppFlashAreas.Firmware_MSP430 || flashArea == AppFlashAreas.MSP430SerialNumber )
             {

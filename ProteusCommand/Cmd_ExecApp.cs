@@ -16,7 +16,7 @@ namespace ProteusCommand
         /// Command the connected system to execute the application in flash memory.
         /// </summary>
         public Cmd_ExecApp( bool encrypted, string appTitle )
-            : base( encrypted, 0x11 )
+            : base( encrypted, (byte)CommandNumbers.ExecApp )
         {
             _appTitle = appTitle;
             if( _appTitle.Length > 15 ) _appTitle = _appTitle.Substring( 0, 15 ) + '\0';

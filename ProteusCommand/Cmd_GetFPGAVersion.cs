@@ -21,7 +21,7 @@ namespace ProteusCommand
         }
 
         public Cmd_GetFPGAVersion( bool encrypted )
-            : base( encrypted, 0x09 )
+            : base( encrypted, (byte)CommandNumbers.GetFPGAVersion )
         {
         }
 

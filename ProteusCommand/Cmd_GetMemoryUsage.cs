@@ -11,7 +11,7 @@ namespace ProteusCommand
         private const byte _loc_StringEnd = 59;
 
         public Cmd_GetMemoryUsage( bool encrypted )
-            : base( encrypted, 0x06 ) { }
+            : base( encrypted, (byte)CommandNumbers.MemoryUsage ) { }
 
         /// <summary>
         /// Get the packet to be sent to the Payload.

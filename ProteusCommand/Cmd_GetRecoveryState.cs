@@ -57,7 +57,7 @@ namespace ProteusCommand
         /// Get the recovery state of the device.
         /// </summary>
         public Cmd_GetRecoveryState( bool encrypted )
-            : base( encrypted, 0x08 )
+            : base( encrypted, (byte)CommandNumbers.GetRecoveryState )
         {
         }
 

@@ -34,7 +34,7 @@ namespace ProteusCommand
         #endregion
         #region Constructors
         public Cmd_GetSerial( bool encrypted )
-            : base( encrypted, 0x02 ) { }
+            : base( encrypted, (byte)CommandNumbers.GetSerial ) { }
 
         #endregion
 

@@ -31,7 +31,7 @@ namespace ProteusCommand
         #region Constructors
 
         public Cmd_GetVersion( bool encrypted, bool platformType, bool appFPGA, bool calibration, bool firmware_NIOS, bool fpga_NIOS, bool firmware_MSP430 )
-            : base( encrypted, 0x01 )
+            : base( encrypted, (byte)CommandNumbers.GetVersion )
         {
             _platformType = platformType;
             _appFPGA = appFPGA;

@@ -19,7 +19,7 @@ namespace ProteusCommand
 
         #region Constructors
         public Cmd_LoadApp( bool encrypted, string appTitle, UInt64 appSize, byte[] app )
-            : base( encrypted, 0x10, app )
+            : base( encrypted, (byte)CommandNumbers.LoadApp, app )
         {
             _appTitle = appTitle;
             if( _appTitle.Length > 15 ) _appTitle = _appTitle.Substring( 0, 15 ) + '\0';

@@ -37,7 +37,7 @@ namespace ProteusCommand
         #region Constructors
 
         public Cmd_PacketData( BaseCommand cmdParent, bool encrypted, byte matchingCommand, byte packetSize, UInt32 packetNumber, UInt32 crc, byte[] packetData, bool lastPacket )
-            : base( encrypted, 0x70 )
+            : base( encrypted, (byte)CommandNumbers.PacketData )
         {
             _cmdParent = cmdParent;
             this.SendAsRawData = _cmdParent.SendAsRawData;

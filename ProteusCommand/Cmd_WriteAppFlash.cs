@@ -49,7 +49,7 @@ namespace ProteusCommand
         /// <param name="flashData">Data to be programmed.  Will be shortened if necessary to the length specified.</param>
         /// <param name="prependHeader">Add a header portion to the flashData if true, otherwise no changes to flashData portion.</param>
         public Cmd_WriteAppFlash( bool encrypted, AppFlashAreas flashArea, UInt32 length, byte[] flashData, bool prependHeader )
-            : base( encrypted, 0x0B, flashData, true )
+            : base( encrypted, (byte)CommandNumbers.WriteMainAppFlash, flashData, true )
         {
             const int UpdateAppHdr_Magic = 0x00;
             const int UpdateAppHdr_Checksum = 0x04;
