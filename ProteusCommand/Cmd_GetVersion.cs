@@ -49,7 +49,7 @@ namespace ProteusCommand
             get
             {
                 byte[] cp = base.CommandPacket;
-                cp[ 1 ] = (byte)( ( _platformType ? 0x20 : 0x00 ) | ( _appFPGA ? 0x10 : 0x00 ) | ( _calibration ? 0x08 : 0x00 ) | ( _firmware_NIOS ? 0x04 : 0x00 ) | ( _fpga_NIOS ? 0x02 : 0x00 ) | ( _firmware_MSP430 ? 0x01 : 0x00 ) );
+                cp[ 1 ] = (byte)( ( _platformType ? _platformType_BitMask : 0x00 ) | ( _appFPGA ? _appFPGA_BitMask : 0x00 ) | ( _calibration ? _calibration_BitMask : 0x00 ) | ( _firmware_NIOS ? _firmware_NIOS_BitMask : 0x00 ) | ( _fpga_NIOS ? _fpga_NIOS_BitMask : 0x00 ) | ( _firmware_MSP430 ? _firmware_MSP430_BitMask : 0x00 ) );
                 return cp;
             }
         }
@@ -72,7 +72,7 @@ namespace ProteusCommand
         {
             switch( response[ 1 ] )
             {
-                case 0x20: //Platform Type
+                case _platformType_BitMask: //Platform Type
                     string versionString = response.ToString( _loc_VersionStart, _loc_VersionEnd );
                     UInt32 platformType;
                     if( UInt32.TryParse( versionString, out platformType ) )
@@ -87,19 +87,19 @@ namespace ProteusCommand
                         _version_PlatformType = PlatformTypes.NotSet;
                     }
                     break;
-                case 0x10: //AppFPGA
+                case _appFPGA_BitMask: //AppFPGA
                     _version_AppFPGA = response.ToString( _loc_VersionStart, _loc_VersionEnd );
                     break;
-                case 0x08: //Calibration
+                case _calibration_BitMask: //Calibration
                     _version_Calibration = response.ToString( _loc_VersionStart, _loc_VersionEnd );
                     break;
-                case 0x04: //Firmware_NIOS
+                case _firmware_NIOS_BitMask: //Firmware_NIOS
                     _version_Firmware_NIOS = response.ToString( _loc_VersionStart, _loc_VersionEnd );
                     break;
-                case 0x02: //FPGA_NIOS
+                case _fpga_NIOS_BitMask: //FPGA_NIOS
                     _version_FPGA_NIOS = response.ToString( _loc_VersionStart, _loc_VersionEnd );
                     break;
-                case 0x01: //Firmware_MSP430
+                case _firmware_MSP430_BitMask: //Firmware_MSP430
                     _version_Firmware_MSP430 = response.ToString( _loc_VersionStart, _loc_VersionEnd );
                     break;
                 default:
