@@ -91,7 +91,7 @@ namespace ProteusCommand
                     //Calculate the CRC 
                     UInt32 fullCrc = flashData.Checksum32( 0x00 );
                     byte[] temp = new byte[ flashData.Length + 16 ];
-                    ByteArray.FromUInt32( UpdateAppHdr_Magic_Value, ref temp, 0x00 );
+                    ByteArray.FromUInt32( UpdateAppHdr_Magic_Value, ref temp, UpdateAppHdr_Magic );
                     ByteArray.FromUInt32( fullCrc, ref temp, UpdateAppHdr_Checksum );
                     ByteArray.FromUInt32( length, ref temp, UpdateAppHdr_Length );
                     ByteArray.FromUInt32( UpdateAppHdr_ProductMagic_Value, ref temp, UpdateAppHdr_ProductMagic );
