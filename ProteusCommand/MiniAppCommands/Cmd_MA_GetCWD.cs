@@ -112,7 +112,7 @@ namespace ProteusCommand.MiniAppCommands
                 }
 
                 //decrypt if needed
-                if ((((byte)response[0]) & 0x80) > 0)
+                if ((response[0] & 0x80) > 0)
                 {
                     subData = ByteArray.DecryptByteArray(subData);
                 }
