@@ -20,9 +20,7 @@ namespace ProteusCommand
         {
             get
             {
-                byte[] cp = base.CommandPacket;
-
-                return cp;
+                return base.CommandPacket;
             }
         }
 

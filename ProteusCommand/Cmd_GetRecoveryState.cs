@@ -21,8 +21,7 @@ namespace ProteusCommand
         {
             get
             {
-                byte[] cp = base.CommandPacket;
-                return cp;
+                return base.CommandPacket;
             }
         }
 

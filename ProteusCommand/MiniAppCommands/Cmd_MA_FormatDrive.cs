@@ -27,9 +27,7 @@ namespace ProteusCommand.MiniAppCommands
         {
             get 
             {
-                byte[] retVal = base.CommandPacket;
-
-                return(retVal);
+                return base.CommandPacket;
             }
         }
 
