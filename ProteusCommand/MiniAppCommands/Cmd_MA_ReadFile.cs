@@ -120,7 +120,7 @@ namespace ProteusCommand.MiniAppCommands
 
                 return true;
             }
-            else if (response[BYTE_Cmd] == (0x70 | (Encrypted ? Encrypted_bit : 0)))
+            else if (response[BYTE_Cmd] == ((byte)CommandNumbers.PacketData | (Encrypted ? Encrypted_bit : 0)))
             {
                 // Initialize data if this is the first response
                 if (_fileData == null)
@@ -133,7 +133,7 @@ namespace ProteusCommand.MiniAppCommands
                 uint packetNum = ByteArray.ToUInt32(response, _loc_PacketNumberStart);
                 uint crc32 = ByteArray.ToUInt32(response, _loc_CRCStart);
 
-                byte isLastPacketByte = response[63];
+                byte isLastPacketByte = response[LOC_RESPONSEDONE];
 
                 // Now get the actual data...
                 if ((response[BYTE_Cmd] & Encrypted_bit) > 0)
