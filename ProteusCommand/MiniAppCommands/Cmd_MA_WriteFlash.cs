@@ -125,12 +125,12 @@ namespace ProteusCommand.MiniAppCommands
         /// <summary>
         /// Constructor.
         /// </summary>
-        /// <param name="flashAreeToWrite">Area of flash to write.</param>
-        public Cmd_MA_WriteFlash(bool encrypted, FlashArea flashAreeToWrite, UInt32 address, UInt32 length, byte[] flashData, bool prependHeader)
+        /// <param name="flashAreaToWrite">Area of flash to write.</param>
+        public Cmd_MA_WriteFlash(bool encrypted, FlashArea flashAreaToWrite, UInt32 address, UInt32 length, byte[] flashData, bool prependHeader)
             :base(encrypted, CommandNumbers.MA_WriteFlash, flashData)
         {
             _flashAreaToWrite = FlashArea.NotSet;
-            if (flashAreeToWrite == FlashArea.NotSet)
+            if (flashAreaToWrite == FlashArea.NotSet)
             {
                 throw new ProteusCmdException(ProteusCmdError.InvalidValue,
                                               ProteusCmdErrorCategory.Command,
@@ -144,7 +144,7 @@ namespace ProteusCommand.MiniAppCommands
                                               "The length given (" + length.ToString() + ") for the data is greater than the data length (" + flashData.Length.ToString() + ").");
             }
 
-            _flashAreaToWrite   = flashAreeToWrite;
+            _flashAreaToWrite   = flashAreaToWrite;
             _address            = address;
             _length             = length;
 
