@@ -154,7 +154,7 @@ namespace Ignition.Linux
             var tcs = new TaskCompletionSource<string>();
             try
             {
-                var uuid = PrivoVik.DataChannel.ExtractResult(Data.Query(null, JsonConvert.SerializeObject(new { sku = session.Device.Sku })), "Result");
+                var address = PrivoVik.DataChannel.ExtractResult(Data.Query(null, JsonConvert.SerializeObject(new { sku = session.Device.Sku })), "Result");
                 var oldModel = session.ViewModel;
                 var model = Di.New<UserRegistrationViewModel>();
                 var registrationParams = new Dictionary<string, string>()
@@ -170,7 +170,7 @@ namespace Ignition.Linux
                     session.ViewModel = oldModel;
                     tcs.SetResult(val.ToString());
                 };
-                model.Navigate(uuid, registrationParams);
+                model.Navigate(address, registrationParams);
                 session.ViewModel = model;
 
             }
@@ -196,13 +196,13 @@ namespace Ignition.Linux
                 // Queries a new DataChannel rather than the imported data service, then replaces
                 // every "Register" in the returned address with "GetDealerKey", so one SKU lookup
                 // serves both pages.
-                var uuid = PrivoVik.DataChannel.ExtractResult(channel.Query(null, JsonConvert.SerializeObject(new { sku = session.Device.Sku })), "Result").Replace("Register", "GetDealerKey");
+                var address = PrivoVik.DataChannel.ExtractResult(channel.Query(null, JsonConvert.SerializeObject(new { sku = session.Device.Sku })), "Result").Replace("Register", "GetDealerKey");
                 var registrationParams = new Dictionary<string, string>()
                     {
                         {"userGuid", GetPersistentSetting("Software\\Ignition\\Registration\\UserGuid")},
                         {"serialNumber", session.Device.SerialNumber}
                     };
-                model.Navigate(uuid, registrationParams);
+                model.Navigate(address, registrationParams);
                 session.ViewModel = model;
 
             }
@@ -235,7 +235,7 @@ namespace Ignition.Linux
                     session.InfoViewModel.SessionInfoMinimized = false;
                     tcs.SetResult(Unit.Default);
                 };
-                var uuid = PrivoVik.DataChannel.ExtractResult(Data.Query(null, JsonConvert.SerializeObject(new { sku = session.Device.Sku })), "Result");
+                var address = PrivoVik.DataChannel.ExtractResult(Data.Query(null, JsonConvert.SerializeObject(new { sku = session.Device.Sku })), "Result");
                 // Both arrays are joined with commas, so {"a","b"} becomes "a,b" and an empty
                 // array becomes "". A null array makes string.Join throw, which faults the task.
                 var queryStringPairs = new Dictionary<string, string>
@@ -246,7 +246,7 @@ namespace Ignition.Linux
                     {"Purchased", string.Join(",", purchases)},
                     {"Tags", string.Join(",", purchased)}
                     };
-                model.Navigate(uuid, queryStringPairs);
+                model.Navigate(address, queryStringPairs);
                 session.ViewModel = model;
             }
             catch (Exception e)
