@@ -17,8 +17,7 @@ namespace Ignition.EtoViews
         public DeviceInfoView()
         {
             InitializeComponent();
-            DeviceInfoViewModel dvm = new DeviceInfoViewModel();
-            DataContext = dvm;
+            DataContext = new DeviceInfoViewModel();
             // The back conversion returns the label text unchanged, so the caption is never
             // stripped off.
             PartNumber.TextBinding.BindDataContext(

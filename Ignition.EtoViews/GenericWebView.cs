@@ -33,8 +33,7 @@ namespace Ignition.EtoViews
 
         private void InitializeComponent()
         {
-            var control =  (ViewModel.Browser as WebBrowser).GetContent() as Control;
-            Content = control;
+            Content = (ViewModel.Browser as WebBrowser).GetContent() as Control;
         }
     }
 }

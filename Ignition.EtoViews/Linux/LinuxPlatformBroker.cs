@@ -320,8 +320,7 @@ namespace Ignition.Linux
 
         public object CreateNewWindow<TModel>(bool show = true, bool modal = false)
         {
-            var modelType = typeof(TModel);
-            return CreateNewWindow(modelType, show, modal);
+            return CreateNewWindow(typeof(TModel), show, modal);
         }
 
         /// <summary>
@@ -354,8 +353,7 @@ namespace Ignition.Linux
         {
             // Uses the runtime type rather than TModel, so a derived model looks up the view named
             // after the derived type.
-            var modelType = viewModel.GetType();
-            return CreateWindowFor(modelType, viewModel, show, modal);
+            return CreateWindowFor(viewModel.GetType(), viewModel, show, modal);
         }
 
         public object CreateWindowFor(Type modelType, object viewModel, bool show = true, bool modal = false)
