@@ -43,8 +43,7 @@ namespace PrivoVik
             var data = (IDictionary<string, JToken>)JsonConvert.DeserializeObject(jsonResult);
             if (!data.ContainsKey(resultKey))
                 return null;
-            var r = data[resultKey].Value<string>();
-            return r;
+            return data[resultKey].Value<string>();
         }
 
         public static string[] ExtractResults(string jsonResult, string resultKey = "Results")
@@ -52,17 +51,14 @@ namespace PrivoVik
             var data = (IDictionary<string, JToken>)JsonConvert.DeserializeObject(jsonResult);
             if (!data.ContainsKey(resultKey))
                 return null;
-            var r = data[resultKey].Values<string>().ToArray();
-            return r;
+            return data[resultKey].Values<string>().ToArray();
         }
 
         public String BindingId
         {
             get
             {
-                String tmp = EndpointConfig.Endpoint;
-
-                return String.Format("BasicHttpBinding_IDataService{0}", tmp);
+                return String.Format("BasicHttpBinding_IDataService{0}", EndpointConfig.Endpoint);
             }
             set
             {
@@ -98,8 +94,7 @@ namespace PrivoVik
         {
             try
             {
-                var r = Client.SubmitAsync(request);
-                return r;
+                return Client.SubmitAsync(request);
             }
             catch (FaultException<UpdateFault> ex)
             {
@@ -119,8 +114,7 @@ namespace PrivoVik
         {
             try
             {
-                var r = Client.RetrieveAsync(request);
-                return r;
+                return Client.RetrieveAsync(request);
             }
             catch (FaultException<UpdateFault> ex)
             {
@@ -146,9 +140,7 @@ namespace PrivoVik
         {
             try
             {
-                var r = Client.Submit(request);
-
-                return r;
+                return Client.Submit(request);
             }
             catch (FaultException<UpdateFault> ex)
             {
@@ -169,9 +161,7 @@ namespace PrivoVik
         {
             try
             {
-                var r = Client.SubmitGeneric(request);
-
-                return r;
+                return Client.SubmitGeneric(request);
             }
             catch (FaultException<UpdateFault> ex)
             {
@@ -193,8 +183,7 @@ namespace PrivoVik
         {
             try
             {
-                var r = Client.Retrieve(request);
-                return r;
+                return Client.Retrieve(request);
             }
             catch (FaultException<UpdateFault> ex)
             {
@@ -244,8 +233,7 @@ namespace PrivoVik
         {
             try
             {
-                var result = Client.Query(token, jsonQuery);
-                return result;
+                return Client.Query(token, jsonQuery);
             }
             catch (FaultException<UpdateFault> ex)
             {

@@ -51,8 +51,7 @@ namespace PrivoVik
             try
             {
                 SessionToken.Token = "UNSET";
-                var result = Client.NewToken(platform);
-                return result;
+                return Client.NewToken(platform);
             }
             catch (FaultException<UpdateFault> ex)
             {
@@ -69,8 +68,7 @@ namespace PrivoVik
         {
             try
             {
-                var result = Client.Negotiate(input, context);
-                return result;
+                return Client.Negotiate(input, context);
             }
             catch (FaultException<UpdateFault> ex)
             {

@@ -25,8 +25,7 @@ namespace PrivoVik.Faults
                 Token = tmp
             };
 
-            var fe = new FaultException<HandshakeFault>(f);
-            return fe;
+            return new FaultException<HandshakeFault>(f);
         }
 
         [DataMember]
