@@ -84,9 +84,9 @@ namespace PrivoVik
             get
             {
                 var _temp = Client;
-                var client = Channel.Endpoint.Address.Uri;
+                var uri = Channel.Endpoint.Address.Uri;
 
-                return client.AbsoluteUri.Replace(client.AbsolutePath, "");
+                return uri.AbsoluteUri.Replace(uri.AbsolutePath, "");
             }
         }
 

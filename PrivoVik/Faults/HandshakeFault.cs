@@ -13,16 +13,16 @@ namespace PrivoVik.Faults
 
         public static FaultException<HandshakeFault> Throw(String errorMessage, String token)
         {
-            String tmp;
+            String truncatedToken;
             if (token.Length > 50)
-                tmp = token.Substring(0, 50);
+                truncatedToken = token.Substring(0, 50);
             else
-                tmp = token;
+                truncatedToken = token;
 
             var f = new HandshakeFault
             {
                 ErrorMessage = errorMessage,
-                Token = tmp
+                Token = truncatedToken
             };
 
             return new FaultException<HandshakeFault>(f);

@@ -39,9 +39,9 @@ namespace PrivoVik.Faults
                 trace = recChain.Select(fe => fe.StackTrace).ToArray();
             }
             var fr = new FaultReason(reason == null ? "See detail" : reason);
-            var mn = new UpdateFault(allMessage, trace);
+            var fault = new UpdateFault(allMessage, trace);
 
-            return new FaultException<UpdateFault>(mn, fr);
+            return new FaultException<UpdateFault>(fault, fr);
         }
 
         public static FaultException<UpdateFault> Rethrow
