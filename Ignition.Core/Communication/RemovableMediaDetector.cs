@@ -38,7 +38,7 @@ namespace Ignition.Core.Communication
         protected CancellationTokenSource PollDriveCancellationTokenSource
         { get; set; }
 
-        protected Dictionary<string, VolumeDetails> ib = new Dictionary<string, VolumeDetails>();
+        protected Dictionary<string, VolumeDetails> ConnectedDrives = new Dictionary<string, VolumeDetails>();
 
         protected Dictionary<string, int> DisconnectedDevices = new Dictionary<string, int>();
 
@@ -73,7 +73,7 @@ namespace Ignition.Core.Communication
 
                         var allDrives = Platformer.FindDeviceDrives(DiskNameRE);
 
-                        ib.Keys
+                        ConnectedDrives.Keys
                             .Where(k => allDrives.FirstOrDefault(d => d.Name == k) == null)
                             .ToList()
                             .ForEach(d =>
@@ -82,7 +82,7 @@ namespace Ignition.Core.Communication
                                 {
                                     if (DisconnectedDevices[d] >= 1)
                                     {
-                                        ib.Remove(d);
+                                        ConnectedDrives.Remove(d);
                                         DisconnectedDevices.Remove(d);
                                         Logger.Diag("Common.Program", "Device {0} is no longer present", d);
                                     }
@@ -99,7 +99,7 @@ namespace Ignition.Core.Communication
 
                         Thread.Sleep(delay);
 
-                        foreach (var device in allDrives.Where(d => !(ib.ContainsKey(d.Name))))
+                        foreach (var device in allDrives.Where(d => !(ConnectedDrives.ContainsKey(d.Name))))
                         {
                             Logger.Diag("Common.Program", "Device connected event for " + device.Name);
 
@@ -107,7 +107,7 @@ namespace Ignition.Core.Communication
                             {
                                 var tsc = new TaskDataServiceConsumer(Data);
 
-                                ib.Add(device.Name, device);
+                                ConnectedDrives.Add(device.Name, device);
                                 if(broker != null && broker.IsExpectedToReconnect)
                                 {
                                     Logger.Diag("Common.Program", "Resuming for device " + device.Name);
@@ -129,7 +129,7 @@ namespace Ignition.Core.Communication
                             }
                         }
 
-                        allDrives.Where(d => ib.ContainsKey(d.Name) && DisconnectedDevices.ContainsKey(d.Name)).ToList().ForEach(d => DisconnectedDevices.Remove(d.Name));
+                        allDrives.Where(d => ConnectedDrives.ContainsKey(d.Name) && DisconnectedDevices.ContainsKey(d.Name)).ToList().ForEach(d => DisconnectedDevices.Remove(d.Name));
                     }
                 },
                 PollDriveCancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
