@@ -157,22 +157,22 @@ namespace Ignition.Core.Communication
             };
 
             var jResult = Data.Query("asdf", JsonConvert.SerializeObject(q));
-            var labels = JsonConvert.DeserializeObject<IDictionary<string, JToken>>(jResult)["Results"];
-            var labels2 = JsonConvert.SerializeObject(labels);
-            var labels3 = JsonConvert.DeserializeObject<IDictionary<string, string[]>>(labels2);
+            var results = JsonConvert.DeserializeObject<IDictionary<string, JToken>>(jResult)["Results"];
+            var resultsJson = JsonConvert.SerializeObject(results);
+            var labelFlags = JsonConvert.DeserializeObject<IDictionary<string, string[]>>(resultsJson);
 
-            var labelsx = (labels3.Select(lbl => new { lbl = lbl, prod = IgnitionSettings.IsProductionMode })
+            var wantedLabels = (labelFlags.Select(lbl => new { lbl = lbl, prod = IgnitionSettings.IsProductionMode })
                 .Select(a => new { a.lbl, a.prod, flags = a.lbl.Value ?? new string[0] })
                 .Where(a => (a.prod && a.flags.Contains("Production")) || !a.prod && (!a.flags.Any() || a.flags.Contains(""))))
                 .Select(a => a.lbl.Key);
 
-            var labels4 = string.Join("|", labelsx);
-            var labels5 = string.IsNullOrWhiteSpace(labels4) ? "^$" : $@"({labels4}) ?(\d+)?$";
+            var alternatives = string.Join("|", wantedLabels);
+            var pattern = string.IsNullOrWhiteSpace(alternatives) ? "^$" : $@"({alternatives}) ?(\d+)?$";
 
             //disable autoplay for any matching device
-            Platformer.DisableAutoplay(labels5);
+            Platformer.DisableAutoplay(pattern);
 
-            return labels5;
+            return pattern;
         }
 
         protected abstract string GetDriveLabelFromServer();
