@@ -105,8 +105,6 @@ namespace Ignition.Core.Communication
 
                             try
                             {
-                                var tsc = new TaskDataServiceConsumer(Data);
-
                                 ConnectedDrives.Add(device.Name, device);
                                 if(broker != null && broker.IsExpectedToReconnect)
                                 {

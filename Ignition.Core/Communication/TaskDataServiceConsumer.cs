@@ -45,8 +45,6 @@ namespace Ignition.Core.Communication
 
         public async Task<StreamResult> GetDownloadStreamAsync(string token, string identifier)
         {
-            var fileRequest = new FileRequest { Token = token, Filename = identifier };
-
             var uriBase = DataClient.UriBase + "/api/File/";
             var parms = "?token=" + Uri.EscapeDataString(token ?? "") + "&filename=" + Uri.EscapeDataString(identifier ?? "");
             var client = new HttpClient

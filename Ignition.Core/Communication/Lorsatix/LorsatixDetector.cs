@@ -121,8 +121,6 @@ namespace Ignition.Core.Communication.Lorsatix
 
         protected void NewUpOrResume(VolumeDevice device, Ignition.Core.ViewModels.IgnitionMainViewModel rootViewModel)
         {
-            var dataTasks = new TaskDataServiceConsumer(this.Data);
-
             if (device.Broker != null)
             {
                 if (device.Broker.IsExpectedToReconnect)
