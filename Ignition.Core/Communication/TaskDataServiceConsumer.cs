@@ -61,14 +61,12 @@ namespace Ignition.Core.Communication
 
             var checksum = (responseMessage.Headers.TryGetValues("checksum", out var checksums) ? checksums.FirstOrDefault() : null) ?? "";
             var length = (responseMessage.Headers.TryGetValues("length", out var lengths) ? lengths.FirstOrDefault() : null) ?? "";
-            var result = new StreamResult()
+            return new StreamResult()
             {
-                Checksum = Int32.TryParse(checksum, out var checksum2) ? checksum2 : 0,
-                Length = Int32.TryParse(length, out var length2) ? length2 : 0,
+                Checksum = Int32.TryParse(checksum, out var parsedChecksum) ? parsedChecksum : 0,
+                Length = Int32.TryParse(length, out var parsedLength) ? parsedLength : 0,
                 Stream = await responseMessage.Content.ReadAsStreamAsync()
             };
-
-            return result;
         }
 
         public async Task<DataResult> DownloadFile(string token, string identifier)
@@ -95,13 +93,11 @@ namespace Ignition.Core.Communication
 
                 var file = JsonConvert.DeserializeObject<ImmediateFile>(response);
 
-                var ret = new DataResult
+                return new DataResult
                 {
                     File = file.FileData,
                     Checksum = (ushort)file.Checksum
                 };
-
-                return ret;
             });
         }
 
