@@ -63,14 +63,14 @@ namespace Ignition.Core.Communication
                     exceptionList.Add(readMe);
                 }
 
-                Func<Exception, string> BandType = x => $"{x.GetType().Name}: {x.Message}";
+                Func<Exception, string> describe = x => $"{x.GetType().Name}: {x.Message}";
 
                 //Create the report
                 var report = new
                 {
                     Sku = "failure",
                     SerialNumber = serialNumber,
-                    Message = string.Join(", due to ", exceptionList.Select(BandType)),
+                    Message = string.Join(", due to ", exceptionList.Select(describe)),
                     StackTraces = exceptionList.Select(x => x.StackTrace)
                 };
 
@@ -96,15 +96,15 @@ namespace Ignition.Core.Communication
 
                     for (var readMe = exception; readMe != null; readMe = readMe.InnerException)
                     {
-                        var new0 = new Dictionary<string, object>
+                        var inner = new Dictionary<string, object>
                         {
                             { "Message", readMe.Message },
                             { "StackTrace", readMe.StackTrace }
                         };
 
-                        jObj?.Add("InnerException", new0);
+                        jObj?.Add("InnerException", inner);
 
-                        jObj = new0;
+                        jObj = inner;
                     }
 
                     if (sku != null)
