@@ -56,12 +56,11 @@ namespace Ignition.Core.Communication.Generic
             // Look up the currently known valid device names
             // Then convert them into a regex expression
             // This makes sure new devices never get blocked from updating.
-            var filtered  = GetDriveLabelsFromServer("F5");
-            var filtered2 = GetDriveLabelsFromServer("Lorsatix");
-            var filtered3 = GetDriveLabelsFromServer("PRITATIA");
-            var filtered4 = GetDriveLabelsFromServer("MF6");
-            var notdevices = "^(?!.*(" + (filtered4+"|"+filtered+"|"+filtered2+"|"+filtered3+"|[Ww][Ii][Nn][Dd][Oo][Ww][Ss]").Replace(@" ?(\d+)?$", "").Replace("(", "").Replace(")", "") + ")).*$";
-            return notdevices;
+            var f5Labels       = GetDriveLabelsFromServer("F5");
+            var lorsatixLabels = GetDriveLabelsFromServer("Lorsatix");
+            var pritatiaLabels = GetDriveLabelsFromServer("PRITATIA");
+            var mf6Labels      = GetDriveLabelsFromServer("MF6");
+            return "^(?!.*(" + (mf6Labels+"|"+f5Labels+"|"+lorsatixLabels+"|"+pritatiaLabels+"|[Ww][Ii][Nn][Dd][Oo][Ww][Ss]").Replace(@" ?(\d+)?$", "").Replace("(", "").Replace(")", "") + ")).*$";
         }
 
         public override void Startup(IgnitionMainViewModel rootViewModel)
@@ -77,11 +76,11 @@ namespace Ignition.Core.Communication.Generic
                 if (!IgnitionSettings.IsProductionMode)
                 {
                     var regex = new Regex(GetDriveLabelFromServer());
-                    bool howToExit = true;
+                    bool keepPolling = true;
 
                     IDeviceBroker broker = null;
 
-                    while (howToExit)
+                    while (keepPolling)
                     {
                         Thread.Sleep(500);
                         if (PollDriveCancellationToken.IsCancellationRequested)
