@@ -227,21 +227,21 @@ namespace Ignition.Core.Communication.Pritatia
             var doRegister = metaDict.ContainsKey("Register") && metaDict["Register"].Value<bool>();
             if (!upToDate && !IgnitionSettings.IsProductionMode && !doRegister)
             {
-                var nonCriticalUpdates = installationObject.Items.Where((ii) =>
+                var criticalUpdates = installationObject.Items.Where((ii) =>
                 {
                     var itemMetaDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(ii.Metadata);
                     var isCritical = false;
                     return (itemMetaDict.ContainsKey("IsCritical") && bool.TryParse(itemMetaDict["IsCritical"], out isCritical)) && isCritical;
                 });
 
-                var criticalUpdates = installationObject.Items.Except(nonCriticalUpdates);
+                var nonCriticalUpdates = installationObject.Items.Except(criticalUpdates);
 
-                if(criticalUpdates.Any())
+                if(nonCriticalUpdates.Any())
                 {
                     var newUpdateItems = new NamedUpdateItem[0];
                     string promptType;
 
-                    if (!JsonConvert.DeserializeObject<Dictionary<string, string>>(criticalUpdates.First().Metadata).TryGetValue("PromptType", out promptType) || promptType != "OkExit")
+                    if (!JsonConvert.DeserializeObject<Dictionary<string, string>>(nonCriticalUpdates.First().Metadata).TryGetValue("PromptType", out promptType) || promptType != "OkExit")
                     {
                         newUpdateItems = new[] { new NamedUpdateItem() { Identifier = "", Metadata = JsonConvert.SerializeObject(new
                         {
@@ -253,7 +253,7 @@ namespace Ignition.Core.Communication.Pritatia
                         }) } };
                     }
 
-                            installationObject.Items = nonCriticalUpdates.Concat(newUpdateItems).Concat(criticalUpdates).ToList();
+                            installationObject.Items = criticalUpdates.Concat(newUpdateItems).Concat(nonCriticalUpdates).ToList();
                 }
             }
 
@@ -265,7 +265,7 @@ namespace Ignition.Core.Communication.Pritatia
             throw new NotImplementedException();
         }
 
-        private readonly System.Text.Encoding overwriteFiles;
+        private readonly System.Text.Encoding entryNameEncoding;
 
         public async Task InstallFile(string networkUri, string deviceFileId, UpdateItem item)
         {
@@ -273,8 +273,8 @@ namespace Ignition.Core.Communication.Pritatia
             var metadata = JsonConvert.DeserializeObject<Dictionary<string, string>>((item as NamedUpdateItem).Metadata);
             var type = "Files";
             var installMessage = $"@@@{ActionsExtensions.ToGerund(DeviceActions.Download)} and {ActionsExtensions.ToGerund(DeviceActions.Install)} {type} ({this.StepIndex}/{this.CurrentInstallation.Items.Count})";
-            var precent = (int)(100.0f * ((float)(this.StepIndex) / (float)this.CurrentInstallation.Items.Count));
-            this.ProgressCallback(installMessage, precent);
+            var percent = (int)(100.0f * ((float)(this.StepIndex) / (float)this.CurrentInstallation.Items.Count));
+            this.ProgressCallback(installMessage, percent);
 
             DataResult file = null;
             deviceFileId = Platformer.NaturalizePath(deviceFileId);
@@ -334,7 +334,7 @@ namespace Ignition.Core.Communication.Pritatia
             if(Path.GetExtension(path).Equals(".zip"))
             {
                 TrySaveGcfAndWipeDrive(Drive, path);
-                ZipFile.ExtractToDirectory(path, Drive.Name, overwriteFiles);
+                ZipFile.ExtractToDirectory(path, Drive.Name, entryNameEncoding);
                 File.Delete(path);
                 var extractInner = new DirectoryInfo(Directory.GetDirectories(Drive.Name).FirstOrDefault());
                 foreach (System.IO.FileInfo fi in extractInner.GetFiles())
@@ -363,9 +363,9 @@ namespace Ignition.Core.Communication.Pritatia
                 if(Directory.Exists(gcfTempDir)) 
                 {
                     var gcfTemp = new DirectoryInfo(gcfTempDir);
-                    foreach(var file1 in gcfTemp.GetFiles())
+                    foreach(var gcfFile in gcfTemp.GetFiles())
                     {
-                        file1.CopyTo(System.IO.Path.Combine(CheckForTuneFiles(pritatiaFolderPath), file1.Name));
+                        gcfFile.CopyTo(System.IO.Path.Combine(CheckForTuneFiles(pritatiaFolderPath), gcfFile.Name));
                     }
                     Directory.Delete(gcfTempDir, true);
                 }
@@ -392,20 +392,20 @@ namespace Ignition.Core.Communication.Pritatia
                     var percent = (int)(100.0f * ((float)(StepIndex) / (float)CurrentInstallation.Items.Count));
                     ProgressCallback(stepMessage, percent);
 
-                    string item = this.Platformer.NaturalizePath(metadata["NewFolderPath"]);
-                    Directory.CreateDirectory(EnsureInsideFolder(Drive.Name, Path.Combine(Drive.Name, item)));
+                    string folderPath = this.Platformer.NaturalizePath(metadata["NewFolderPath"]);
+                    Directory.CreateDirectory(EnsureInsideFolder(Drive.Name, Path.Combine(Drive.Name, folderPath)));
                     this.FoldersCreated += 1;
                 }
                 else if (metadata["UpdateType"] == "Delete")
                 {
-                    var tenth = (int)(100.0f * ((float)(StepIndex) / (float)CurrentInstallation.Items.Count));
+                    var percent = (int)(100.0f * ((float)(StepIndex) / (float)CurrentInstallation.Items.Count));
 
                     string destinationPath = metadata["Destination"];
 
                     bool isFile = destinationPath.LastIndexOf('/') < destinationPath.LastIndexOf('.');
 
                     var stepMessage = $"@@@{ActionsExtensions.ToGerund(DeviceActions.Delete)} {(isFile ? "file" : "folder")} ({this.StepIndex}/{this.CurrentInstallation.Items.Count})";
-                    this.ProgressCallback(stepMessage, tenth);
+                    this.ProgressCallback(stepMessage, percent);
 
                     var destination = EnsureInsideFolder(Drive.Name, Path.Combine(Drive.Name, this.Platformer.NaturalizePath(destinationPath)));
 
@@ -483,9 +483,9 @@ namespace Ignition.Core.Communication.Pritatia
 
             ProgressCallback(message, null);
 
-            var id = this.UpdateDetails;
-            id.CurrentStatus = "Installed";
-            this.SetSessionInfo(id);
+            var sessionInfo = this.UpdateDetails;
+            sessionInfo.CurrentStatus = "Installed";
+            this.SetSessionInfo(sessionInfo);
 
             return Task.FromResult(0);
         }
