@@ -120,10 +120,9 @@ namespace Ignition.Core.Communication.Pritatia
             this.RootViewModel = rootViewModel;
             this.Drive = drive;
             this.TaskServices = taskServices;
-            var t1 = this.TokenFactory().Result;
-            this.Token = t1;
+            this.Token = this.TokenFactory().Result;
             this.SessionToken = sessionToken;
-            sessionToken.Token = t1;
+            sessionToken.Token = this.Token;
             this.SettingsReader = settingsReader;
             this.UpdateI = update;
             this.Logger = logger;
@@ -381,8 +380,7 @@ namespace Ignition.Core.Communication.Pritatia
 
         public Task ExtendedStep(UpdateItem updateItem, string userGuid)
         {
-            var stepMessageIndex = this.StepIndex + 1;
-            this.StepIndex = stepMessageIndex;
+            this.StepIndex += 1;
             return Task.Run(async () =>
             {
                 var metadata = JsonConvert.DeserializeObject<Dictionary<string, string>>(updateItem.Metadata);
@@ -409,9 +407,7 @@ namespace Ignition.Core.Communication.Pritatia
 
                     var destination = EnsureInsideFolder(Drive.Name, Path.Combine(Drive.Name, this.Platformer.NaturalizePath(destinationPath)));
 
-                    var temp = FilesDeleted;
-                    var success = await F5.F5Component.DeleteItem(destination, isFile);
-                    this.FilesDeleted = temp + success;
+                    this.FilesDeleted += await F5.F5Component.DeleteItem(destination, isFile);
                 }
                 else if (metadata["UpdateType"] == "Prompt")
                 {
