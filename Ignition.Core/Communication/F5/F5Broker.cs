@@ -313,9 +313,9 @@ namespace Ignition.Core.Communication.F5
             var deviceInfoData = new Dictionary<string, string>();
 
             var deviceInfoKeys = new[] { "IAP", "APP", "VID", "DB" };
-            foreach ( var winKey in deviceInfoKeys )
+            foreach ( var infoKey in deviceInfoKeys )
             {
-               deviceInfoData[winKey] = GetEepromValue( winKey + "_Version" );
+               deviceInfoData[infoKey] = GetEepromValue( infoKey + "_Version" );
             }
 
             string firmware = GetEepromValue( "Firmware" );
@@ -343,10 +343,10 @@ namespace Ignition.Core.Communication.F5
                packageDesc = $"{filesToCopy} files, {CurrentInstallation.Items.Count} total update tasks)";
             }
 
-           var registry2 = EndpointManager.GetRegistryItemFromKey(@"Software\Ignition\Registration\EndpointConfig");
-           if (registry2 != "Staging")
+           var endpoint = EndpointManager.GetRegistryItemFromKey(@"Software\Ignition\Registration\EndpointConfig");
+           if (endpoint != "Staging")
            {
-             if (packageName != null && packageName != "" && registry2 != null)
+             if (packageName != null && packageName != "" && endpoint != null)
              {
                 int substringIndex = packageName.IndexOf(" r");
                 if (substringIndex >= 0)
@@ -551,14 +551,14 @@ namespace Ignition.Core.Communication.F5
          bool doesRegister = ( installationMetadata.ContainsKey( "Register" ) && ( bool ) installationMetadata["Register"] );
          if ( !isUpToDate && !IgnitionSettings.IsProductionMode && !doesRegister ) // exclude registration updates, or we'll do this twice per PC
          {
-            var criticalItemsTak = installationObject.Items.Where( ii =>
+            var criticalItems = installationObject.Items.Where( ii =>
                {
-                  var currenetItemMetaData = JsonConvert.DeserializeObject<Dictionary<string, string>>( ii.Metadata );
+                  var itemMetadata = JsonConvert.DeserializeObject<Dictionary<string, string>>( ii.Metadata );
                   bool isItemCritical = false;
-                  return currenetItemMetaData.ContainsKey( "IsCritical" ) && bool.TryParse( currenetItemMetaData["IsCritical"], out isItemCritical ) && isItemCritical;
+                  return itemMetadata.ContainsKey( "IsCritical" ) && bool.TryParse( itemMetadata["IsCritical"], out isItemCritical ) && isItemCritical;
                } );
 
-            var normalItems = installationObject.Items.Except( criticalItemsTak );
+            var normalItems = installationObject.Items.Except( criticalItems );
             if ( normalItems.Any() )
             {
                NamedUpdateItem[] promptUpdateItem = new NamedUpdateItem[0];
@@ -575,7 +575,7 @@ namespace Ignition.Core.Communication.F5
                   } ) } };
                }
 
-               installationObject.Items = criticalItemsTak.Concat( promptUpdateItem ).Concat( normalItems ).ToList();
+               installationObject.Items = criticalItems.Concat( promptUpdateItem ).Concat( normalItems ).ToList();
             }
          }
 
@@ -871,16 +871,16 @@ namespace Ignition.Core.Communication.F5
             doneMessage += ": " + operationSummary;
          }
 
-         JToken metadata;
+         JToken notesToken;
          if ( CurrentInstallation != null && !string.IsNullOrWhiteSpace( CurrentInstallation.Metadata ) )
          {
             var metaDataDictionary = JsonConvert.DeserializeObject( CurrentInstallation.Metadata ) as IDictionary<string, JToken>;
-            if ( metaDataDictionary.TryGetValue("Notes", out metadata ) )
+            if ( metaDataDictionary.TryGetValue("Notes", out notesToken ) )
             {
-                var ack = String.Join( Environment.NewLine, metadata.Values<string>() );
-                if ( !string.IsNullOrWhiteSpace( ack ) )
+                var notes = String.Join( Environment.NewLine, notesToken.Values<string>() );
+                if ( !string.IsNullOrWhiteSpace( notes ) )
                 {
-                    ProgressCallback( ack, null );
+                    ProgressCallback( notes, null );
                 }
             }
         }
@@ -995,7 +995,7 @@ namespace Ignition.Core.Communication.F5
          IDictionary<string, JToken> result = JsonConvert.DeserializeObject("{}") as IDictionary<string, JToken>;
 
          var deviceStateString = await F5Component.ReadTextFile( EepromPath );
-         var deviceStateString2 = await F5Component.ReadTextFile( GenericEepromPath );
+         var genericDeviceStateString = await F5Component.ReadTextFile( GenericEepromPath );
          try
          {
             if ( deviceStateString != null )
@@ -1003,9 +1003,9 @@ namespace Ignition.Core.Communication.F5
                result = JsonConvert.DeserializeObject( deviceStateString ) as IDictionary<string, JToken>;
             }
             
-            if (deviceStateString2 != null)
+            if (genericDeviceStateString != null)
             {
-              (JsonConvert.DeserializeObject(deviceStateString2) as IDictionary<string, JToken>).ForEach(kv =>
+              (JsonConvert.DeserializeObject(genericDeviceStateString) as IDictionary<string, JToken>).ForEach(kv =>
               {
                 result[kv.Key] = kv.Value;
               });
@@ -1016,7 +1016,7 @@ namespace Ignition.Core.Communication.F5
             // Oh boy, a parse exception - customer freaking out about it!!
             string serialNumber = "0";
             bool exceptionFoundSerialNumber = false;
-            var logDetails = new[] { "Exception: " + ex, "eeprom.json: " + deviceStateString, "eeprom_generic.json: " + deviceStateString2 };
+            var logDetails = new[] { "Exception: " + ex, "eeprom.json: " + deviceStateString, "eeprom_generic.json: " + genericDeviceStateString };
             if ( deviceStateString != null )
             {
                var matchFile = Regex.Match(deviceStateString, @"Serial_Number['""]\s*?:\s*?['""](\w+)");
@@ -1027,9 +1027,9 @@ namespace Ignition.Core.Communication.F5
                }
             }
 
-            if ((!exceptionFoundSerialNumber && deviceStateString2 != null))
+            if ((!exceptionFoundSerialNumber && genericDeviceStateString != null))
             {
-              var matchGen = Regex.Match(deviceStateString2, @"Serial_Number['""]\s*?:\s*?['""](\w+)");
+              var matchGen = Regex.Match(genericDeviceStateString, @"Serial_Number['""]\s*?:\s*?['""](\w+)");
               if (matchGen.Success)
               {
                 serialNumber = matchGen.Groups[1].Value;
