@@ -335,7 +335,6 @@ namespace Ignition.Core.Communication.F5
             {
                var filesToCopy = CurrentInstallation.Items
                                                     .Where( i => i.Metadata.Contains( "\"UpdateType\":\"File\"" ) )
-                                                    .Select( i => i )
                                                     .ToList()
                                                     .Count;
 

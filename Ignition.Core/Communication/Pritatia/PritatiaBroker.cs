@@ -142,7 +142,7 @@ namespace Ignition.Core.Communication.Pritatia
                 string description = "";
                 if (this.CurrentInstallation != null)
                 {
-                    var fileCount = this.CurrentInstallation.Items.Where((i) => i.Metadata.Contains("\"UpdateType\":\"File\"")).Select((i) => i).ToList().Count;
+                    var fileCount = this.CurrentInstallation.Items.Where((i) => i.Metadata.Contains("\"UpdateType\":\"File\"")).ToList().Count;
                     name = $"{this.CurrentInstallation.Package} ({fileCount} files)";
                     description = $"{fileCount} files, {this.CurrentInstallation.Items.Count} total update tasks)";
                 }
