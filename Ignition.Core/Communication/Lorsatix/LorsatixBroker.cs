@@ -717,7 +717,7 @@ namespace Ignition.Core.Communication.Lorsatix
             Dictionary<string, string> metadata = JsonConvert.DeserializeObject<Dictionary<string, string>>(namedItem.Metadata);
             string itemKind = "Files";
             string updateMessage = string.Format("@@@{0} {1} ({2}/{3})", DeviceActions.Download.ToGerund(), itemKind, StepIndex, CurrentInstallation.Items.Count);
-            ProgressCallback(updateMessage, -1, null);
+            ProgressCallback(updateMessage, ProgressValues.ShowSpinner, null);
             StreamResult fileData = await TaskServices.GetDownloadStreamAsync(Token, namedItem.Identifier);
             if (Regex.IsMatch(deviceFileId, ITF_FILE_REGX))
             {
