@@ -596,8 +596,7 @@ namespace Ignition.Core.Communication.Lorsatix
                 FilesUploaded > 0 ? string.Format("{0} files uploaded", FilesUploaded) : null,
                 FilesDeleted > 0 ? string.Format("{0} files deleted", FilesDeleted) : null
             }.Where(x => x != null).ToArray();
-            string suffix = "";
-            string summary = string.Join(", ", results) + suffix;
+            string summary = string.Join(", ", results);
             string message = "Completing operation.\n(this could take up to a few minutes...)";
             if (!string.IsNullOrWhiteSpace(summary))
             {
