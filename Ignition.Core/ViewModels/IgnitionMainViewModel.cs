@@ -430,8 +430,8 @@ namespace Ignition.Core.ViewModels
                 // Simply calling Dispose() on remaining active detectors is not guaranteed
                 // as application process is not always completed in time.
                 // Manually calling down the call stack to do a proper shutdown is safer.
-                foreach (var mu in DeviceDetectors)
-                    mu.Shutdown();
+                foreach (var detector in DeviceDetectors)
+                    detector.Shutdown();
             });
         }
 
