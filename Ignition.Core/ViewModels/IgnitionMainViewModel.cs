@@ -331,8 +331,7 @@ namespace Ignition.Core.ViewModels
 
             if (IgnitionSettings.IsProductionMode)
             {
-                var skus = ((JObject)JsonConvert.DeserializeObject(Data.Query(Di.New<IHandshaking>().NewToken("F5"), JsonConvert.SerializeObject(new { extraRequestType = "F5" }))))["Result"].Children().Select(jr => jr.ToObject<ProductionSku>()).ToList();
-                ProducibleSkus = skus;
+                ProducibleSkus = ((JObject)JsonConvert.DeserializeObject(Data.Query(Di.New<IHandshaking>().NewToken("F5"), JsonConvert.SerializeObject(new { extraRequestType = "F5" }))))["Result"].Children().Select(jr => jr.ToObject<ProductionSku>()).ToList();
 
                 PropertyChanged += (_, args) =>
                 {

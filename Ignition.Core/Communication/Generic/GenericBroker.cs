@@ -165,8 +165,7 @@ namespace Ignition.Core.Communication.Generic
                 string[] driveDescriptions = devicesAvailable.ToArray();
 
                 string selectedDevice = await prompter.ChooseDrive(driveDescriptions);
-                string shortDriveName = selectedDevice;
-                Drive = Platformer.FindDeviceDrives(new Regex(@".*")).Where(d => d.Name == shortDriveName).FirstOrDefault();
+                Drive = Platformer.FindDeviceDrives(new Regex(@".*")).Where(d => d.Name == selectedDevice).FirstOrDefault();
 
                 // Now prompt the for the device type
                 string[] deviceList = SkuNameMap.Keys.ToArray();
