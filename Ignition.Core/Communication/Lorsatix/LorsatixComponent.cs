@@ -171,7 +171,7 @@ namespace Ignition.Core.Communication.Lorsatix
             int read = 0;
             double totalRead = 0;
             double percent;
-            double fTotalSize = (double)totalSize;
+            double fTotalSize = totalSize;
 
             do
             {
@@ -250,7 +250,7 @@ namespace Ignition.Core.Communication.Lorsatix
                     {
                         fileStream.Write(buffer, 0, read);
                         progress += read;
-                        percentCompleteCallback((int)((float)100.0 * ((float)progress / (float)totalBytes)));
+                        percentCompleteCallback((int)(100f * ((float)progress / totalBytes)));
                     }
 
                     fileStream.Flush();
