@@ -1,5 +1,6 @@
 using Caliburn.Micro;
 using Ignition.Core;
+using Ignition.Core.Communication;
 using Ignition.Core.Interfaces;
 using Ignition.Core.Telemetry.Events;
 using Ignition.Core.Utilities;
@@ -129,7 +130,7 @@ namespace Ignition.Communication.Proteus
 
             if (Working == true)
             {
-                ProgressCallback("Booting Device...", -1, null);
+                ProgressCallback("Booting Device...", ProgressValues.ShowSpinner, null);
                 if (dc.communicator != null)
                 {
                     if (dc.communicator.GetBootLoaderVersionDouble(dc.communicator.GetBootloaderVersionString()) >= 2.6)
@@ -142,7 +143,7 @@ namespace Ignition.Communication.Proteus
             }
             if (Working != Done)
             {
-                ProgressCallback($@"Connected...", -1, null);
+                ProgressCallback($@"Connected...", ProgressValues.ShowSpinner, null);
             }
 
             try
@@ -175,7 +176,7 @@ namespace Ignition.Communication.Proteus
                 throw new Exceptions.ShowErrorException("Device Connection Error.\nPlease follow the instructions provided by technical support.\nProduct Part Number not set.");
             }
 
-            ProgressCallback($@"Connected ... {partnum}.", -1, null);
+            ProgressCallback($@"Connected ... {partnum}.", ProgressValues.ShowSpinner, null);
             ProgressTitle = "Please wait as we upload files from your device";
             ProgressHandler = new EdgeDeviceLibrary.DeviceConnector.ProgressReportEventHandler(Main_ProgressReportEvent);
             OverallProgressHandler = new EdgeDeviceLibrary.DeviceConnector.ProgressReportEventHandler(Main_OverallProgressReportEvent);
@@ -184,7 +185,7 @@ namespace Ignition.Communication.Proteus
             dc.OverallProgressReportEvent += OverallProgressHandler;
             dc.ProgressReportEvent += ProgressHandler;
             ProgressTitle = "Please wait as we upload files from your device";
-            ProgressCallback("Performing tasks requested by Technical Support.\nPlease wait....", -1, null);
+            ProgressCallback("Performing tasks requested by Technical Support.\nPlease wait....", ProgressValues.ShowSpinner, null);
 
             if (dc.DoServerCommands())
             {
@@ -237,7 +238,7 @@ namespace Ignition.Communication.Proteus
             }
 
             ProgressTitle = "Please wait as we check for updates for your device.\n(this may take a few minutes)";
-            ProgressCallback("Checking", -1, ProgressTitle);
+            ProgressCallback("Checking", ProgressValues.ShowSpinner, ProgressTitle);
 
             CanUpdate = dc.communicator.IsUpdateEnabledForDevice(out string message);
 
@@ -516,7 +517,7 @@ namespace Ignition.Communication.Proteus
             {
                 var destination = metadata["Destination"];
 
-                ProgressCallback($"Deleting {destination}...", -1, null);
+                ProgressCallback($"Deleting {destination}...", ProgressValues.ShowSpinner, null);
 
                 await ProteusDeleteItem(destination);
 
@@ -663,7 +664,7 @@ namespace Ignition.Communication.Proteus
                             bool reset_device_result = false;
                             string message = "Please wait while Ignition restarts the device and prepares it for use.  The device may display a blank screen while the upgrade process takes place.";
                             string subheader = "DO NOT DISCONNECT THE DEVICE UNTIL IGNITION PROMPTS YOU TO";
-                            ProgressCallback(message, -2, subheader);
+                            ProgressCallback(message, ProgressValues.HideProgress, subheader);
 
                             try
                             {
@@ -681,7 +682,7 @@ namespace Ignition.Communication.Proteus
                                 {
                                     message = "It may take several seconds for the screen of your device to come back on after it is reconnected.";
                                     subheader = "PLEASE DISCONNECT THE DEVICE, THEN RECONNECT TO FINISH THE UPDATE";
-                                    ProgressCallback(message, -2, subheader);
+                                    ProgressCallback(message, ProgressValues.HideProgress, subheader);
 
                                     if (i > 0)
                                     {

@@ -332,7 +332,7 @@ namespace Ignition.Communication.Proteus
 
             if (doUSB != 0)
             {
-                ProgressCallback(String.Format("Booting Device..."), -1, null);
+                ProgressCallback(String.Format("Booting Device..."), ProgressValues.ShowSpinner, null);
 
                 if (dc.communicator != null)
                 {
@@ -349,7 +349,7 @@ namespace Ignition.Communication.Proteus
 
             if (bSkipReconnect == false)
             {
-                ProgressCallback("Connected...", -1, null);
+                ProgressCallback("Connected...", ProgressValues.ShowSpinner, null);
             }
 
             try
@@ -388,7 +388,7 @@ namespace Ignition.Communication.Proteus
                 throw new ShowErrorException("Device Connection Error.\nPlease follow the instructions provided by technical support.\nProduct Part Number not set.", null); 
             }
 
-            ProgressCallback($"Connected ... {partNumber}.", -1, null);
+            ProgressCallback($"Connected ... {partNumber}.", ProgressValues.ShowSpinner, null);
 
             // From here on, connector progress events flow through Main_OverallProgressReportEvent
             // and Main_ProgressReportEvent.
@@ -459,7 +459,7 @@ namespace Ignition.Communication.Proteus
             }
 
             this.ProgressTitle = "Please wait as we check for updates for your device.\n(this may take a few minutes)";
-            ProgressCallback("Checking", -1, this.ProgressTitle);
+            ProgressCallback("Checking", ProgressValues.ShowSpinner, this.ProgressTitle);
 
             // Any error message ends the method: with CanUpdate false it is shown as unavailable,
             // otherwise as information, and both paths throw.
@@ -596,7 +596,7 @@ namespace Ignition.Communication.Proteus
 
                 var dc = this.Connector;
 
-			ProgressCallback("Performing tasks requested by Technical Support.\nPlease wait....", -1, null);
+			ProgressCallback("Performing tasks requested by Technical Support.\nPlease wait....", ProgressValues.ShowSpinner, null);
 
 			if (dc.DoServerCommands())
 			{
@@ -816,7 +816,7 @@ namespace Ignition.Communication.Proteus
             else if (metadata["UpdateType"] == "Delete")
             {
                 var path = metadata["Destination"];
-                ProgressCallback(string.Format("Deleting {0}...", path), -1, null);
+                ProgressCallback(string.Format("Deleting {0}...", path), ProgressValues.ShowSpinner, null);
                 await ProteusDeleteItem(path);
                 ProgressCallback(string.Format("File deleted."), null, null);
             }
@@ -944,7 +944,7 @@ namespace Ignition.Communication.Proteus
                             bool pass = false;
                             var HeaderText = "Please wait while Ignition restarts the device and prepares it for use.  The device may display a blank screen while the upgrade process takes place.";
                             var MessageText = "DO NOT DISCONNECT THE DEVICE UNTIL IGNITION PROMPTS YOU TO";
-                            ProgressCallback(HeaderText, -2, MessageText);
+                            ProgressCallback(HeaderText, ProgressValues.HideProgress, MessageText);
                             try
                             {
                                 // Any exception from the reset counts as a failed reset.
@@ -965,7 +965,7 @@ namespace Ignition.Communication.Proteus
                                 {
                                     HeaderText = "It may take several seconds for the screen of your device to come back on after it is reconnected.";
                                     MessageText = "PLEASE DISCONNECT THE DEVICE, THEN RECONNECT TO FINISH THE UPDATE";
-                                    ProgressCallback(HeaderText, -2, MessageText);
+                                    ProgressCallback(HeaderText, ProgressValues.HideProgress, MessageText);
                                     if (i > 0)
                                     {
                                         HeaderText += "\nIgnition cannot reset your device. (Attempt # " + i + ")";
